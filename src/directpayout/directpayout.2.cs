@@ -1,0 +1,334 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Data.SqlClient;
+using BLL;
+using CDL;
+using riskdetails;
+using initConnect;
+using Ldcommon;
+using MDL;
+using Oracle.ManagedDataAccess.Client;
+
+namespace directpayout
+{
+        public class directpayout : BllDisposable
+        {
+            #region export directpayout
+            public DataTable ExportDirectpayout(ldclasslibrary loLdcommon, string tcCashsettlementfilter, string tcFilepath
+                , out DataTable tblDisplay)
+            {
+                tblDisplay = null;
+                #region don't remove this
+                if (Environment.Is64BitOperatingSystem == true && Environment.Is64BitProcess == false)
+                {
+                    loLdcommon.gcErrormessage = "Selected method cannot support in 64bit process...!!";
+                    if (loLdcommon.gcConn.State == ConnectionState.Open)
+                    {
+                        loLdcommon.gcConn.Close();
+                    }
+                    return null;
+                }
+                #endregion
+                                                
+                if (loLdcommon.gcConn.State != ConnectionState.Open)
+                {
+                    loLdcommon.gcErrormessage = "Connecting to sql server failed while writing direct payout...";
+                    return null;
+                }
+
+                StreamWriter oFile = null;
+                StreamWriter oControlfile = null;
+                try
+                                {
+                    string lcFilename = string.Empty;  
+                    string lcDefaultFolder = string.Empty;
+                    if (tcFilepath.Trim() == "")
+                    {
+                        lcDefaultFolder = Path.GetTempPath();
+                    }
+                    else
+                    {
+                        lcDefaultFolder = tcFilepath.Trim();
+                    }
+                    if (!Directory.Exists(lcDefaultFolder))
+                    {
+                        if (!loLdcommon.Createdirectory(lcDefaultFolder))
+                        {
+                            return null;
+                        }
+                    }
+                    string lcBank = string.Empty;
+                    string lcControlfilepath = string.Empty;
+                    string lcControlfilename = string.Empty;
+                    int lnSettno = 0;
+                    string lcSelstmtFormaincursor = string.Empty;
+                    DataTable loTEMP = null;
+
+                    lcSelstmtFormaincursor = "SELECT dt1.*,br1.Branchname FROM (";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "SELECT  Actcode,Lname||Cast(A.Cldomen as varchar2(100)) as Acname,Actcodecity,Email,";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "(SELECT Curdesv AS Curname FROM Currencymain ";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "WHERE Curcode = a.Curcode) AS CurName,settdate,Settno,(Daysales + Lastdaysales) AS Qty,";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "(Daysalesb + Lastdaysalesb) AS B_Qty,Exchrate,autono," + Environment.NewLine;
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "C.BANKNAME,C.BRANCHCODE,A.SALESBRANCHCODE,C.ACCNUM,A.RELEASEDATETIME,";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "CLBKACCNUM,GETSTOCKPROPERTY('FILEUPLOAD',A.Actcode,'') AS FILEUPLOAD ";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "FROM Dirsales A,Custmast B,Clientbank C" + Environment.NewLine;
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "WHERE A.Actcode = B.Actcode AND A.Actcode = C.CLCODE AND A.BANKCODE = 1 AND A.Finyear = :Finyear AND ";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "A.Firmnumber = :Firmnumber AND B.Firmnumber = :Firmnumber AND ";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "A.DPACCTYPE = 'BANK' AND C.ACTYPE = 'BANK' " + tcCashsettlementfilter + ") DT1 " + Environment.NewLine;
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "LEFT JOIN BRANCH BR1 ON DT1.SALESBRANCHCODE = BR1.BRANCHCODE";
+
+                    OracleCommand loCommand = new OracleCommand(lcSelstmtFormaincursor, loLdcommon.gcConn);
+                    loCommand.BindByName = true;
+                    loCommand.Parameters.Add(new OracleParameter("Finyear", loLdcommon.gcFinancialyear));
+                    loCommand.Parameters.Add(new OracleParameter("Firmnumber", loLdcommon.gcFirmnumber));
+                    loLdcommon.moDataadapter = new OracleDataAdapter(loCommand);
+                    DataTable loCsrformain = new DataTable();
+                    loLdcommon.moDataadapter.Fill(loCsrformain);
+                    if (loCsrformain.Rows.Count == 0)
+                    {
+                        loLdcommon.gcErrormessage = "No Records found for selected criteria...!";
+                        if (loLdcommon.gcConn.State == ConnectionState.Open)
+                        {
+                            loLdcommon.gcConn.Close();
+                        }
+                        if (loCsrformain != null)
+                        {
+                            loCsrformain.Dispose();
+                            loCsrformain = null;
+                        }
+                        tblDisplay = null;
+                        return null;
+                    }
+                    lcSelstmtFormaincursor = string.Empty;
+                    loTEMP = new DataTable();
+                    lcSelstmtFormaincursor = "SELECT SYSDATE FROM SYS.DUAL ";
+                    loLdcommon.moDataadapter = new OracleDataAdapter(lcSelstmtFormaincursor, loLdcommon.gcConn);
+                    int lnretval = loLdcommon.moDataadapter.Fill(loTEMP);
+
+                    int lnRanges = loCsrformain.Rows.Count;
+                    int lnCount = 0;
+                    string lcNeftfilepath = string.Empty;
+                    for (int lnInd = 0; lnInd <= loCsrformain.Rows.Count - 1; lnInd++)
+                    {
+                        if (Convert.ToString(loCsrformain.Rows[lnInd]["BRANCHCODE"]).Trim().Equals("BNC"))
+                        {
+                            if ((lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"])) || (lcControlfilename != Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"])) || (lnSettno != Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"])))
+                            {
+                                #region for branch
+                                if (oFile != null)
+                                {
+                                    oFile.Close();
+                                    if (!string.IsNullOrEmpty(lcFilename) && !string.IsNullOrWhiteSpace(lcFilename))
+                                    {
+                                        string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcFilename).Length), File.GetLastWriteTime(lcFilename), 0, 0);
+                                    }
+                                    lnCount = 0; //since new file is opened
+                                }
+                                //new file - difference is bank 
+                                // or control file name or settno
+                                lcBank = Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]);
+                                lcControlfilename = Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"]);
+                                lnSettno = Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"]);
+                                lcFilename = lcDefaultFolder + @"IMPSSET" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTTYPE"]) + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]) + ".txt";
+                                oFile = new StreamWriter(lcFilename);
+                                //HEADER
+                                oFile.WriteLine("D|NEFT|" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTTYPE"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["RELEASEDATETIME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["CURNAME"]));
+                                DataRow loFileRow = loTEMP.NewRow();
+                                loFileRow["FILENAME"] = lcFilename;
+                                loTEMP.Rows.Add(loFileRow);
+                            }
+                            //transaction
+                            oFile.WriteLine("T|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODE"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACNAME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODECITY"]).Trim() + Convert.ToString(loCsrformain.Rows[lnInd]["ACCNUM"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["NETAMT"]));
+                            lnCount++;
+                            #endregion
+                        }
+                        else if (Convert.ToString(loCsrformain.Rows[lnInd]["BRANCHNAME"]).Trim().Equals("HCL"))
+                        {
+                            if (lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]))
+                            {
+                                #region control files
+                                if (oFile != null)
+                                {
+                                    oFile.Close();
+                                    if (!string.IsNullOrEmpty(lcNeftfilepath) && !string.IsNullOrWhiteSpace(lcNeftfilepath))
+                                    {
+                                        string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcNeftfilepath).Length), File.GetLastWriteTime(lcNeftfilepath), 0, 0);
+                                    }
+                                }
+                                if (oControlfile != null)
+                                {
+                                    oControlfile.Close();
+                                    if (!string.IsNullOrEmpty(lcControlfilepath) && !string.IsNullOrWhiteSpace(lcControlfilepath))
+                                    {
+                                        string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcControlfilepath).Length), File.GetLastWriteTime(lcControlfilepath), 0, 0);
+                                    }
+                                }
+                                lcNeftfilepath = lcDefaultFolder + @"CONIMPSSET" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim().PadLeft(4, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]).PadLeft(7, '0').Substring(4, 3) + "NEF.txt";
+                                oFile = new StreamWriter(lcNeftfilepath);
+                                DataRow loFileRow = loTEMP.NewRow();
+                                loFileRow["FILENAME"] = lcNeftfilepath;
+                                loTEMP.Rows.Add(loFileRow);
+
+                                lcControlfilepath = lcDefaultFolder + @"CONIMPSSET" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim().PadLeft(4, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]).PadLeft(7, '0').Substring(4, 3) + ".txt";
+                                oControlfile = new StreamWriter(lcControlfilepath);
+                                loFileRow = loTEMP.NewRow();
+                                loFileRow["FILENAME"] = lcControlfilepath;
+                                loTEMP.Rows.Add(loFileRow);
+
+                                lcBank = Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]);
+                                #endregion
+                            }
+                            if (Convert.ToString(loCsrformain.Rows[lnInd]["BCTYPE"]).Trim() == "BNC")
+                            {
+                                oFile.WriteLine(loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + "2" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]).PadLeft(7, '0').Substring(4, 3) + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim().PadLeft(4, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["CLKYCNO"]).Trim().PadLeft(7, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["NETAMT"]).Trim().PadLeft(9, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["ACCNUM"]).Trim() + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODECITY"]).Trim() + Convert.ToString(loCsrformain.Rows[lnInd]["BCTYPE"]));
+                            }
+                            else
+                            {
+                                oControlfile.WriteLine(loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + "2" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]).PadLeft(7, '0').Substring(4, 3) + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim().PadLeft(4, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["CLKYCNO"]).Trim().PadLeft(7, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["NETAMT"]).Trim().PadLeft(9, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODECITY"]).Trim() + Convert.ToString(loCsrformain.Rows[lnInd]["ACCNUM"]).Trim() + Convert.ToString(loCsrformain.Rows[lnInd]["BCTYPE"]));
+                            }
+                            lnCount++;
+                        }
+                        else
+                        {
+                            if ((lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"])) || (lcControlfilename != Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"])) || (lnSettno != Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"])))
+                            {
+                                #region Neft
+                                if (oFile != null)
+                                {
+                                    oFile.Close();
+                                    if (!string.IsNullOrEmpty(lcFilename) && !string.IsNullOrWhiteSpace(lcFilename))
+                                    {
+                                        string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcFilename).Length), File.GetLastWriteTime(lcFilename), 0, 0);
+                                    }
+                                    lnCount = 0; //since new file is opened
+                                }
+                                //new file - difference is bank 
+                                // or control file name or settno
+                                lcBank = Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]);
+                                lcControlfilename = Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"]);
+                                lnSettno = Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"]);
+                                lcFilename = lcDefaultFolder + @"NEF" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTTYPE"]) + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]) + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]) + loLdcommon.gcUserid.Trim() + "_" + System.DateTime.Now.ToString("ddMMyyyyHHmmss") + ".txt";
+                                oFile = new StreamWriter(lcFilename);
+                                //HEADER
+                                oFile.WriteLine("H|" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTTYPE"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["RELEASEDATETIME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["CURNAME"]));
+                                DataRow loFileRow = loTEMP.NewRow();
+                                loFileRow["FILENAME"] = lcFilename;
+                                loTEMP.Rows.Add(loFileRow);
+                            }
+                            //transaction
+                            oFile.WriteLine("T|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODE"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACNAME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODECITY"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACCNUM"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["NETAMT"]));
+                            lnCount++;
+                            #endregion
+                        }
+                    }
+                    if (oFile != null)
+                    {
+                        oFile.Close();
+                        if (!string.IsNullOrEmpty(lcFilename) && !string.IsNullOrWhiteSpace(lcFilename))
+                        {
+                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcFilename).Length), File.GetLastWriteTime(lcFilename), 0, 0);
+                        }
+                        if (!string.IsNullOrEmpty(lcNeftfilepath) && !string.IsNullOrWhiteSpace(lcNeftfilepath))
+                        {
+                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcNeftfilepath).Length), File.GetLastWriteTime(lcNeftfilepath), 0, 0);
+                        }
+                        if (!string.IsNullOrEmpty(lcControlfilepath) && !string.IsNullOrWhiteSpace(lcControlfilepath))
+                        {
+                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcControlfilepath).Length), File.GetLastWriteTime(lcControlfilepath), 0, 0);
+                        }
+                    }
+                    if (oControlfile != null)
+                    {
+                        oControlfile.Close();
+                        if (!string.IsNullOrEmpty(lcFilename) && !string.IsNullOrWhiteSpace(lcFilename))
+                        {
+                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcFilename).Length), File.GetLastWriteTime(lcFilename), 0, 0);
+                        }
+                        if (!string.IsNullOrEmpty(lcNeftfilepath) && !string.IsNullOrWhiteSpace(lcNeftfilepath))
+                        {
+                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcNeftfilepath).Length), File.GetLastWriteTime(lcNeftfilepath), 0, 0);
+                        }
+                        if (!string.IsNullOrEmpty(lcControlfilepath) && !string.IsNullOrWhiteSpace(lcControlfilepath))
+                        {
+                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcControlfilepath).Length), File.GetLastWriteTime(lcControlfilepath), 0, 0);
+                        }
+                    }
+                    if (loLdcommon.gcConn.State == ConnectionState.Open)
+                    {
+                        loLdcommon.gcConn.Close();
+                    }
+                    tblDisplay = loCsrformain.Copy();
+                    if (loCsrformain != null)
+                    {
+                        loCsrformain.Dispose();
+                        loCsrformain = null;
+                    }
+                    if (oFile != null)
+                    {
+                        oFile.Dispose();
+                        oFile = null;
+                    }
+                    if (oControlfile != null)
+                    {
+                        oControlfile.Dispose();
+                        oControlfile = null;
+                    }
+                    lcSelstmtFormaincursor = null;
+                    return loTEMP;
+                }
+
+                catch (Exception loError)
+                {
+                    int lcLineno = 0;
+                    if (System.Text.RegularExpressions.Regex.IsMatch(loError.StackTrace, "line\\ (\\d+)"))
+                    {
+                        if (System.Text.RegularExpressions.Regex.Match(loError.StackTrace, @"line\ (\d+)").Index > 0)
+                        {
+                            lcLineno = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(loError.StackTrace, @"line\ (\d+)").Groups[1].Value);
+                        }
+                    }
+                    loLdcommon.gcErrormessage = "Oops, Something went wrong..." + loError.Message + System.Environment.NewLine + "EROTP: " + System.Reflection.MethodBase.GetCurrentMethod().Name + " (Line no:" + lcLineno.ToString();
+                    if (oFile != null)
+                    {
+                        oFile.Close();
+                    }
+                    if (oControlfile != null)
+                    {
+                        oControlfile.Close();
+                    }
+                    if (oFile != null)
+                    {
+                        oFile.Dispose();
+                        oFile = null;
+                    }
+                    if (oControlfile != null)
+                    {
+                        oControlfile.Dispose();
+                        oControlfile = null;
+                    }
+                    if (loLdcommon.gcConn.State == ConnectionState.Open)
+                    {
+                        loLdcommon.gcConn.Close();
+                    }
+                    loLdcommon.WriteToErrorLog(System.Reflection.MethodBase.GetCurrentMethod().Name, loError.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid + loLdcommon.gcLoginipaddress, "");
+                    return null;
+                }
+                finally
+                {
+                    if (loLdcommon.moDataadapter != null)
+                    {
+                        loLdcommon.moDataadapter.Dispose();
+                    }
+                    loLdcommon.moDataadapter = null;
+                    loLdcommon.gcConn.Dispose();
+                    loLdcommon.gcConn = null;
+                }
+            }
+
+            #endregion
+
+
+
+    }
+}

@@ -1,0 +1,12 @@
+using BLL;
+using initconnect;
+
+namespace directpayout
+{
+    public partial class directpayout : BllDisposable
+    {
+        public directpayout()
+        {
+        }
+    }
+}
