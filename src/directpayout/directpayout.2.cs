@@ -3,16 +3,13 @@ using System.Data;
 using System.IO;
 using System.Data.SqlClient;
 using BLL;
-using CDL;
 using riskdetails;
-using initConnect;
 using Ldcommon;
-using MDL;
 using Oracle.ManagedDataAccess.Client;
 
 namespace directpayout
 {
-        public class directpayout : BllDisposable
+        public partial class directpayout : BllDisposable
         {
             #region export directpayout
             public DataTable ExportDirectpayout(ldclasslibrary loLdcommon, string tcCashsettlementfilter, string tcFilepath

@@ -7,7 +7,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace directpayout
 {
-    public class directpayout : BllDisposable
+    public partial class directpayout : BllDisposable
     {
         public DataTable ExportDirectNewpayout(Ldcommon.ldclasslibrary loLdcommon, string tcCashsettlementfilter, string tcFilepath, out DataTable tblDisplay, DateTime tdTransactiondate, int tnUseCommonscripmaster, int tnOnlyMtfposition, int tnOnlyCuspaPosition)
         {

@@ -1,5 +1,4 @@
 using BLL;
-using initconnect;
 
 namespace directpayout
 {

@@ -9,7 +9,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace directpayout
 {
-	public class directpayout : BLL.BllDisposable
+	public partial class directpayout : BLL.BllDisposable
 	{
 		public string SaveDirectpayout(Ldcommon.ldclasslibrary loLdcommon, string tcXmlfile, DateTime tdTransactiondate, DateTime tdTransferdate, int tnPassdematEntries, int tnNewformat)
 		{

@@ -13,7 +13,7 @@ using riskdetails;
 
 namespace directpayout
 {
-    public class directpayout : BllDisposable
+    public partial class directpayout : BllDisposable
     {
         #region Autobenmarginformula
         public DataSet Autobenmarginformula(string tcBackend, int tnDatasessionid, string tcDbfalias, double tnHaircut, DateTime tdStartdate, double tnlosspercentage, double tnProfitpercentage, int tnExcludevb, int tnAngleselection, DateTime tdCashpayindate, DateTime tdFopayindate, string tcMainstring, string tcSubstring, bool tlCategoryclient, int tnIgnorespan, int tnClearbalance, double tnOssalesper, int tnClearStocks, string tcFirmFilter, string tcExchangeFilter, string tcDatacriteria, string tcFirmnumber
