@@ -1,0 +1,23 @@
+-- The tables, sequences and functions that the direct payout jobs and the session's helpers read and
+-- write, with the columns the code names, in their plainest form. DATE is Oracle's date (with time).
+
+-- Ldcommon.ldclasslibrary: the firm's setup for each financial year, process locks, exported files.
+CREATE TABLE setupparameters (firmnumber varchar(10), financialyear varchar(9), startdt date, enddt date, settfinupto date, settcompstartdt date);
+CREATE TABLE processlock (firmnumber varchar(10), processcode varchar(10), processname varchar(60), lockdate date);
+CREATE TABLE userimportfilesstat (firmnumber varchar(10), userid varchar(30), importdatetime date, importtype varchar(10), filename varchar(500),
+    subtype1 varchar(60), subtype2 varchar(60), subtype3 numeric, totalrecords numeric, importedrecords numeric, filesize numeric,
+    filedatetime date, rejectedrecords numeric, amount numeric);
+
+-- SaveDirectpayout: approved benefit rights, the payouts and rights transfers it writes, stock exchanges.
+CREATE TABLE stockexchangemaster (stockexchangecode varchar(10), shortcode varchar(4));
+CREATE TABLE rpa_benright_dtls (rpa_firm_no varchar(10), rpa_exdpid varchar(16), rpa_excltcode varchar(16), requestseqno numeric, rpa_estatus char(1),
+    rpa_requestid varchar(20), rpa_apporderno varchar(20), rpa_branchcode varchar(10), rpa_dpseqno varchar(20), rpa_tostock_exchange varchar(10),
+    creditquantity numeric, rpa_createdon date);
+CREATE TABLE tbl_directpayout_dtls (firm_no varchar(10), dpid varchar(16), clientid varchar(16), hostseqno numeric, requestid varchar(20), erpapporderno varchar(20),
+    dpseqno varchar(20), quantity numeric, isinno varchar(12), stockexchangecode varchar(10), passflag varchar(10), createdon date);
+CREATE TABLE tbl_usedirectbenificiaryright_dtls (firm_no varchar(10), dpid varchar(16), acctid varchar(16), seqnumber numeric, tradeflag char(1));
+CREATE TABLE tbl_rights_payoutpb_mass (firm_no varchar(10), transfer_order_no numeric, sequence_no numeric, sdpid varchar(16), sacctid varchar(16), recid numeric,
+    dpseqno varchar(20), exchangecode varchar(10), branchcode varchar(10), debitqty numeric, creditqty numeric, lodgeno varchar(20), lodgebook varchar(20),
+    source varchar(12), target varchar(12), remarks varchar(100), consecutive numeric, tradedate date, processby varchar(10), transferdate date, createdon date);
+CREATE SEQUENCE seq_rights_payout_orderno;
+CREATE SEQUENCE seq_rights_payout_seqno;

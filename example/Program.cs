@@ -1,0 +1,36 @@
+// The one short example of the direct payout library. It does the calling screen's part and no more:
+// it fills the session, opens a connection for each call, writes the input XML, loads its rows from
+// sample-data.sql, calls each job and prints what came back. The database is the one that
+// stubs/Oracle.ManagedDataAccess/start-db.sh starts; DIRECTPAYOUT_DB overrides its connection string.
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using static Callingscreen;
+
+DateTime ldTransactiondate = new DateTime(2026, 12, 11);
+directpayout.directpayout loDirectpayout = new directpayout.directpayout();
+Ldcommon.ldclasslibrary loSession;
+Loadsampledata();
+
+// SaveDirectpayout: a pass, a hold, and a payout whose balance goes to a destination account.
+string lcXmlfile = WriteXml("payout", new[] { "stockexchangecode", "dpid", "benficiaryid", "erplotid", "netquantity", "approvedquantity", "branchcode", "requestid", "erpapporderno",
+        "exchangecode", "dpseqno", "isinno", "passtype", "destbenficiaryid", "destdpid", "balrequestid", "balerpapporderno", "newisinno", "remarks", "consecutiveno" },
+    new object[] { "NSE", "IN300001", "10000001", 1, 100d, 100d, "B01", "R1", "O1", "NSE", "D1", "INE000A01011", "D", "", "", "", "", "", "first lot", 1 },
+    new object[] { "NSE", "IN300001", "10000001", 2, 50d, 50d, "B01", "R2", "O2", "NSE", "D2", "INE000A01011", "H", "", "", "", "", "", "held", 2 },
+    new object[] { "NSE", "IN300002", "10000002", 3, 40d, 100d, "B01", "R3", "O3", "NSE", "D3", "INE000B01012", "D", "10000003", "IN300003", "R3B", "O3B", "INE000B01020", "with balance", 3 });
+loSession = Session("H000");
+Console.WriteLine("SaveDirectpayout: " + loDirectpayout.SaveDirectpayout(loSession, lcXmlfile, ldTransactiondate, ldTransactiondate, 1, 0) + " " + loSession.gcErrormessage);
+Print(Query("select rpa_exdpid, rpa_excltcode, requestseqno, rpa_estatus, rpa_requestid, rpa_apporderno, rpa_tostock_exchange, creditquantity from rpa_benright_dtls order by requestseqno, rpa_requestid"));
+Print(Query("select dpid, clientid, hostseqno, requestid, quantity, isinno, stockexchangecode, passflag from tbl_directpayout_dtls order by hostseqno, passflag"));
+Print(Query("select dpid, acctid, seqnumber, tradeflag from tbl_usedirectbenificiaryright_dtls order by seqnumber"));
+Print(Query("select transfer_order_no, sequence_no, sdpid, sacctid, recid, exchangecode, debitqty, creditqty, lodgeno, lodgebook, source, consecutive from tbl_rights_payoutpb_mass order by sequence_no"));
+
+void Print(DataTable toTable)
+{
+    if (toTable == null)
+        return;
+    Console.WriteLine("  " + string.Join(" | ", toTable.Columns.Cast<DataColumn>().Select(loColumn => loColumn.ColumnName)));
+    foreach (DataRow loRow in toTable.Rows)
+        Console.WriteLine("  " + string.Join(" | ", loRow.ItemArray.Select(loValue => Convert.ToString(loValue))));
+}
