@@ -586,7 +586,7 @@ namespace directpayout
 				{
 					if (Regex.Match(ex.StackTrace, @"line\s\d").Index > 0)
 					{
-						lnLine = Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf("line", 0) + 6));
+						lnLine = Convert.ToInt32(Regex.Match(ex.StackTrace, @"line\s(\d+)").Groups[1].Value);
 					}
 				}
 
