@@ -21,3 +21,16 @@ CREATE TABLE tbl_rights_payoutpb_mass (firm_no varchar(10), transfer_order_no nu
     source varchar(12), target varchar(12), remarks varchar(100), consecutive numeric, tradedate date, processby varchar(10), transferdate date, createdon date);
 CREATE SEQUENCE seq_rights_payout_orderno;
 CREATE SEQUENCE seq_rights_payout_seqno;
+
+-- ExportDirectpayout: the bank payouts (Dirsales) of each client, its bank account and branch; a client's stock properties.
+CREATE TABLE Dirsales (Firmnumber varchar(10), Finyear varchar(9), Actcode varchar(16), Cldomen varchar(30), Curcode varchar(3), Setttype varchar(4),
+    Settno numeric, settdate date, Daysales numeric, Lastdaysales numeric, Daysalesb numeric, Lastdaysalesb numeric, Exchrate numeric, autono numeric,
+    BANKCODE numeric, DPACCTYPE varchar(10), SALESBRANCHCODE varchar(10), RELEASEDATETIME date, NETAMT numeric(15,2));
+CREATE TABLE Custmast (Firmnumber varchar(10), Actcode varchar(16), Lname varchar(100), Actcodecity varchar(30), Email varchar(100), CLKYCNO varchar(10));
+CREATE TABLE Clientbank (CLCODE varchar(16), ACTYPE varchar(10), BANKNAME varchar(30), BRANCHCODE varchar(11), ACCNUM varchar(20), CLBKACCNUM varchar(20), BCTYPE varchar(4));
+CREATE TABLE Currencymain (Curcode varchar(3), Curdesv varchar(30));
+CREATE TABLE BRANCH (BRANCHCODE varchar(10), Branchname varchar(30));
+CREATE TABLE stockproperty (actcode varchar(16), propertyname varchar(30), propertyvalue varchar(100));
+-- A client's stock property by name, else the default.
+CREATE FUNCTION GETSTOCKPROPERTY(tcpropertyname varchar, tcactcode varchar, tcdefault varchar) RETURNS varchar LANGUAGE sql STABLE AS
+$$ SELECT coalesce((SELECT max(propertyvalue) FROM stockproperty WHERE propertyname = tcpropertyname AND actcode = tcactcode), tcdefault) $$;

@@ -26,6 +26,12 @@ Print(Query("select dpid, clientid, hostseqno, requestid, quantity, isinno, stoc
 Print(Query("select dpid, acctid, seqnumber, tradeflag from tbl_usedirectbenificiaryright_dtls order by seqnumber"));
 Print(Query("select transfer_order_no, sequence_no, sdpid, sacctid, recid, exchangecode, debitqty, creditqty, lodgeno, lodgebook, source, consecutive from tbl_rights_payoutpb_mass order by sequence_no"));
 
+// ExportDirectpayout: the bank payout files into the example's folder.
+loSession = Session("H000");
+DataTable loFiles = loDirectpayout.ExportDirectpayout(loSession, "", gcFolder, out DataTable loPayouts);
+Console.WriteLine("ExportDirectpayout: " + (loPayouts == null ? "no payouts " : loPayouts.Rows.Count + " payouts ") + loSession.gcErrormessage);
+PrintFiles(loFiles, "FILENAME");
+
 void Print(DataTable toTable)
 {
     if (toTable == null)
@@ -33,4 +39,14 @@ void Print(DataTable toTable)
     Console.WriteLine("  " + string.Join(" | ", toTable.Columns.Cast<DataColumn>().Select(loColumn => loColumn.ColumnName)));
     foreach (DataRow loRow in toTable.Rows)
         Console.WriteLine("  " + string.Join(" | ", loRow.ItemArray.Select(loValue => Convert.ToString(loValue))));
+}
+
+void PrintFiles(DataTable toFiles, string tcColumn)
+{
+    foreach (DataRow loRow in toFiles?.Rows.Cast<DataRow>().Where(loRow => loRow[tcColumn] != DBNull.Value) ?? new DataRow[0])
+    {
+        Console.WriteLine("  " + loRow[tcColumn]);
+        foreach (string lcLine in File.ReadAllLines(Convert.ToString(loRow[tcColumn])))
+            Console.WriteLine("    " + lcLine);
+    }
 }

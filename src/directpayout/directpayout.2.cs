@@ -63,11 +63,11 @@ namespace directpayout
                     DataTable loTEMP = null;
 
                     lcSelstmtFormaincursor = "SELECT dt1.*,br1.Branchname FROM (";
-                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "SELECT  Actcode,Lname||Cast(A.Cldomen as varchar2(100)) as Acname,Actcodecity,Email,";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "SELECT  A.Actcode,Lname||Cast(A.Cldomen as varchar2(100)) as Acname,Actcodecity,Email,";
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "(SELECT Curdesv AS Curname FROM Currencymain ";
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "WHERE Curcode = a.Curcode) AS CurName,settdate,Settno,(Daysales + Lastdaysales) AS Qty,";
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "(Daysalesb + Lastdaysalesb) AS B_Qty,Exchrate,autono," + Environment.NewLine;
-                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "C.BANKNAME,C.BRANCHCODE,A.SALESBRANCHCODE,C.ACCNUM,A.RELEASEDATETIME,";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "C.BANKNAME,C.BRANCHCODE,A.SALESBRANCHCODE,C.ACCNUM,A.RELEASEDATETIME,A.SETTTYPE,A.NETAMT,B.CLKYCNO,C.BCTYPE,";
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "CLBKACCNUM,GETSTOCKPROPERTY('FILEUPLOAD',A.Actcode,'') AS FILEUPLOAD ";
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "FROM Dirsales A,Custmast B,Clientbank C" + Environment.NewLine;
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "WHERE A.Actcode = B.Actcode AND A.Actcode = C.CLCODE AND A.BANKCODE = 1 AND A.Finyear = :Finyear AND ";
@@ -102,6 +102,7 @@ namespace directpayout
                     lcSelstmtFormaincursor = "SELECT SYSDATE FROM SYS.DUAL ";
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSelstmtFormaincursor, loLdcommon.gcConn);
                     int lnretval = loLdcommon.moDataadapter.Fill(loTEMP);
+                    loTEMP.Columns.Add("FILENAME");
 
                     int lnRanges = loCsrformain.Rows.Count;
                     int lnCount = 0;

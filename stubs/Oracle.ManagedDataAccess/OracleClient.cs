@@ -187,6 +187,14 @@ namespace Oracle.ManagedDataAccess.Client
         public int Fill(DataTable toTable)
         {
             using NpgsqlCommand loCommand = SelectCommand.ToNpgsql(-1);
+            // orafce's own types (varchar2, nvarchar2) have no Npgsql mapping: those columns come as text.
+            using (NpgsqlDataReader loReader = loCommand.ExecuteReader(CommandBehavior.SchemaOnly))
+            {
+                bool[] laText = new bool[loReader.FieldCount];
+                for (int lnField = 0; lnField < laText.Length; lnField++)
+                    laText[lnField] = loReader.GetDataTypeName(lnField).StartsWith("oracle.");
+                loCommand.UnknownResultTypeList = laText;
+            }
             using NpgsqlDataAdapter loAdapter = new NpgsqlDataAdapter(loCommand);
             return loAdapter.Fill(toTable);
         }
