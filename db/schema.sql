@@ -34,3 +34,15 @@ CREATE TABLE stockproperty (actcode varchar(16), propertyname varchar(30), prope
 -- A client's stock property by name, else the default.
 CREATE FUNCTION GETSTOCKPROPERTY(tcpropertyname varchar, tcactcode varchar, tcdefault varchar) RETURNS varchar LANGUAGE sql STABLE AS
 $$ SELECT coalesce((SELECT max(propertyvalue) FROM stockproperty WHERE propertyname = tcpropertyname AND actcode = tcactcode), tcdefault) $$;
+
+-- ExportDirectNewpayout: the day's open positions, the scrip master and the log that numbers the export files.
+CREATE TABLE BL_MASTPOSITION (FIRMNUMBER varchar(10), FINANCIALYEAR varchar(9), TRANSACTIONDATE date, EXCHCD varchar(6), SEGMENTCODE varchar(2),
+    SCRIPKEY varchar(12), COMBOKEY varchar(12), BENEFICIARYCODE varchar(20), SERIESID varchar(4), OPEN_NETH numeric);
+CREATE TABLE SCRIPMASTER (EXCHCD varchar(6), SEGMENTCODE varchar(2), SCRIPKEY varchar(12), XPIE numeric, COMBOMONTH varchar(10), D4STRIKEPRICE numeric,
+    OPTIONTYPE varchar(2), EXPIRYDATE date, ISIN varchar(12), SECURITYSYMBOL varchar(20), BUSINESSSEG varchar(10), GROUPNAME varchar(10),
+    SECCODE varchar(12), DPINSTRTYPE varchar(10));
+CREATE TABLE COMBOCODE (EXCHCD varchar(6), SEGMENTCODE varchar(2), SCRIPKEY varchar(12), COMBOKEY varchar(12), COMBOMONTH varchar(10), COMBOMAPPING varchar(12));
+CREATE TABLE SCOPEGROUPING (EXCHCD varchar(6), SEGMENTCODE varchar(2), SCRIPKEY varchar(12), XPIE numeric, GRPOPTIONKEY varchar(12));
+CREATE TABLE BL_EXPORTFILELOG (EXPORTSEQ numeric, FIRMNUMBER varchar(10), CREATEDATETIME date, CREATEBY varchar(30), TRANSACTIONDATE date, TYPE varchar(10),
+    SCRIPKEY varchar(12), FILENAME varchar(500), SUBTYPE1 varchar(10), SUBTYPE2 varchar(10), TRACLIENT1 varchar(20), USERFILENAME varchar(30));
+CREATE SEQUENCE BL_EXPORTFILELOG_SEQ;

@@ -32,6 +32,13 @@ DataTable loFiles = loDirectpayout.ExportDirectpayout(loSession, "", gcFolder, o
 Console.WriteLine("ExportDirectpayout: " + (loPayouts == null ? "no payouts " : loPayouts.Rows.Count + " payouts ") + loSession.gcErrormessage);
 PrintFiles(loFiles, "FILENAME");
 
+// ExportDirectNewpayout: the day's position files, and the exports it logged.
+loSession = Session("H000");
+loFiles = loDirectpayout.ExportDirectNewpayout(loSession, "", gcFolder, out DataTable loPositions, ldTransactiondate, 0, 0, 0);
+Console.WriteLine("ExportDirectNewpayout: " + (loPositions == null ? "no positions " : loPositions.Rows.Count + " positions ") + loSession.gcErrormessage);
+PrintFiles(loFiles, "FILEPATH");
+Print(Query("select exportseq, transactiondate, userfilename from bl_exportfilelog order by exportseq"));
+
 void Print(DataTable toTable)
 {
     if (toTable == null)

@@ -1,9 +1,11 @@
 -- Sample rows for the example, and the rows the tests start from: firm 1, financial year 2026-2027,
 -- transaction date 11-Dec-2026. It empties the tables first, so it can be loaded again and again.
 TRUNCATE setupparameters, processlock, userimportfilesstat, stockexchangemaster, rpa_benright_dtls, tbl_directpayout_dtls,
-    tbl_usedirectbenificiaryright_dtls, tbl_rights_payoutpb_mass, Dirsales, Custmast, Clientbank, Currencymain, BRANCH, stockproperty;
+    tbl_usedirectbenificiaryright_dtls, tbl_rights_payoutpb_mass, Dirsales, Custmast, Clientbank, Currencymain, BRANCH, stockproperty,
+    BL_MASTPOSITION, SCRIPMASTER, COMBOCODE, SCOPEGROUPING, BL_EXPORTFILELOG;
 ALTER SEQUENCE seq_rights_payout_orderno RESTART;
 ALTER SEQUENCE seq_rights_payout_seqno RESTART;
+ALTER SEQUENCE BL_EXPORTFILELOG_SEQ RESTART;
 
 INSERT INTO setupparameters VALUES ('1', '2026-2027', '01-Apr-2026', '31-Mar-2027', '30-Nov-2026', '10-Dec-2026');
 
@@ -25,3 +27,12 @@ INSERT INTO Dirsales VALUES ('1', '2026-2027', 'C001', '', 'INR', 'N', 2026101, 
     ('1', '2026-2027', 'C002', '', 'INR', 'N', 2026102, '11-Dec-2026', 5, 0, 0, 0, 1, 2, 1, 'BANK', 'S02', '11-Dec-2026 10:00:00', 820.00),
     ('1', '2026-2027', 'C003', '', 'INR', 'N', 2026103, '11-Dec-2026', 8, 0, 0, 0, 1, 3, 1, 'BANK', 'S03', '11-Dec-2026 10:00:00', 2000.00),
     ('1', '2026-2027', 'C004', ' (HUF)', 'INR', 'N', 2026103, '11-Dec-2026', 3, 0, 0, 0, 1, 4, 1, 'BANK', 'S03', '11-Dec-2026 10:00:00', 350.25);
+
+-- ExportDirectNewpayout: on 11-Dec-2026 two client positions in an equity (100), an MTF position in an "XX" scrip (200),
+-- a CUSPA position in a "CE" scrip (300); the firm's own stock (HO_STK) is left out.
+INSERT INTO SCRIPMASTER VALUES ('NSE', 'T', '100', 1, 'DEC2026', 0, 'EQ', '31-Dec-2026', 'INE009A01021', 'INFY', 'CM', 'A', '500209', 'EQ'),
+    ('NSE', 'T', '200', 2, 'DEC2026', 0, 'XX', '31-Dec-2026', 'INE467B01029', 'TCS', 'CM', 'A', '', 'BND'),
+    ('NSE', 'T', '300', 3, 'DEC2026', 500, 'CE', '31-Dec-2026', 'INE075A01022', 'WIPRO', 'FO', 'B', '507685', 'OPT');
+INSERT INTO BL_MASTPOSITION VALUES ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'CLIENT01', 'EQ', 100),
+    ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'CLIENT02', 'EQ', 50), ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '200', 'K2', 'MTF_CL01', 'EQ', 70),
+    ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '300', 'K3', 'CUSPA01', 'EQ', 30), ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'HO_STK', 'EQ', 900);

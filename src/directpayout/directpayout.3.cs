@@ -121,9 +121,7 @@ namespace directpayout
 
                 DataTable loFiletable00 = new DataTable();
 
-                lcSql = "SELECT * FROM BL_EXPORTFILELOG_SEQ";
-                loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
-                loLdcommon.moDataadapter.Fill(loFiletable00);
+                loFiletable00.Columns.Add("FILEPATH");
                 int lnTotrows = loTable.Rows.Count;
                 int lnInrows = 0;
                 string lcHoldbeneficiary = string.Empty;
@@ -174,9 +172,9 @@ namespace directpayout
                                 loTransaction.Commit();
 
                             DataTable loPrevtable = new DataTable();
-                            lcSql = "SELECT NVL(EXPORTSEQ,0000) FROM BL_EXPORTFILELOG";
+                            lcSql = "SELECT NVL(EXPORTSEQ,0000) EXPORTSEQ FROM BL_EXPORTFILELOG";
                             lcSql += ControlChars.NewLine + " WHERE FIRMNUMBER = :FIRMNUMBER";
-                            lcSql += ControlChars.NewLine + " AND TO_CHAR(TRANSACTIONDATE,'DD-MON-YYYY') = '" + tdTransactiondate.ToString("dd-MMM-yyyy") + "' ORDER BY EXPORTSEQ ASC";
+                            lcSql += ControlChars.NewLine + " AND TO_CHAR(TRANSACTIONDATE,'DD-Mon-YYYY') = '" + tdTransactiondate.ToString("dd-MMM-yyyy") + "' ORDER BY EXPORTSEQ DESC";
                             loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                             loLdcommon.moDataadapter.SelectCommand.Parameters.Add("FIRMNUMBER", OracleDbType.Varchar2).Value = loLdcommon.gcFirmnumber;
                             loLdcommon.moDataadapter.Fill(loPrevtable);
@@ -239,9 +237,9 @@ namespace directpayout
                                 loTransaction.Commit();
 
                             DataTable loPrevtable = new DataTable();
-                            lcSql = "SELECT NVL(EXPORTSEQ,0000) FROM BL_EXPORTFILELOG";
+                            lcSql = "SELECT NVL(EXPORTSEQ,0000) EXPORTSEQ FROM BL_EXPORTFILELOG";
                             lcSql += ControlChars.NewLine + " WHERE FIRMNUMBER = :FIRMNUMBER";
-                            lcSql += ControlChars.NewLine + " AND TO_CHAR(TRANSACTIONDATE,'DD-MON-YYYY') = '" + tdTransactiondate.ToString("dd-MMM-yyyy") + "' ORDER BY EXPORTSEQ ASC";
+                            lcSql += ControlChars.NewLine + " AND TO_CHAR(TRANSACTIONDATE,'DD-Mon-YYYY') = '" + tdTransactiondate.ToString("dd-MMM-yyyy") + "' ORDER BY EXPORTSEQ DESC";
                             loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                             loLdcommon.moDataadapter.SelectCommand.Parameters.Add("FIRMNUMBER", OracleDbType.Varchar2).Value = loLdcommon.gcFirmnumber;
                             loLdcommon.moDataadapter.Fill(loPrevtable);

@@ -107,18 +107,24 @@ namespace Oracle.ManagedDataAccess.Client
         {
             string lcSql = Regex.Replace(CommandText, @"\b([A-Za-z_][\w$#]*)\.nextval\b", "nextval('$1')", RegexOptions.IgnoreCase);
             lcSql = Regex.Replace(lcSql, @"(?<![\w.])sysdate\b(?!\s*\()", "sysdate()", RegexOptions.IgnoreCase);
-            NpgsqlCommand loCommand = new NpgsqlCommand(lcSql.Replace("(+)", " "), moConnection.moConnection);
-            foreach (OracleParameter loParameter in Parameters.moParameters)
+            NpgsqlCommand loCommand = new NpgsqlCommand(string.Empty, moConnection.moConnection);
+            // Each use of a :name placeholder (outside quotes) becomes a positional parameter of its own, so that
+            // PostgreSQL takes each use's type from where it stands, as Oracle does.
+            loCommand.CommandText = Regex.Replace(lcSql.Replace("(+)", " "), @"'[^']*'|(?<!:):(\w+)", loMatch =>
             {
+                OracleParameter loParameter = loMatch.Groups[1].Success ? Parameters.moParameters.Find(loFind => string.Equals(loFind.mcName, loMatch.Groups[1].Value, StringComparison.OrdinalIgnoreCase)) : null;
+                if (loParameter == null)
+                    return loMatch.Value;
                 object loValue = loParameter.Value;
                 if (tnElement >= 0 && loValue is Array laValues)
                     loValue = laValues.GetValue(tnElement);
-                NpgsqlParameter loNpgsqlparameter = new NpgsqlParameter(loParameter.mcName, loValue ?? DBNull.Value);
+                NpgsqlParameter loNpgsqlparameter = new NpgsqlParameter { Value = loValue ?? DBNull.Value };
                 // Strings go untyped, so that, as on Oracle, the column decides their type.
                 if (loValue is string)
                     loNpgsqlparameter.NpgsqlDbType = NpgsqlDbType.Unknown;
                 loCommand.Parameters.Add(loNpgsqlparameter);
-            }
+                return "$" + loCommand.Parameters.Count;
+            });
             return loCommand;
         }
     }

@@ -5,3 +5,8 @@
 -- SYS.DUAL (ExportDirectpayout reads SYSDATE from it).
 CREATE SCHEMA sys;
 CREATE VIEW sys.dual AS SELECT * FROM oracle.dual;
+
+-- TO_DATE: Oracle's MM element also takes a month name, as in TO_DATE('11-Dec-2026','DD-MM-YYYY')
+-- (ExportDirectNewpayout's export log).
+CREATE FUNCTION public.to_date(text, text) RETURNS oracle.date LANGUAGE sql IMMUTABLE AS
+$$ SELECT oracle.to_date($1, CASE WHEN $1 ~ '[A-Za-z]' AND $2 ~* 'MM' AND $2 !~* 'MON' THEN regexp_replace($2, 'MM', 'MON', 'i') ELSE $2 END) $$;
