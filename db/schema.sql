@@ -46,3 +46,18 @@ CREATE TABLE SCOPEGROUPING (EXCHCD varchar(6), SEGMENTCODE varchar(2), SCRIPKEY 
 CREATE TABLE BL_EXPORTFILELOG (EXPORTSEQ numeric, FIRMNUMBER varchar(10), CREATEDATETIME date, CREATEBY varchar(30), TRANSACTIONDATE date, TYPE varchar(10),
     SCRIPKEY varchar(12), FILENAME varchar(500), SUBTYPE1 varchar(10), SUBTYPE2 varchar(10), TRACLIENT1 varchar(20), USERFILENAME varchar(30));
 CREATE SEQUENCE BL_EXPORTFILELOG_SEQ;
+
+-- Autobenformula (and LdAddon's getSettlementmaster): settlements, the cleared stock of each bill (ncnstclr), the bills
+-- and their details, the clients, the depository maps and the bills' taxes.
+CREATE TABLE settlemast (companyid numeric, setttype varchar(4), setttypegroup varchar(4), branchcode varchar(10), completeenddt date);
+CREATE TABLE dmatsett (companyid numeric, settno varchar(10), setttype varchar(4), setno varchar(4), filler1 char(1), branchcode varchar(10));
+CREATE TABLE ncnstclr (companyid numeric, division varchar(4), booktype varchar(4), scripcode varchar(12), scripname varchar(30), isinno varchar(12),
+    stockvariation numeric, pendingtotaltrdqty numeric, settlementno varchar(10), settlementtype varchar(4), setttype varchar(4), transactiondt date,
+    lbillno varchar(12), firmnumber numeric, boid varchar(16), filler8 char(1), iscorrection char(1), tnoofdays numeric);
+CREATE TABLE ledgerbillgen (lbillno varchar(12), lbillstatus char(1));
+CREATE TABLE ledgerbilldetail (lbillno varchar(12), boid varchar(16), scripcode varchar(12), tradetransfertype varchar(4), cufromqty numeric, balquantity numeric,
+    cutoqty numeric, cuorgqty numeric, instype varchar(4), correctiontype varchar(4), iscorrection char(1), transactiondt date, branchcode varchar(10));
+CREATE TABLE clientmaster (firmnumber numeric, boid varchar(16), firmtype char(1), filler22 char(1));
+CREATE TABLE clrdepmap (lbillno varchar(12), firmnumber numeric, applfor char(1), filler4 char(1));
+CREATE TABLE dmatdetail (transrefno varchar(12), firmnumber numeric, boid varchar(16), scripcode varchar(12), destinationboid varchar(16));
+CREATE TABLE tax (companyid numeric, lbillno varchar(12), taxname varchar(10), filler3 varchar(10));

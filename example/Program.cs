@@ -39,6 +39,18 @@ Console.WriteLine("ExportDirectNewpayout: " + (loPositions == null ? "no positio
 PrintFiles(loFiles, "FILEPATH");
 Print(Query("select exportseq, transactiondate, userfilename from bl_exportfilelog order by exportseq"));
 
+// Autobenformula: the cleared stock the screen offers, more than the AAA need, part of the BBB need, as branch B01.
+lcXmlfile = WriteXml("clearedstock", new[] { "scripname", "companycode", "firmnumber", "stockvariation", "cleartransactedqty", "isinno", "cufromqty", "divopt", "iscorrection", "scripqty", "marketlotqty" },
+    new object[] { "AAA", 7, 0, 30d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 }, new object[] { "AAA", 7, 0, 20d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },
+    new object[] { "AAA", 7, 0, 10d, 0d, "INE0AAA01011", 0d, "", "Y", 20d, 5 }, new object[] { "AAA", 7, 0, 5d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },
+    new object[] { "BBB", 7, 0, 20d, 0d, "INE0BBB01011", 0d, "", "Y", 10d, 1 }, new object[] { "BBB", 7, 0, 10d, 0d, "INE0BBB01011", 0d, "", "Y", 15d, 1 });
+loSession = Session("H001");
+DataSet loAssigned = loDirectpayout.Autobenformula(1, 1, ldTransactiondate, ldTransactiondate, ldTransactiondate, 0, "", "", 0, 0, 0, "", 0, "", loSession, "", 0, "",
+    new LdAddon.ldclasslibrary(), 0, 0, lcXmlfile, 0, 0, ldTransactiondate, 0, ldTransactiondate, 0, 0, 0, 0, ldTransactiondate, 0, 0, 0, 0, 0, 0, 0, 0);
+Console.WriteLine("Autobenformula: " + loSession.gcErrormessage);
+Print(loAssigned?.Tables[0]);
+Print(loAssigned?.Tables[1]);
+
 void Print(DataTable toTable)
 {
     if (toTable == null)

@@ -2,7 +2,8 @@
 -- transaction date 11-Dec-2026. It empties the tables first, so it can be loaded again and again.
 TRUNCATE setupparameters, processlock, userimportfilesstat, stockexchangemaster, rpa_benright_dtls, tbl_directpayout_dtls,
     tbl_usedirectbenificiaryright_dtls, tbl_rights_payoutpb_mass, Dirsales, Custmast, Clientbank, Currencymain, BRANCH, stockproperty,
-    BL_MASTPOSITION, SCRIPMASTER, COMBOCODE, SCOPEGROUPING, BL_EXPORTFILELOG;
+    BL_MASTPOSITION, SCRIPMASTER, COMBOCODE, SCOPEGROUPING, BL_EXPORTFILELOG,
+    settlemast, dmatsett, ncnstclr, ledgerbillgen, ledgerbilldetail, clientmaster, clrdepmap, dmatdetail, tax;
 ALTER SEQUENCE seq_rights_payout_orderno RESTART;
 ALTER SEQUENCE seq_rights_payout_seqno RESTART;
 ALTER SEQUENCE BL_EXPORTFILELOG_SEQ RESTART;
@@ -36,3 +37,14 @@ INSERT INTO SCRIPMASTER VALUES ('NSE', 'T', '100', 1, 'DEC2026', 0, 'EQ', '31-De
 INSERT INTO BL_MASTPOSITION VALUES ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'CLIENT01', 'EQ', 100),
     ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'CLIENT02', 'EQ', 50), ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '200', 'K2', 'MTF_CL01', 'EQ', 70),
     ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '300', 'K3', 'CUSPA01', 'EQ', 30), ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'HO_STK', 'EQ', 900);
+
+-- Autobenformula: company 7's clearing settlement at branch B01; pending stock variation 250 of AAA, 500 of BBB.
+INSERT INTO settlemast VALUES (7, 'L01', 'L', 'B01', '05-Dec-2026');
+INSERT INTO dmatsett VALUES (7, '2026001', '0008', '0000', 'Y', 'B01');
+INSERT INTO ncnstclr VALUES (7, 'D1', 'B1', 'S-AAA', 'AAA', 'INE0AAA01011', 100, 0, '2026001', 'L01', 'L01', '09-Dec-2026', 'LB1', 1, 'BO1', 'Y', 'N', 1),
+    (7, 'D1', 'B1', 'S-AAA', 'AAA', 'INE0AAA01011', 150, 0, '2026001', 'L01', 'L01', '09-Dec-2026', 'LB1', 1, 'BO1', 'Y', 'N', 1),
+    (7, 'D1', 'B1', 'S-BBB', 'BBB', 'INE0BBB01011', 500, 0, '2026001', 'L01', 'L01', '10-Dec-2026', 'LB1', 1, 'BO1', 'Y', 'N', 1);
+INSERT INTO ledgerbillgen VALUES ('LB1', 'C');
+INSERT INTO ledgerbilldetail VALUES ('LB1', 'BO1', 'S-AAA', NULL, 0, 250, 250, 0, 'EQ', 'D', 'N', '09-Dec-2026', 'B01'),
+    ('LB1', 'BO1', 'S-BBB', NULL, 0, 500, 500, 0, 'EQ', 'D', 'N', '10-Dec-2026', 'B01');
+INSERT INTO clientmaster VALUES (1, 'BO1', 'I', 'N');

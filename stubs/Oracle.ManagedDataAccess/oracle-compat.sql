@@ -10,3 +10,9 @@ CREATE VIEW sys.dual AS SELECT * FROM oracle.dual;
 -- (ExportDirectNewpayout's export log).
 CREATE FUNCTION public.to_date(text, text) RETURNS oracle.date LANGUAGE sql IMMUTABLE AS
 $$ SELECT oracle.to_date($1, CASE WHEN $1 ~ '[A-Za-z]' AND $2 ~* 'MM' AND $2 !~* 'MON' THEN regexp_replace($2, 'MM', 'MON', 'i') ELSE $2 END) $$;
+
+-- Text compared with a number: Oracle converts the text to a number, and '' is NULL there
+-- (Autobenformula's (case … then '1' … else '' end)=1).
+CREATE FUNCTION public.oracle_text_eq_number(text, numeric) RETURNS boolean LANGUAGE sql IMMUTABLE AS
+$$ SELECT nullif($1, '')::numeric = $2 $$;
+CREATE OPERATOR public.= (LEFTARG = text, RIGHTARG = numeric, FUNCTION = public.oracle_text_eq_number);

@@ -145,7 +145,7 @@ namespace directpayout
 					string lcBranchfilter = string.Empty;
 					if (!string.IsNullOrEmpty(tcBranchFilter))
 					{
-						lcBranchfilter = " , clientmaster d where a.firmnumber = d.firmnumber and a.boid=d.boid and " + tcBranchFilter.Replace("firmnumber", "d.firmnumber") + "  ";
+						lcBranchfilter = " and " + tcBranchFilter.Replace("firmnumber", "d.firmnumber") + "  ";
 					}
 					string lcCompleteenddt = string.Empty;
 					DataTable lodt=new DataTable();
@@ -174,8 +174,8 @@ namespace directpayout
 					string lcLocked = string.Empty;
 					string lcCompletelock = string.Empty;
 					string lcPendinglock = string.Empty;
-					string lcGensetfilter = string.Empty;
-					string lcGencompledgfilter = string.Empty;
+					string lcGensetfilter = "1=1";
+					string lcGencompledgfilter = "1=1";
 					string lcGenpending = string.Empty;
 					string lcPending = string.Empty;
 					if (loLdcommon.gcBranchid.Substring(0, 1) == "H")
@@ -340,7 +340,7 @@ namespace directpayout
 									" from settlemast k,dmatsett m,ncnstclr a,(select iscorrection,lbillno," +
 									" (select max(p.filler3) from tax p where p.companyid=" + lnCompanyid +" and p.lbillno =l.lbillno and  p.taxname  = 'SEBI') filler3" +
 									" from ledgerbilldetail l where  l.instype<>'EIN' and l.cufromqty <= l.cutoqty and cuorgqty<cutoqty and nvl(l.correctiontype,'D') <>'NI' and transactiondt<='" + Convert.ToString(tdFinupto.Date.AddHours(23.5599999999999).ToString("dd-MMM-yyyy hh:mm:ss")) + "' " +
-									" and " + lcGencompledgfilter + " group by iscorrection,lbillno) b, ledgerbillgen c,clientmaster d " +
+									" and " + lcGencompledgfilter.Replace("m.", "l.") + " group by iscorrection,lbillno) b, ledgerbillgen c,clientmaster d " +
 									" where k.setttypegroup like 'L%' and a.settlementno = m.settno and a.settlementtype = m.setttype and a.companyid = m.companyid " + 
 									" and ((stockvariation > 0 and m.filler1 = 'Y'))" +
 									" and ( " + lcGensetfilter + " )" +
