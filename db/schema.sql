@@ -61,3 +61,8 @@ CREATE TABLE clientmaster (firmnumber numeric, boid varchar(16), firmtype char(1
 CREATE TABLE clrdepmap (lbillno varchar(12), firmnumber numeric, applfor char(1), filler4 char(1));
 CREATE TABLE dmatdetail (transrefno varchar(12), firmnumber numeric, boid varchar(16), scripcode varchar(12), destinationboid varchar(16));
 CREATE TABLE tax (companyid numeric, lbillno varchar(12), taxname varchar(10), filler3 varchar(10));
+
+-- Autobenmarginformula: the clients of a run (axcibsclient_temp); riskdetails.riskinfo reads the client ledger and margins.
+CREATE TABLE axcibsclient_temp (instid varchar(30), datasessionid numeric, pc_paytoclient varchar(10));
+CREATE TABLE clientledger (firmnumber varchar(10), client_code varchar(10), vdate date, debit numeric, credit numeric);
+CREATE TABLE clientmargin (firmnumber varchar(10), client_code varchar(10), marginrequired numeric, balfrompoa char(1));

@@ -51,6 +51,29 @@ Console.WriteLine("Autobenformula: " + loSession.gcErrormessage);
 Print(loAssigned?.Tables[0]);
 Print(loAssigned?.Tables[1]);
 
+// Autobenmarginformula: the margin-benefit stock the screen offers, assigned against the membership margin shortfall
+// (tnIgnoremaxlogic 1, tnMembernetMargin 1), then against the shares required (0).
+lcXmlfile = WriteXml("marginbenefit", new[] { "client_code", "pool_account", "balfromPOA", "settlement_status", "approval_flag", "Date", "Availableqty", "assigned_qty",
+        "share_sought_to_purchase", "amount", "source", "amount_foreign", "margin_lot_size", "currency" },
+    new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 1), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+    new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 2), 15d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+    new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 3), 20d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+    new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 4), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+    new object[] { "C001", "POOL2", "N", "S", 1d, new DateTime(2026, 12, 5), 8d, 0d, 0d, 1000d, "ROM", 0d, 1, "INR" },
+    new object[] { "C002", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 6), 12d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" },
+    new object[] { "C002", "POOL1", "N", "P", 1d, new DateTime(2026, 12, 7), 6d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" });
+foreach (int tnIgnoremaxlogic in new[] { 1, 0 })
+{
+    loSession = Session("H000");
+    DataSet loMargin = loDirectpayout.Autobenmarginformula("", 1, "", 25, ldTransactiondate, 0, 0, 0, 1, ldTransactiondate, ldTransactiondate, "", "", false, 0, 0, 0, 0, "", "", "", "1", 0, 0,
+        loSession, 0, "", 0, 0, 0, 0, 0, 0, ldTransactiondate, ldTransactiondate, 0, 0, "", 0, 0, ldTransactiondate, "", 0, 0, 0, ldTransactiondate, ldTransactiondate, 0, 0, 0,
+        ldTransactiondate, 0, 0, 0, "", tnIgnoremaxlogic, 0, lcXmlfile, "", false, 0, 0, 0, ldTransactiondate, 0, 0, 0, 0, 0, 0, ldTransactiondate, 0, 0, 0, 0, tnIgnoremaxlogic,
+        new LdAddon.ldclasslibrary(), 0, 0, 0, 0, 0, 0, 0, 0);
+    Console.WriteLine("Autobenmarginformula, tnIgnoremaxlogic " + tnIgnoremaxlogic + ": " + loSession.gcErrormessage);
+    Print(loMargin?.Tables[0]);
+    Print(loMargin?.Tables[1]);
+}
+
 void Print(DataTable toTable)
 {
     if (toTable == null)

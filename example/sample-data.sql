@@ -3,7 +3,8 @@
 TRUNCATE setupparameters, processlock, userimportfilesstat, stockexchangemaster, rpa_benright_dtls, tbl_directpayout_dtls,
     tbl_usedirectbenificiaryright_dtls, tbl_rights_payoutpb_mass, Dirsales, Custmast, Clientbank, Currencymain, BRANCH, stockproperty,
     BL_MASTPOSITION, SCRIPMASTER, COMBOCODE, SCOPEGROUPING, BL_EXPORTFILELOG,
-    settlemast, dmatsett, ncnstclr, ledgerbillgen, ledgerbilldetail, clientmaster, clrdepmap, dmatdetail, tax;
+    settlemast, dmatsett, ncnstclr, ledgerbillgen, ledgerbilldetail, clientmaster, clrdepmap, dmatdetail, tax,
+    axcibsclient_temp, clientledger, clientmargin;
 ALTER SEQUENCE seq_rights_payout_orderno RESTART;
 ALTER SEQUENCE seq_rights_payout_seqno RESTART;
 ALTER SEQUENCE BL_EXPORTFILELOG_SEQ RESTART;
@@ -48,3 +49,8 @@ INSERT INTO ledgerbillgen VALUES ('LB1', 'C');
 INSERT INTO ledgerbilldetail VALUES ('LB1', 'BO1', 'S-AAA', NULL, 0, 250, 250, 0, 'EQ', 'D', 'N', '09-Dec-2026', 'B01'),
     ('LB1', 'BO1', 'S-BBB', NULL, 0, 500, 500, 0, 'EQ', 'D', 'N', '10-Dec-2026', 'B01');
 INSERT INTO clientmaster VALUES (1, 'BO1', 'I', 'N');
+
+-- Autobenmarginformula: C001 owes 150 and must keep a margin of 200 (a shortfall of 350); C002 is in credit.
+INSERT INTO clientmargin VALUES ('1', 'C001', 200, 'N'), ('1', 'C002', 100, 'N');
+INSERT INTO clientledger VALUES ('1', 'C001', '01-Dec-2026', 1000, 0), ('1', 'C001', '05-Dec-2026', 0, 850), ('1', 'C001', '12-Dec-2026', 0, 5000),
+    ('1', 'C002', '01-Dec-2026', 100, 0), ('1', 'C002', '05-Dec-2026', 0, 500);

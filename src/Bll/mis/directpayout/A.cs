@@ -145,10 +145,14 @@ namespace directpayout
                     loBenParameter.Value = lcBenClient.ToArray();
                     loCmd.Parameters.Clear();
                     OracleParameter loOraviewcli = loCmd.Parameters.Add(loBenParameter);
+                    loCmd.Parameters.Add("in_instid", Enumerable.Repeat(loLdcommon.gcUserid, lcBenClient.Count).ToArray());
+                    loCmd.Parameters.Add("in_datasessionid", Enumerable.Repeat(tnDatasessionid, lcBenClient.Count).ToArray());
                     int loClido = loCmd.ExecuteNonQuery();
 
                     loCmd.CommandText = "Delete from axcibsclient_temp where  instid=(:in_instid) and datasessionid=(:in_datasessionid)";
                     loCmd.Parameters.Clear();
+                    loCmd.Parameters.Add("in_instid", loLdcommon.gcUserid);
+                    loCmd.Parameters.Add("in_datasessionid", tnDatasessionid);
                     loCmd.ArrayBindCount = 0;
                     loCmd.CommandType = CommandType.Text;
                     int loClidele = loCmd.ExecuteNonQuery();

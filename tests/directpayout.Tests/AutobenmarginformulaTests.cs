@@ -1,0 +1,73 @@
+using System;
+using System.Data;
+using System.Linq;
+using Xunit;
+using static Callingscreen;
+
+namespace directpayout.Tests
+{
+    public class AutobenmarginformulaTests
+    {
+        private static readonly DateTime mdStartdate = new DateTime(2026, 12, 11);
+
+        private static string mpXml(int tnRows)
+        {
+            string lcFile = WriteXml("marginbenefit", new[] { "client_code", "pool_account", "balfromPOA", "settlement_status", "approval_flag", "Date", "Availableqty", "assigned_qty",
+                    "share_sought_to_purchase", "amount", "source", "amount_foreign", "margin_lot_size", "currency" },
+                new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 1), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+                new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 2), 15d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+                new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 3), 20d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+                new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 4), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+                new object[] { "C001", "POOL2", "N", "S", 1d, new DateTime(2026, 12, 5), 8d, 0d, 0d, 1000d, "ROM", 0d, 1, "INR" },
+                new object[] { "C002", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 6), 12d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" },
+                new object[] { "C002", "POOL1", "N", "P", 1d, new DateTime(2026, 12, 7), 6d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" });
+            DataTable loTable = new DataTable();
+            loTable.ReadXml(lcFile);
+            while (loTable.Rows.Count > tnRows)
+                loTable.Rows.RemoveAt(tnRows);
+            loTable.WriteXml(lcFile, XmlWriteMode.WriteSchema);
+            return lcFile;
+        }
+
+        private static DataSet mpRun(Ldcommon.ldclasslibrary loSession, int tnIgnoremaxlogic, string tcXmlfile) =>
+            new directpayout().Autobenmarginformula("", 1, "", 25, mdStartdate, 0, 0, 0, 1, mdStartdate, mdStartdate, "", "", false, 0, 0, 0, 0, "", "", "", "1", 0, 0,
+                loSession, 0, "", 0, 0, 0, 0, 0, 0, mdStartdate, mdStartdate, 0, 0, "", 0, 0, mdStartdate, "", 0, 0, 0, mdStartdate, mdStartdate, 0, 0, 0,
+                mdStartdate, 0, 0, 0, "", tnIgnoremaxlogic, 0, tcXmlfile, "", false, 0, 0, 0, mdStartdate, 0, 0, 0, 0, 0, 0, mdStartdate, 0, 0, 0, 0, tnIgnoremaxlogic,
+                new LdAddon.ldclasslibrary(), 0, 0, 0, 0, 0, 0, 0, 0);
+
+        // tnIgnoremaxlogic 1: C001's need is its margin shortfall, 350; 0: the shares that cover its debit of 150 after a 25 % haircut, 200.
+        // Rows fit whole (10 x 10, 15 x 15 ...) while they can, the remainder rounds up to the lot of 5, ROM and settled ("P") rows take all.
+        [Theory]
+        [InlineData(1, "C001 10,C001 15,C001 5,C001 0,C001 8,C002 0,C002 6")]
+        [InlineData(0, "C001 10,C001 10,C001 0,C001 0,C001 8,C002 0,C002 6")]
+        public void AssignsEachClientsNeedEachWay(int tnIgnoremaxlogic, string tcAssigned)
+        {
+            Loadsampledata();
+            Ldcommon.ldclasslibrary loSession = Session("H000");
+            DataSet loResult = mpRun(loSession, tnIgnoremaxlogic, mpXml(7));
+            Assert.Equal("Count: 2", loSession.gcErrormessage);
+            Assert.Equal(tcAssigned, string.Join(",", loResult.Tables[0].Rows.Cast<DataRow>().Select(loRow => loRow["client_code"] + " " + loRow["assigned_qty"])));
+            DataRow loRisk = loResult.Tables[1].Rows.Find("C001");
+            Assert.Equal("150 -350 200.00", loRisk["clientdebitbalance"] + " " + loRisk["membershipmarginbalance"] + " " + loRisk["sharerequired"]);
+            Assert.Empty(Query("select * from axcibsclient_temp").Rows);
+        }
+
+        [Fact]
+        public void RefusesAnXmlWithoutClientsALockAndAMissingFile()
+        {
+            Loadsampledata("INSERT INTO processlock VALUES ('1', '032', 'Direct Pay Out', '11-Dec-2026');");
+            Ldcommon.ldclasslibrary loSession = Session("H000");
+            Assert.Null(mpRun(loSession, 1, mpXml(7)));
+            Assert.Equal("Process Direct Pay Out is locked for 11-Dec-2026", loSession.gcErrormessage);
+
+            Loadsampledata();
+            loSession = Session("H000");
+            Assert.Null(mpRun(loSession, 1, mpXml(0)));
+            Assert.Equal(directpayoutservice.Messages.ClientcodenotfoundintheXMLFile, loSession.gcErrormessage);
+
+            loSession = Session("H000");
+            Assert.Null(mpRun(loSession, 1, gcFolder + "missing.xml"));
+            Assert.StartsWith(directpayoutservice.Messages.XMLFileNotFound, loSession.gcErrormessage);
+        }
+    }
+}
