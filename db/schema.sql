@@ -66,3 +66,30 @@ CREATE TABLE tax (companyid numeric, lbillno varchar(12), taxname varchar(10), f
 CREATE TABLE axcibsclient_temp (instid varchar(30), datasessionid numeric, pc_paytoclient varchar(10));
 CREATE TABLE clientledger (firmnumber varchar(10), client_code varchar(10), vdate date, debit numeric, credit numeric);
 CREATE TABLE clientmargin (firmnumber varchar(10), client_code varchar(10), marginrequired numeric, balfrompoa char(1));
+
+-- CuspaSmsemail: the firm's settlement codes and SMS templates, the payout alerts (DP and LR transactions), the members,
+-- banks and regions they name, the family map, the group members (branches) and the inward types.
+CREATE SCHEMA mfaapp;
+CREATE SCHEMA msajag;
+CREATE TABLE mfaapp.Firms (Firm_number varchar(10), nse_cmbsettcode varchar(10), Bse_cmbsettcode varchar(10));
+CREATE TABLE mfaapp.Smstemplates (Firm_number varchar(10), Financial_year varchar(9), Messagetype numeric, Headertext varchar(500), TransactionSMSText varchar(500), Footertext varchar(500));
+CREATE TABLE mfaapp.Dptransactions (Firm_number varchar(10), Trading_branch varchar(12), Giving_branch varchar(12), Clrmemcode varchar(10), BANK_CODE varchar(10),
+    Dpid varchar(16), Beneficiary varchar(16), Netpayout numeric, Slnof_cusa varchar(10), Cusa varchar(20), Netamount numeric, Txncode varchar(10), Dptransdate date,
+    Dptransno numeric, Dptransline numeric, Scripcode varchar(12), Referencenumber varchar(20), Pinverified varchar(1), Verificationstatus varchar(10),
+    bankaccountno varchar(20), ifsc varchar(11), payout_mode varchar(1), region_code varchar(10), banknameto varchar(30), bankbranchto varchar(30),
+    alerts_flag numeric, deliveryreason varchar(10));
+CREATE TABLE Lrtransactions (Firm_number varchar(10), Trading_branch varchar(12), Giving_branch varchar(12), Clrmemcode varchar(10), BANK_CODE varchar(10),
+    Dpid varchar(16), Beneficiary varchar(16), Netpayout numeric, Slnofcusa varchar(10), Cusacode varchar(20), Netamount numeric, Txncode varchar(10), Lrtransdate date,
+    Lrtransno numeric, Lrtransline numeric, Scripcode varchar(12), Referencenumber varchar(20), Pinverified varchar(1), Verificationstatus varchar(10),
+    bankaccountno varchar(20), ifsc varchar(11), payout_mode varchar(1), region_code varchar(10), banknameto varchar(30), bankbranchto varchar(30),
+    alerts_flag numeric, deliveryreason varchar(10));
+CREATE TABLE msajag.Members (Clrmemcode varchar(10), Dealer_code varchar(10), group_code varchar(12));
+CREATE TABLE msajag.DEPBANK (BANK_CODE varchar(10));
+CREATE TABLE mfaapp.regionbank (REGION_CODE varchar(10));
+CREATE TABLE family_map (clrmemcode varchar(10), depository varchar(10), exchangecode varchar(10), family_segment varchar(4));
+CREATE TABLE Groupmembers (Group_code varchar(12), Group_companyname varchar(60), ROLE_CODE varchar(1), Name1 varchar(60), Group_tel varchar(20), Group_mobile varchar(15),
+    Group_fax varchar(20), Group_web varchar(60), Country_code varchar(4), Address1 varchar(60), Address2 varchar(60), Address3 varchar(60), pincode varchar(10),
+    CITY varchar(30), PRINCIPLE_APPCODE varchar(10), contactintimation1complaintcell varchar(20), contactintimation1complaintcellemail varchar(60),
+    group_website varchar(60), wave varchar(10), group_tollfree varchar(15));
+CREATE TABLE mfaapp.inwardtype (txncode varchar(10), TRANSACTIONTEXT1 varchar(200), ACCOUNTOPENNINGTEXT varchar(200), Supp_allowdate varchar(11), RESIDENTSTATUS varchar(1),
+    inwardingtype varchar(1), daterange varchar(30), EntDate varchar(11), InitiatedBy varchar(30), ClaimType varchar(10));

@@ -74,6 +74,13 @@ foreach (int tnIgnoremaxlogic in new[] { 1, 0 })
     Print(loMargin?.Tables[1]);
 }
 
+// CuspaSmsemail: the payout SMS of each beneficiary of branch G01, as a head-office login.
+loSession = Session("H000");
+DataTable loSms = loDirectpayout.CuspaSmsemail(1, " and Giving_branch = 'G01'", loSession, ldTransactiondate);
+Console.WriteLine("CuspaSmsemail: " + loSession.gcErrormessage);
+foreach (DataRow loRow in loSms?.Rows.Cast<DataRow>() ?? new DataRow[0])
+    Console.WriteLine("  " + loRow["Beneficiary"] + " (PIN " + loRow["Pinverified"] + "): " + Convert.ToString(loRow["TransactionSMSText"]).Replace("\n", " / "));
+
 void Print(DataTable toTable)
 {
     if (toTable == null)

@@ -4,7 +4,8 @@ TRUNCATE setupparameters, processlock, userimportfilesstat, stockexchangemaster,
     tbl_usedirectbenificiaryright_dtls, tbl_rights_payoutpb_mass, Dirsales, Custmast, Clientbank, Currencymain, BRANCH, stockproperty,
     BL_MASTPOSITION, SCRIPMASTER, COMBOCODE, SCOPEGROUPING, BL_EXPORTFILELOG,
     settlemast, dmatsett, ncnstclr, ledgerbillgen, ledgerbilldetail, clientmaster, clrdepmap, dmatdetail, tax,
-    axcibsclient_temp, clientledger, clientmargin;
+    axcibsclient_temp, clientledger, clientmargin,
+    mfaapp.Firms, mfaapp.Smstemplates, mfaapp.Dptransactions, Lrtransactions, msajag.Members, msajag.DEPBANK, mfaapp.regionbank, family_map, Groupmembers, mfaapp.inwardtype;
 ALTER SEQUENCE seq_rights_payout_orderno RESTART;
 ALTER SEQUENCE seq_rights_payout_seqno RESTART;
 ALTER SEQUENCE BL_EXPORTFILELOG_SEQ RESTART;
@@ -54,3 +55,26 @@ INSERT INTO clientmaster VALUES (1, 'BO1', 'I', 'N');
 INSERT INTO clientmargin VALUES ('1', 'C001', 200, 'N'), ('1', 'C002', 100, 'N');
 INSERT INTO clientledger VALUES ('1', 'C001', '01-Dec-2026', 1000, 0), ('1', 'C001', '05-Dec-2026', 0, 850), ('1', 'C001', '12-Dec-2026', 0, 5000),
     ('1', 'C002', '01-Dec-2026', 100, 0), ('1', 'C002', '05-Dec-2026', 0, 500);
+
+-- CuspaSmsemail: payout alerts of branch G01 to beneficiaries 1001 (a DP and an LR alert), 1002 (two delivery reasons)
+-- and 1003 (PIN not verified); the firm's settlement code and its SMS template for 2026-2027.
+INSERT INTO mfaapp.Firms VALUES ('1', 'NSE01', 'BSE01');
+INSERT INTO mfaapp.Smstemplates VALUES ('1', '2026-2027', 2, 'Dear #CLIENT#, payout to #BANK# on #DATE#, DP #DPID# reason #REASON# (#REASONNO#). Help: #ADMINMOBILE#',
+    'Notes #NOTES# to #BANK#.', 'Settlement #SETTCODE#');
+INSERT INTO mfaapp.Dptransactions VALUES ('1', 'T01', 'G01', 'CM01', 'BK01', 'IN300001', '1001', 500, '1', 'CU01', 5000, 'TX1', '10-Dec-2026', 1, 1, 'S-AAA', 'REF1', 'Y', 'V',
+        '50100012345', 'HDFC0000060', 'N', 'R01', 'HDFC Bank', 'Andheri', 1, '12'),
+    ('1', 'T01', 'G01', 'CM01', 'BK01', 'IN300001', '1002', 300, '1', 'CU02', 3000, 'TX1', '10-Dec-2026', 2, 1, 'S-BBB', 'REF2', 'Y', 'V',
+        '30200045678', 'SBIN0000300', 'N', 'R01', 'SBI', 'Pune', 1, '11'),
+    ('1', 'T01', 'G01', 'CM01', 'BK01', 'IN300001', '1002', 200, '1', 'CU03', 2000, 'TX1', '10-Dec-2026', 3, 1, 'S-AAA', 'REF3', 'Y', 'V',
+        '30200045678', 'SBIN0000300', 'N', 'R01', 'SBI', 'Pune', 1, '12'),
+    ('1', 'T01', 'G01', 'CM01', 'BK01', 'IN300001', '1003', 100, '1', 'CU04', 1000, 'TX1', '10-Dec-2026', 4, 1, 'S-AAA', 'REF4', 'N', 'P',
+        '00410100789', 'ICIC0000104', 'N', 'R01', 'ICICI', 'Surat', 1, '12');
+INSERT INTO Lrtransactions VALUES ('1', 'T01', 'G01', 'CM01', 'BK01', 'IN300001', '1001', 250, '2', 'CU05', 2500, 'TX1', '10-Dec-2026', 5, 1, 'S-CCC', 'REF5', 'Y', 'V',
+    '50100012345', 'HDFC0000060', 'N', 'R01', 'HDFC Bank', 'Andheri', 1, '12');
+INSERT INTO msajag.Members VALUES ('CM01', 'DL01', 'G01');
+INSERT INTO msajag.DEPBANK VALUES ('BK01');
+INSERT INTO mfaapp.regionbank VALUES ('R01');
+INSERT INTO family_map VALUES ('DL01', 'NSDL', 'NSE', 'CM');
+INSERT INTO Groupmembers VALUES ('G01', 'Acme Broking', 'B', 'Branch head', '022-1111', '9800000001', '', '', 'IN', 'Main Road', '', '', '400001', 'Mumbai', 'A1',
+    '022-2222-3333', 'help@broker.example', 'broker.example', '', '1800-000');
+INSERT INTO mfaapp.inwardtype VALUES ('TX1', NULL, 'Payout alert', '', 'R', 'P', '', '', '', '');

@@ -16,3 +16,6 @@ $$ SELECT oracle.to_date($1, CASE WHEN $1 ~ '[A-Za-z]' AND $2 ~* 'MM' AND $2 !~*
 CREATE FUNCTION public.oracle_text_eq_number(text, numeric) RETURNS boolean LANGUAGE sql IMMUTABLE AS
 $$ SELECT nullif($1, '')::numeric = $2 $$;
 CREATE OPERATOR public.= (LEFTARG = text, RIGHTARG = numeric, FUNCTION = public.oracle_text_eq_number);
+
+-- NVL of two text literals, as in Nvl('helpdesk@broker.example','') (CuspaSmsemail): orafce's NVL cannot choose a type.
+CREATE FUNCTION public.nvl(text, text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce($1, $2) $$;
