@@ -5,7 +5,7 @@ using Oracle.ManagedDataAccess.Client;
 
 /// <summary>
 /// The calling screen's part, shared by the example and the tests: a filled session with a new open
-/// connection for each call, the input XML as the screen writes it, and the sample rows.
+/// connection for each call, the sample input XML as the screen writes it, and the sample rows.
 /// DIRECTPAYOUT_DB overrides the connection string of the database that start-db.sh starts.
 /// </summary>
 public static class Callingscreen
@@ -38,6 +38,30 @@ public static class Callingscreen
         loTable.WriteXml(lcFile, XmlWriteMode.WriteSchema);
         return lcFile;
     }
+
+    // SaveDirectpayout's approved payouts: a pass, a hold, and a payout whose balance goes to a destination account.
+    public static string Payoutxml(string tcBranchcode) => WriteXml("payout", new[] { "stockexchangecode", "dpid", "benficiaryid", "erplotid", "netquantity", "approvedquantity", "branchcode", "requestid", "erpapporderno",
+        "exchangecode", "dpseqno", "isinno", "passtype", "destbenficiaryid", "destdpid", "balrequestid", "balerpapporderno", "newisinno", "remarks", "consecutiveno" },
+        new object[] { "NSE", "IN300001", "10000001", 1, 100d, 100d, "B01", "R1", "O1", "NSE", "D1", "INE000A01011", "D", "", "", "", "", "", "first lot", 1 },
+        new object[] { "NSE", "IN300001", "10000001", 2, 50d, 50d, "B01", "R2", "O2", "NSE", "D2", "INE000A01011", "H", "", "", "", "", "", "held", 2 },
+        new object[] { "NSE", "IN300002", "10000002", 3, 40d, 100d, tcBranchcode, "R3", "O3", "NSE", "D3", "INE000B01012", "D", "10000003", "IN300003", "R3B", "O3B", "INE000B01020", "with balance", 3 });
+
+    // Autobenformula's cleared stock: more than the AAA need, part of the BBB need.
+    public static string Clearedstockxml() => WriteXml("clearedstock", new[] { "scripname", "companycode", "firmnumber", "stockvariation", "cleartransactedqty", "isinno", "cufromqty", "divopt", "iscorrection", "scripqty", "marketlotqty" },
+        new object[] { "AAA", 7, 0, 30d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 }, new object[] { "AAA", 7, 0, 20d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },
+        new object[] { "AAA", 7, 0, 10d, 0d, "INE0AAA01011", 0d, "", "Y", 20d, 5 }, new object[] { "AAA", 7, 0, 5d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },
+        new object[] { "BBB", 7, 0, 20d, 0d, "INE0BBB01011", 0d, "", "Y", 10d, 1 }, new object[] { "BBB", 7, 0, 10d, 0d, "INE0BBB01011", 0d, "", "Y", 15d, 1 });
+
+    // Autobenmarginformula's margin-benefit stock: several rows of C001, a ROM row, C002's rows, one of them settled ("P").
+    public static string Marginbenefitxml() => WriteXml("marginbenefit", new[] { "client_code", "pool_account", "balfromPOA", "settlement_status", "approval_flag", "Date", "Availableqty", "assigned_qty",
+        "share_sought_to_purchase", "amount", "source", "amount_foreign", "margin_lot_size", "currency" },
+        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 1), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 2), 15d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 3), 20d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 4), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+        new object[] { "C001", "POOL2", "N", "S", 1d, new DateTime(2026, 12, 5), 8d, 0d, 0d, 1000d, "ROM", 0d, 1, "INR" },
+        new object[] { "C002", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 6), 12d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" },
+        new object[] { "C002", "POOL1", "N", "P", 1d, new DateTime(2026, 12, 7), 6d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" });
 
     // Empties the job tables and loads sample-data.sql, then any further SQL.
     public static void Loadsampledata(string tcSql = "")

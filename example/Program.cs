@@ -14,11 +14,7 @@ Ldcommon.ldclasslibrary loSession;
 Loadsampledata();
 
 // SaveDirectpayout: a pass, a hold, and a payout whose balance goes to a destination account.
-string lcXmlfile = WriteXml("payout", new[] { "stockexchangecode", "dpid", "benficiaryid", "erplotid", "netquantity", "approvedquantity", "branchcode", "requestid", "erpapporderno",
-        "exchangecode", "dpseqno", "isinno", "passtype", "destbenficiaryid", "destdpid", "balrequestid", "balerpapporderno", "newisinno", "remarks", "consecutiveno" },
-    new object[] { "NSE", "IN300001", "10000001", 1, 100d, 100d, "B01", "R1", "O1", "NSE", "D1", "INE000A01011", "D", "", "", "", "", "", "first lot", 1 },
-    new object[] { "NSE", "IN300001", "10000001", 2, 50d, 50d, "B01", "R2", "O2", "NSE", "D2", "INE000A01011", "H", "", "", "", "", "", "held", 2 },
-    new object[] { "NSE", "IN300002", "10000002", 3, 40d, 100d, "B01", "R3", "O3", "NSE", "D3", "INE000B01012", "D", "10000003", "IN300003", "R3B", "O3B", "INE000B01020", "with balance", 3 });
+string lcXmlfile = Payoutxml("B01");
 loSession = Session("H000");
 Console.WriteLine("SaveDirectpayout: " + loDirectpayout.SaveDirectpayout(loSession, lcXmlfile, ldTransactiondate, ldTransactiondate, 1, 0) + " " + loSession.gcErrormessage);
 Print(Query("select rpa_exdpid, rpa_excltcode, requestseqno, rpa_estatus, rpa_requestid, rpa_apporderno, rpa_tostock_exchange, creditquantity from rpa_benright_dtls order by requestseqno, rpa_requestid"));
@@ -40,10 +36,7 @@ PrintFiles(loFiles, "FILEPATH");
 Print(Query("select exportseq, transactiondate, userfilename from bl_exportfilelog order by exportseq"));
 
 // Autobenformula: the cleared stock the screen offers, more than the AAA need, part of the BBB need, as branch B01.
-lcXmlfile = WriteXml("clearedstock", new[] { "scripname", "companycode", "firmnumber", "stockvariation", "cleartransactedqty", "isinno", "cufromqty", "divopt", "iscorrection", "scripqty", "marketlotqty" },
-    new object[] { "AAA", 7, 0, 30d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 }, new object[] { "AAA", 7, 0, 20d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },
-    new object[] { "AAA", 7, 0, 10d, 0d, "INE0AAA01011", 0d, "", "Y", 20d, 5 }, new object[] { "AAA", 7, 0, 5d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },
-    new object[] { "BBB", 7, 0, 20d, 0d, "INE0BBB01011", 0d, "", "Y", 10d, 1 }, new object[] { "BBB", 7, 0, 10d, 0d, "INE0BBB01011", 0d, "", "Y", 15d, 1 });
+lcXmlfile = Clearedstockxml();
 loSession = Session("H001");
 DataSet loAssigned = loDirectpayout.Autobenformula(1, 1, ldTransactiondate, ldTransactiondate, ldTransactiondate, 0, "", "", 0, 0, 0, "", 0, "", loSession, "", 0, "",
     new LdAddon.ldclasslibrary(), 0, 0, lcXmlfile, 0, 0, ldTransactiondate, 0, ldTransactiondate, 0, 0, 0, 0, ldTransactiondate, 0, 0, 0, 0, 0, 0, 0, 0);
@@ -53,15 +46,7 @@ Print(loAssigned?.Tables[1]);
 
 // Autobenmarginformula: the margin-benefit stock the screen offers, assigned against the membership margin shortfall
 // (tnIgnoremaxlogic 1, tnMembernetMargin 1), then against the shares required (0).
-lcXmlfile = WriteXml("marginbenefit", new[] { "client_code", "pool_account", "balfromPOA", "settlement_status", "approval_flag", "Date", "Availableqty", "assigned_qty",
-        "share_sought_to_purchase", "amount", "source", "amount_foreign", "margin_lot_size", "currency" },
-    new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 1), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-    new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 2), 15d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-    new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 3), 20d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-    new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 4), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-    new object[] { "C001", "POOL2", "N", "S", 1d, new DateTime(2026, 12, 5), 8d, 0d, 0d, 1000d, "ROM", 0d, 1, "INR" },
-    new object[] { "C002", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 6), 12d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" },
-    new object[] { "C002", "POOL1", "N", "P", 1d, new DateTime(2026, 12, 7), 6d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" });
+lcXmlfile = Marginbenefitxml();
 foreach (int tnIgnoremaxlogic in new[] { 1, 0 })
 {
     loSession = Session("H000");

@@ -3,7 +3,9 @@
 // payout library calls, and hands every statement on to PostgreSQL 15 with the orafce extension
 // through Npgsql. The rewrites are general ones only: "seq.nextval" becomes nextval('seq'), a bare
 // sysdate becomes sysdate(), and the (+) outer-join marks are removed, so those joins run here as
-// inner joins. What else Oracle accepts and PostgreSQL does not is in oracle-compat.sql beside this file.
+// inner joins. Each use of a :name placeholder is sent as a parameter of its own, strings untyped, so
+// that PostgreSQL types each use from where it stands, as Oracle does. Columns of orafce's own types
+// (varchar2) are read as text. What else Oracle accepts and PostgreSQL does not is in oracle-compat.sql.
 using System;
 using System.Collections.Generic;
 using System.Data;

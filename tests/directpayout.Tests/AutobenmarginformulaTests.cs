@@ -12,15 +12,7 @@ namespace directpayout.Tests
 
         private static string mpXml(int tnRows)
         {
-            string lcFile = WriteXml("marginbenefit", new[] { "client_code", "pool_account", "balfromPOA", "settlement_status", "approval_flag", "Date", "Availableqty", "assigned_qty",
-                    "share_sought_to_purchase", "amount", "source", "amount_foreign", "margin_lot_size", "currency" },
-                new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 1), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-                new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 2), 15d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-                new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 3), 20d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-                new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 4), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-                new object[] { "C001", "POOL2", "N", "S", 1d, new DateTime(2026, 12, 5), 8d, 0d, 0d, 1000d, "ROM", 0d, 1, "INR" },
-                new object[] { "C002", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 6), 12d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" },
-                new object[] { "C002", "POOL1", "N", "P", 1d, new DateTime(2026, 12, 7), 6d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" });
+            string lcFile = Marginbenefitxml();
             DataTable loTable = new DataTable();
             loTable.ReadXml(lcFile);
             while (loTable.Rows.Count > tnRows)

@@ -12,20 +12,13 @@ namespace directpayout.Tests
     public class SaveDirectpayoutTests
     {
         private static readonly DateTime mdTransactiondate = new DateTime(2026, 12, 11);
-        private static readonly string[] maColumns = { "stockexchangecode", "dpid", "benficiaryid", "erplotid", "netquantity", "approvedquantity", "branchcode", "requestid", "erpapporderno",
-            "exchangecode", "dpseqno", "isinno", "passtype", "destbenficiaryid", "destdpid", "balrequestid", "balerpapporderno", "newisinno", "remarks", "consecutiveno" };
-
-        private static string mpXml(string tcBranchcode) => WriteXml("payout", maColumns,
-            new object[] { "NSE", "IN300001", "10000001", 1, 100d, 100d, "B01", "R1", "O1", "NSE", "D1", "INE000A01011", "D", "", "", "", "", "", "first", 1 },
-            new object[] { "NSE", "IN300001", "10000001", 2, 50d, 50d, "B01", "R2", "O2", "NSE", "D2", "INE000A01011", "H", "", "", "", "", "", "held", 2 },
-            new object[] { "NSE", "IN300002", "10000002", 3, 40d, 100d, tcBranchcode, "R3", "O3", "NSE", "D3", "INE000B01012", "D", "10000003", "IN300003", "R3B", "O3B", "INE000B01020", "balance", 3 });
 
         [Fact]
         public void SavesPayoutsRightsAndTransfersInOneGo()
         {
             Loadsampledata();
             Ldcommon.ldclasslibrary loSession = Session("H000");
-            Assert.Equal("Success", new directpayout().SaveDirectpayout(loSession, mpXml("B01"), mdTransactiondate, mdTransactiondate, 1, 0));
+            Assert.Equal("Success", new directpayout().SaveDirectpayout(loSession, Payoutxml("B01"), mdTransactiondate, mdTransactiondate, 1, 0));
             Assert.Null(loSession.gcConn);
 
             Assert.Equal("R,R,R,A", string.Join(",", Query("select rpa_estatus from rpa_benright_dtls where rpa_requestid is null order by requestseqno").Rows.Cast<DataRow>().Select(loRow => loRow[0])));
@@ -56,7 +49,7 @@ namespace directpayout.Tests
 
             loSession = Session("H000");
             loSession.gcConn.Close();
-            Assert.Null(new directpayout().SaveDirectpayout(loSession, mpXml("B01"), mdTransactiondate, mdTransactiondate, 1, 0));
+            Assert.Null(new directpayout().SaveDirectpayout(loSession, Payoutxml("B01"), mdTransactiondate, mdTransactiondate, 1, 0));
             Assert.Equal("Connection Failed", loSession.gcErrormessage);
         }
 
@@ -66,7 +59,7 @@ namespace directpayout.Tests
             Loadsampledata();
             Ldcommon.ldclasslibrary loSession = Session("H000");
             // A branch code longer than the column fails the transfer insert after the status update ran.
-            Assert.Null(new directpayout().SaveDirectpayout(loSession, mpXml("BRANCH-CODE-TOO-LONG"), mdTransactiondate, mdTransactiondate, 1, 0));
+            Assert.Null(new directpayout().SaveDirectpayout(loSession, Payoutxml("BRANCH-CODE-TOO-LONG"), mdTransactiondate, mdTransactiondate, 1, 0));
             Assert.StartsWith("Error: ", loSession.gcErrormessage);
             Assert.Equal(0, Query("select * from tbl_rights_payoutpb_mass").Rows.Count + Query("select * from tbl_directpayout_dtls").Rows.Count);
             Assert.Equal(4, Query("select * from rpa_benright_dtls where rpa_estatus = 'A'").Rows.Count);
