@@ -209,6 +209,7 @@ namespace directpayout
                                 {
                                     var lcRes = loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", lcHoldbeneficiary, lcLastscripname, lcFlname, lnLastoption, lnTotrows, lnInrows, new FileInfo(lcHoldbeneficiary).Length, File.GetLastWriteTime(lcHoldbeneficiary), 0, ln0nestingsum);
                                 }
+                                lnInrows = 0;
                             }
                             lcLastscripname = Convert.ToString(loTable.Rows[row]["SCRIPKEY"]);
                             ln0nestingsum = Convert.ToDouble(loTable.Rows[row]["OPEN_NETH"]);
