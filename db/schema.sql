@@ -83,7 +83,7 @@ CREATE TABLE Lrtransactions (Firm_number varchar(10), Trading_branch varchar(12)
     Lrtransno numeric, Lrtransline numeric, Scripcode varchar(12), Referencenumber varchar(20), Pinverified varchar(1), Verificationstatus varchar(10),
     bankaccountno varchar(20), ifsc varchar(11), payout_mode varchar(1), region_code varchar(10), banknameto varchar(30), bankbranchto varchar(30),
     alerts_flag numeric, deliveryreason varchar(10));
-CREATE TABLE msajag.Members (Clrmemcode varchar(10), Dealer_code varchar(10), group_code varchar(12));
+CREATE TABLE msajag.Members (Clrmemcode varchar(10), Dealer_code varchar(10), group_code varchar(12), Branch_code varchar(12));
 CREATE TABLE msajag.DEPBANK (BANK_CODE varchar(10));
 CREATE TABLE mfaapp.regionbank (REGION_CODE varchar(10));
 CREATE TABLE family_map (clrmemcode varchar(10), depository varchar(10), exchangecode varchar(10), family_segment varchar(4));

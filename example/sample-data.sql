@@ -71,7 +71,7 @@ INSERT INTO mfaapp.Dptransactions VALUES ('1', 'T01', 'G01', 'CM01', 'BK01', 'IN
         '00410100789', 'ICIC0000104', 'N', 'R01', 'ICICI', 'Surat', 1, '12');
 INSERT INTO Lrtransactions VALUES ('1', 'T01', 'G01', 'CM01', 'BK01', 'IN300001', '1001', 250, '2', 'CU05', 2500, 'TX1', '10-Dec-2026', 5, 1, 'S-CCC', 'REF5', 'Y', 'V',
     '50100012345', 'HDFC0000060', 'N', 'R01', 'HDFC Bank', 'Andheri', 1, '12');
-INSERT INTO msajag.Members VALUES ('CM01', 'DL01', 'G01');
+INSERT INTO msajag.Members VALUES ('CM01', 'DL01', 'G01', 'G01');
 INSERT INTO msajag.DEPBANK VALUES ('BK01');
 INSERT INTO mfaapp.regionbank VALUES ('R01');
 INSERT INTO family_map VALUES ('DL01', 'NSDL', 'NSE', 'CM');

@@ -246,7 +246,7 @@ namespace directpayout
                 lcSqlStatement += "            Where A.Firm_number = :pFirmnumber and Nvl(A.Giving_branch, A.Trading_branch) = C.Group_code(+) and A.txncode = I.txncode";
                 lcSqlStatement += "               and a.payout_mode in ('O') ";
                 lcSqlStatement += "             ) X Where 1 = 1 ";
-                lcSqlStatement = lcSqlStatement + " " + tcCashsettlementfilter + " " + lcBranchmultifilter + " " + lcSubbranchmultifilter;
+                lcSqlStatement = lcSqlStatement + " " + tcCashsettlementfilter + " " + (string.IsNullOrEmpty(lcBranchmultifilter) ? "" : "and Giving_branch in (" + lcBranchmultifilter + ")") + " " + lcSubbranchmultifilter;
                 lcSqlStatement += " Order by Beneficiary, Dpid, deliveryreason, deliveryreasonNo ";
 
                 loCommand = new OracleCommand(lcSqlStatement, loLdcommon.gcConn);
@@ -347,6 +347,7 @@ namespace directpayout
                                     lcMessage = "Dear " + Convert.ToString(loRow["Beneficiary"]) + lcLinebreak;
                                     lcMessage = lcMessage + "Your payout details" + lcLinebreak;
                                     lcLastbeneficiary = Convert.ToString(loRow["Beneficiary"]);
+                                    lcLastdpid = string.Empty;
                                 }
                                 if (lcLastdpid != Convert.ToString(loRow["Dpid"]) || lcLastreason != Convert.ToString(loRow["deliveryreason"]) || lnLastreasonno != Convert.ToInt32(loRow["deliveryreasonNo"]))
                                 {
@@ -389,6 +390,7 @@ namespace directpayout
                                     }
                                     lcMessage = mpReplacechars(lcMessage.Replace("#DATE#", ldMessagedate.ToString("dd-MMM-yyyy")) + lcLinebreak);
                                     lcLastbeneficiary = Convert.ToString(loRow["Beneficiary"]);
+                                    lcLastdpid = string.Empty;
                                 }
                                 if (lcLastdpid != Convert.ToString(loRow["Dpid"]) || lcLastreason != Convert.ToString(loRow["deliveryreason"]) || lnLastreasonno != Convert.ToInt32(loRow["deliveryreasonNo"]))
                                 {
