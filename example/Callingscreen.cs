@@ -52,16 +52,16 @@ public static class Callingscreen
         new object[] { "AAA", 7, 0, 10d, 0d, "INE0AAA01011", 0d, "", "Y", 20d, 5 }, new object[] { "AAA", 7, 0, 5d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },
         new object[] { "BBB", 7, 0, 20d, 0d, "INE0BBB01011", 0d, "", "Y", 10d, 1 }, new object[] { "BBB", 7, 0, 10d, 0d, "INE0BBB01011", 0d, "", "Y", 15d, 1 });
 
-    // Autobenmarginformula's margin-benefit stock: several rows of C001, a ROM row, C002's rows, one of them settled ("P").
-    public static string Marginbenefitxml() => WriteXml("marginbenefit", new[] { "client_code", "pool_account", "balfromPOA", "settlement_status", "approval_flag", "Date", "Availableqty", "assigned_qty",
+    // Autobenmarginformula's margin-benefit stock at its rate: C001's rows with one of C002's between them by date, a ROM row, C002's settled ("P") row.
+    public static string Marginbenefitxml() => WriteXml("marginbenefit", new[] { "client_code", "pool_account", "balfromPOA", "settlement_status", "approval_flag", "Date", "Availableqty", "rate", "assigned_qty",
         "share_sought_to_purchase", "amount", "source", "amount_foreign", "margin_lot_size", "currency" },
-        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 1), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 2), 15d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 3), 20d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 4), 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
-        new object[] { "C001", "POOL2", "N", "S", 1d, new DateTime(2026, 12, 5), 8d, 0d, 0d, 1000d, "ROM", 0d, 1, "INR" },
-        new object[] { "C002", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 6), 12d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" },
-        new object[] { "C002", "POOL1", "N", "P", 1d, new DateTime(2026, 12, 7), 6d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" });
+        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 1), 10d, 15d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+        new object[] { "C002", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 2), 12d, 10d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" },
+        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 3), 15d, 20d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 4), 20d, 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+        new object[] { "C001", "POOL2", "N", "S", 1d, new DateTime(2026, 12, 5), 8d, 10d, 0d, 0d, 1000d, "ROM", 0d, 1, "INR" },
+        new object[] { "C001", "POOL1", "N", "S", 1d, new DateTime(2026, 12, 6), 10d, 10d, 0d, 0d, 1000d, "CLIENT", 0d, 5, "INR" },
+        new object[] { "C002", "POOL1", "N", "P", 1d, new DateTime(2026, 12, 7), 6d, 10d, 0d, 0d, 1000d, "CLIENT", 0d, 1, "INR" });
 
     // Empties the job tables and loads sample-data.sql, then any further SQL.
     public static void Loadsampledata(string tcSql = "")

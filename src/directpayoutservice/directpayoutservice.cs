@@ -23,6 +23,7 @@ namespace directpayoutservice
         public const string Clientcode = "client_code";
         public const string Assignedqty = "assigned_qty";
         public const string Availableqty = "Availableqty";
+        public const string Rate = "rate";
         public const string Sharesoughttopurchase = "share_sought_to_purchase";
         public const string Amount = "amount";
         public const string Amountforeign = "amount_foreign";

@@ -27,11 +27,12 @@ namespace directpayout.Tests
                 mdStartdate, 0, 0, 0, "", tnIgnoremaxlogic, 0, tcXmlfile, "", false, 0, 0, 0, mdStartdate, 0, 0, 0, 0, 0, 0, mdStartdate, 0, 0, 0, 0, tnIgnoremaxlogic,
                 new LdAddon.ldclasslibrary(), 0, 0, 0, 0, 0, 0, 0, 0);
 
-        // tnIgnoremaxlogic 1: C001's need is its margin shortfall, 350; 0: the shares that cover its debit of 150 after a 25 % haircut, 200.
-        // Rows fit whole (10 x 10, 15 x 15 ...) while they can, the remainder rounds up to the lot of 5, ROM and settled ("P") rows take all.
+        // tnIgnoremaxlogic 1: C001's need is its margin shortfall, 350; 0: the value that covers its debit of 150 after a 25 % haircut, 200.
+        // C001's rows in date order, though C002's row falls between them: rows fit whole at their rate (10 x 15) while they can, the rest
+        // of the need in shares (200 / 20 = 10, 50 / 20 = 3) rounds up to the lot of 5 only where it is short of one; ROM and settled ("P") rows take all.
         [Theory]
-        [InlineData(1, "C001 10,C001 15,C001 5,C001 0,C001 8,C002 0,C002 6")]
-        [InlineData(0, "C001 10,C001 10,C001 0,C001 0,C001 8,C002 0,C002 6")]
+        [InlineData(1, "C001 10,C001 10,C001 0,C001 0,C001 8,C002 0,C002 6")]
+        [InlineData(0, "C001 10,C001 5,C001 0,C001 0,C001 8,C002 0,C002 6")]
         public void AssignsEachClientsNeedEachWay(int tnIgnoremaxlogic, string tcAssigned)
         {
             Loadsampledata();

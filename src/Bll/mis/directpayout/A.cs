@@ -115,7 +115,7 @@ namespace directpayout
                         lcBenClient.Add(Convert.ToString(ldtLoadexcel.Rows[lnI][MgrnUtil.Clientcode]));
                     }
                 }
-                ldtLoadexcel.DefaultView.Sort = "Date";
+                ldtLoadexcel.DefaultView.Sort = MgrnUtil.Clientcode + ",Date";
                 ldtLoadexcel = ldtLoadexcel.DefaultView.ToTable();
                 if (lcBenClient.Count() == 0)
                 {
@@ -256,21 +256,22 @@ namespace directpayout
                                             {
                                                 if (Convert.ToString(ldtLoadexcel.Rows[lnI][MgrnUtil.Sourcevb]) != ComUtil.Rfc)
                                                 {
-                                                    double lnAvailableqty = Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Availableqty]);
+                                                    double lnRate = Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Rate]);
                                                     if ((lnAddedasset < lnUpdateqty) && ((lnUpdateqty> tnIgnoreamount) && tnIgnoreamount != 0 && tnIgnorePoaamount == 0 || (tnIgnoreamount == 0 && tnIgnorePoaamount == 0) || (lnUpdateqty > tnIgnorePoaamount && tnIgnorePoaamount != 0 && (!(loRow is null)) && (Convert.ToString(loRow["BALFROMPOA"])== "N"))
                                                         || ((lnUpdateqty > tnIgnoreamount) && (tnIgnoreamount != 0) && (!(loRow is null)) && (Convert.ToString(loRow["BALFROMPOA"]) == "Y"))))
                                                     {
-                                                        double lnNetqty = Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Availableqty]) * lnAvailableqty;
+                                                        double lnNetqty = Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Availableqty]) * lnRate;
                                                         if (Math.Round(lnAddedasset + lnNetqty, 2) <= Math.Round(lnUpdateqty, 2))
                                                         {
-                                                            lnAddedasset = lnAddedasset + (Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Availableqty]) * lnAvailableqty);
+                                                            lnAddedasset = lnAddedasset + (Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Availableqty]) * lnRate);
                                                             ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty] = Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Availableqty]);
                                                             continue;
                                                         }
-                                                        double lnRemainingasset = Math.Ceiling((lnUpdateqty - lnAddedasset) / lnAvailableqty);
+                                                        double lnRemainingasset = Math.Ceiling((lnUpdateqty - lnAddedasset) / lnRate);
                                                         if (Convert.ToInt32(ldtLoadexcel.Rows[lnI][MgrnUtil.Marginlotsize]) > 1)
                                                         {
                                                             double lnDiremainder = lnRemainingasset % Convert.ToInt32(ldtLoadexcel.Rows[lnI][MgrnUtil.Marginlotsize]);
+                                                            if (lnDiremainder != 0)
                                                             lnRemainingasset = lnRemainingasset +
                                                                 (Convert.ToInt32(ldtLoadexcel.Rows[lnI][MgrnUtil.Marginlotsize])) - lnDiremainder;
                                                         }
@@ -343,6 +344,7 @@ namespace directpayout
             }
             finally
             {
+                loCmd?.Dispose();
                 loLdcommon.moDataadapter.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
