@@ -57,7 +57,7 @@ CREATE TABLE ncnstclr (companyid numeric, division varchar(4), booktype varchar(
 CREATE TABLE ledgerbillgen (lbillno varchar(12), lbillstatus char(1));
 CREATE TABLE ledgerbilldetail (lbillno varchar(12), boid varchar(16), scripcode varchar(12), tradetransfertype varchar(4), cufromqty numeric, balquantity numeric,
     cutoqty numeric, cuorgqty numeric, instype varchar(4), correctiontype varchar(4), iscorrection char(1), transactiondt date, branchcode varchar(10));
-CREATE TABLE clientmaster (firmnumber numeric, boid varchar(16), firmtype char(1), filler22 char(1));
+CREATE TABLE clientmaster (firmnumber numeric, boid varchar(16), firmtype char(1), filler22 char(1), bkareacode varchar(10));
 CREATE TABLE clrdepmap (lbillno varchar(12), firmnumber numeric, applfor char(1), filler4 char(1));
 CREATE TABLE dmatdetail (transrefno varchar(12), firmnumber numeric, boid varchar(16), scripcode varchar(12), destinationboid varchar(16));
 CREATE TABLE tax (companyid numeric, lbillno varchar(12), taxname varchar(10), filler3 varchar(10));

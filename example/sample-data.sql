@@ -40,16 +40,17 @@ INSERT INTO BL_MASTPOSITION VALUES ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T',
     ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'CLIENT02', 'EQ', 50), ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '200', 'K2', 'MTF_CL01', 'EQ', 70),
     ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '300', 'K3', 'CUSPA01', 'EQ', 30), ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'HO_STK', 'EQ', 900);
 
--- Autobenformula: company 7's clearing settlement at branch B01; pending stock variation 250 of AAA, 500 of BBB.
+-- Autobenformula: company 7's clearing settlement at branch B01; pending stock variation of AAA 10 in division D1 and 15 in D2
+-- (cleared in the afternoon of the finupto date, 11-Dec-2026), of BBB 18; client BO1 in family F01.
 INSERT INTO settlemast VALUES (7, 'L01', 'L', 'B01', '05-Dec-2026');
 INSERT INTO dmatsett VALUES (7, '2026001', '0008', '0000', 'Y', 'B01');
-INSERT INTO ncnstclr VALUES (7, 'D1', 'B1', 'S-AAA', 'AAA', 'INE0AAA01011', 100, 0, '2026001', 'L01', 'L01', '09-Dec-2026', 'LB1', 1, 'BO1', 'Y', 'N', 1),
-    (7, 'D1', 'B1', 'S-AAA', 'AAA', 'INE0AAA01011', 150, 0, '2026001', 'L01', 'L01', '09-Dec-2026', 'LB1', 1, 'BO1', 'Y', 'N', 1),
-    (7, 'D1', 'B1', 'S-BBB', 'BBB', 'INE0BBB01011', 500, 0, '2026001', 'L01', 'L01', '10-Dec-2026', 'LB1', 1, 'BO1', 'Y', 'N', 1);
+INSERT INTO ncnstclr VALUES (7, 'D1', 'B1', 'S-AAA', 'AAA', 'INE0AAA01011', 10, 0, '2026001', 'L01', 'L01', '09-Dec-2026', 'LB1', 1, 'BO1', 'Y', 'N', 1),
+    (7, 'D2', 'B1', 'S-AAA', 'AAA', 'INE0AAA01011', 15, 0, '2026001', 'L01', 'L01', '11-Dec-2026 15:00:00', 'LB1', 1, 'BO1', 'Y', 'N', 1),
+    (7, 'D1', 'B1', 'S-BBB', 'BBB', 'INE0BBB01011', 18, 0, '2026001', 'L01', 'L01', '10-Dec-2026', 'LB1', 1, 'BO1', 'Y', 'N', 1);
 INSERT INTO ledgerbillgen VALUES ('LB1', 'C');
 INSERT INTO ledgerbilldetail VALUES ('LB1', 'BO1', 'S-AAA', NULL, 0, 250, 250, 0, 'EQ', 'D', 'N', '09-Dec-2026', 'B01'),
     ('LB1', 'BO1', 'S-BBB', NULL, 0, 500, 500, 0, 'EQ', 'D', 'N', '10-Dec-2026', 'B01');
-INSERT INTO clientmaster VALUES (1, 'BO1', 'I', 'N');
+INSERT INTO clientmaster VALUES (1, 'BO1', 'I', 'N', 'F01');
 
 -- Autobenmarginformula: C001 owes 150 and must keep a margin of 200 (a shortfall of 350); C002 is in credit.
 INSERT INTO clientmargin VALUES ('1', 'C001', 200, 'N'), ('1', 'C002', 100, 'N');

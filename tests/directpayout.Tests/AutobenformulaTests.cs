@@ -26,10 +26,30 @@ namespace directpayout.Tests
             Loadsampledata();
             Ldcommon.ldclasslibrary loSession = Session(tcBranchid);
             DataSet loResult = mpRun(loSession, mdTransactiondate, 0, tcBranchFilter, Clearedstockxml());
-            Assert.Equal("00||Success.||2", loSession.gcErrormessage);
-            Assert.Equal("250,500", string.Join(",", loResult.Tables[1].Rows.Cast<DataRow>().OrderBy(loRow => loRow["scripname"]).Select(loRow => loRow["pendingstockvariation"])));
-            // AAA needs 250: 10 and 10 fit whole, the remainder of the third rounds up to its lot of 5, the fourth gets none.
-            Assert.Equal("AAA 10,AAA 10,AAA 5,AAA 0,BBB 10,BBB 15", mpAssigned(loResult));
+            Assert.Equal("00||Success.||3", loSession.gcErrormessage);
+            // AAA's two divisions, one cleared in the afternoon of the finupto date, and BBB.
+            Assert.Equal("AAA D1 10,AAA D2 15,BBB D1 18", string.Join(",", loResult.Tables[1].Rows.Cast<DataRow>().OrderBy(loRow => loRow["scripname"] + " " + loRow["division"])
+                .Select(loRow => loRow["scripname"] + " " + loRow["division"] + " " + loRow["pendingstockvariation"])));
+            // AAA needs 25 shares: 10 and 10 fit whole, the third gets the 5 left, a whole lot of 5, the fourth gets none; BBB needs 18.
+            Assert.Equal("AAA 10,AAA 10,AAA 5,AAA 0,BBB 10,BBB 8", mpAssigned(loResult));
+        }
+
+        // A sub-HO login sees the settlements of its sub-branches, and with a family filter the clients of its families, only.
+        [Theory]
+        [InlineData("B01,B02", "", "00||Success.||3")]
+        [InlineData("B05", "", Ldcommon.ldmessage.NoStockbutClearingBalancesareavallableforExecution)]
+        [InlineData("B01", "F02,F01", "00||Success.||3")]
+        [InlineData("B01", "F09", Ldcommon.ldmessage.NoStockbutClearingBalancesareavallableforExecution)]
+        public void FiltersASubHoLoginBySubBranchAndFamily(string tcSubbranches, string tcFamilies, string tcMessage)
+        {
+            Loadsampledata();
+            Ldcommon.ldclasslibrary loSession = Session("H001");
+            loSession.gnSubho = 1;
+            loSession.gaSubbranchho = tcSubbranches.Split(',');
+            loSession.gnFamilyfilter = tcFamilies == "" ? 0 : 1;
+            loSession.gaSubbranchcode = tcFamilies.Split(',');
+            mpRun(loSession, mdTransactiondate, 0, "", Clearedstockxml());
+            Assert.Equal(tcMessage, loSession.gcErrormessage);
         }
 
         [Fact]

@@ -185,13 +185,13 @@ namespace directpayout
                         if (loLdcommon.gnSubho == 1)
 						{
 							int lnLoop=1;
-							lcGensetfilter = "1=1";
-							lcGencompledgfilter = "1=1";
-							lcGenpending = "1=1";
-							lcPending = "1=1";
-							lcLocked = "1=1";
-							lcCompletelock = "1=1";
-							lcPendinglock = "1=1";
+							lcGensetfilter = "1=2";
+							lcGencompledgfilter = "1=2";
+							lcGenpending = "1=2";
+							lcPending = "1=2";
+							lcLocked = "1=2";
+							lcCompletelock = "1=2";
+							lcPendinglock = "1=2";
 							lnLoop = 0;
 							for (; lnLoop <= loLdcommon.gaSubbranchho.Length - 1; lnLoop++)
 							{
@@ -206,13 +206,13 @@ namespace directpayout
 								{
 									if (loLdcommon.gaSubbranchho[lnLoop + 1].Trim() != string.Empty)
 									{
-										lcGensetfilter = lcGensetfilter + " or ";
-										lcGencompledgfilter = lcGencompledgfilter + " or ";
-										lcGenpending = lcGenpending + " or ";
-										lcPending = lcPending + " or ";
-										lcLocked = lcLocked + " or ";
-										lcCompletelock = lcCompletelock + " or ";
-										lcPendinglock = lcPendinglock + " or ";
+										lcGensetfilter = lcGensetfilter + "";
+										lcGencompledgfilter = lcGencompledgfilter + "";
+										lcGenpending = lcGenpending + "";
+										lcPending = lcPending + "";
+										lcLocked = lcLocked + "";
+										lcCompletelock = lcCompletelock + "";
+										lcPendinglock = lcPendinglock + "";
 									}
 									else
 									{
@@ -230,7 +230,7 @@ namespace directpayout
 							if (loLdcommon.gnFamilyfilter == 1 || loLdcommon.gnSubFamilyfilter == 1 || loLdcommon.gnDealerfilter == 1 || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1)
 							{
 								lnLoop = 0;
-								lcWherecondition = lcWherecondition + "1=1";
+								lcWherecondition = lcWherecondition + " and (1=2";
 								lnLoop = 0;
 								for (; lnLoop <= loLdcommon.gaSubbranchcode.Length - 1; lnLoop++)
 								{
@@ -273,7 +273,7 @@ namespace directpayout
 									{
 										if (loLdcommon.gaSubbranchcode[lnLoop + 1].Trim() != string.Empty)
 										{
-											lcWherecondition = lcWherecondition + " or ";
+											lcWherecondition = lcWherecondition + "";
 										}
 										else
 										{
@@ -282,6 +282,7 @@ namespace directpayout
 										}
 									}
 								}
+								lcWherecondition = lcWherecondition + ")";
 							}
 						}
 						else
@@ -303,19 +304,19 @@ namespace directpayout
 									" and ( " + lcGensetfilter +  " ) ";							
 										if( !string.IsNullOrEmpty(tcDematsettlementfilter) ) 
 										{
-										lcSqlcommand = lcSqlcommand +" and ( " + tcDematsettlementfilter + " or (m.setttype = '0008' and m.setno = '0001')) and " + lcGencompledgfilter + ""; }
+										lcSqlcommand = lcSqlcommand +" and ( " + tcDematsettlementfilter + " or (m.setttype = '0008' and m.setno = '0001')) and (" + lcGencompledgfilter + ")"; }
 										else
 										{ 
-										lcSqlcommand = lcSqlcommand +" and m.setttype = '0008' and m.setno = '0000' and  " + lcGencompledgfilter + ""; }
+										lcSqlcommand = lcSqlcommand +" and m.setttype = '0008' and m.setno = '0000' and  (" + lcGencompledgfilter + ")"; }
 										if( !string.IsNullOrEmpty(tcDematsettlementfilter) ) 
-										{lcSqlcommand = lcSqlcommand +" and (m.filler1 = 'y' or a.settlementno not in (select settlementno from dmatsett where companyid="+lnCompanyid+" and filler1 = 'n')) ";}
+										{lcSqlcommand = lcSqlcommand +" and (m.filler1 = 'Y' or a.settlementno not in (select settlementno from dmatsett where companyid="+lnCompanyid+" and filler1 = 'N')) ";}
 									lcSqlcommand = lcSqlcommand +" and a.companyid= " + Convert.ToString(lnCompanyid) + " " +
 									" and a.lbillno = c.lbillno and a.firmnumber = d.firmnumber " +
 									" and a.boid = d.boid " +
 									" and a.lbillno = l.lbillno  " + 
 									" and a.boid = l.boid and a.scripcode = l.scripcode " +									
 									" and l.TradeTransfertype is null and l.cufromqty <= l.balquantity " +
-									" and c.lbillstatus='C' and a.transactiondt<= '" + Convert.ToString( tdFinupto.Date.AddHours(23.5599999999999).ToString("dd-MMM-yyyy hh:mm:ss")) + "' and a.filler8='Y' " +
+									" and c.lbillstatus='C' and a.transactiondt<= '" + Convert.ToString( tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss")) + "' and a.filler8='Y' " +
 									(tcDematdetails=="" ?" and a.iscorrection='N' " :"") +
 									 " and a.tnoofdays >0 and (case when d.firmtype = 'I'   then   '1'    when  d.firmtype = 'W' then '1'  when  d.firmtype = 'F'  then   '2'  when  d.firmtype = 'H'   then    '4'  when  d.firmtype = 'J'   then   '4'  when  d.firmtype in ('A','B','C','D','P','Q','N') then '3'  else '' end)=" + "" +tnAngleselection + " and a.firmnumber > 0" +
 									" and ( a.lbillno not in (select lbillno from clrdepmap p where  a.firmnumber =  p.firmnumber and p.applfor = 'L' and p.filler4='O') " +
@@ -327,8 +328,8 @@ namespace directpayout
 									" select distinct a.companyid companycode,a.division,a.booktype,a.scripcode,max(a.scripname) scripname," + 
 									" max(a.isinno) isinno,1 clienttype,sum(stockvariation) pendingstockvariation,round(sum(pendingtotaltrdqty+stockvariation),0) pendingtotaltrdqty ,0 fotoclosingqty,0 fotochgclosingqty" +
 									" from dmatsett m,ncnstclr a,clientmaster d " + 
-									" where a.settlementno=m.settno and a.settlementtype = m.setttype and a.companyid = m.companyid and stockvariation > 0 and m.filler1 = 'Y' and  a.transactiondt > '" + Convert.ToString( tdFinupto.Date.AddHours(23.5999999999999).ToString("dd-MMM-yyyy hh:mm:ss")) + "' and " +
-									" a.transactiondt <='" + Convert.ToString(tdEffectivedate.ToString("dd-MMM-yyyy hh:mm:ss")) + "' " + lcBranchfilter + "  and a.setttype like 'L%' " +
+									" where a.settlementno=m.settno and a.settlementtype = m.setttype and a.companyid = m.companyid and stockvariation > 0 and m.filler1 = 'Y' and  a.transactiondt > '" + Convert.ToString( tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss")) + "' and " +
+									" a.transactiondt <='" + Convert.ToString(tdEffectivedate.ToString("dd-MMM-yyyy HH:mm:ss")) + "' " + lcBranchfilter + "  and a.setttype like 'L%' " +
 									" and a.firmnumber = d.firmnumber and a.boid = d.boid " +
 									(tcDematsettlementfilter.Replace("companycode","a.companyid") ==""?" and 1=2 " :
 									" and "+tcDematsettlementfilter.Replace("companycode","a.companyid")+"" ) +" and a.iscorrection='N' and a.companyid= " + lnCompanyid + "  " +
@@ -339,14 +340,14 @@ namespace directpayout
 									" sum(stockvariation) pendingstockvariation,round(sum(pendingtotaltrdqty+stockvariation),0) pendingtotaltrdqty ,0 fotoclosingqty,0 fotochgclosingqty" +
 									" from settlemast k,dmatsett m,ncnstclr a,(select iscorrection,lbillno," +
 									" (select max(p.filler3) from tax p where p.companyid=" + lnCompanyid +" and p.lbillno =l.lbillno and  p.taxname  = 'SEBI') filler3" +
-									" from ledgerbilldetail l where  l.instype<>'EIN' and l.cufromqty <= l.cutoqty and cuorgqty<cutoqty and nvl(l.correctiontype,'D') <>'NI' and transactiondt<='" + Convert.ToString(tdFinupto.Date.AddHours(23.5599999999999).ToString("dd-MMM-yyyy hh:mm:ss")) + "' " +
-									" and " + lcGencompledgfilter.Replace("m.", "l.") + " group by iscorrection,lbillno) b, ledgerbillgen c,clientmaster d " +
+									" from ledgerbilldetail l where  l.instype<>'EIN' and l.cufromqty <= l.cutoqty and cuorgqty<cutoqty and nvl(l.correctiontype,'D') <>'NI' and transactiondt<='" + Convert.ToString(tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss")) + "' " +
+									" and (" + lcGencompledgfilter.Replace("m.", "l.") + ") group by iscorrection,lbillno) b, ledgerbillgen c,clientmaster d " +
 									" where k.setttypegroup like 'L%' and a.settlementno = m.settno and a.settlementtype = m.setttype and a.companyid = m.companyid " + 
 									" and ((stockvariation > 0 and m.filler1 = 'Y'))" +
 									" and ( " + lcGensetfilter + " )" +
 									(tcDematsettlementfilter.Replace("companycode","a.companyid") ==""?" and 1=2 " :
 									" and "+tcDematsettlementfilter.Replace("companycode","a.companyid")+"" ) +
-									" and a.transactiondt>='" + Convert.ToString(tdFinupto.Date.AddHours(23.5999999999999).ToString("dd-MMM-yyyy hh:mm:ss")) + "' and  a.transactiondt <='" + Convert.ToString( tdEffectivedate.ToString("dd-MMM-yyyy hh:mm:ss")) + "' " +
+									" and a.transactiondt>='" + Convert.ToString(tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss")) + "' and  a.transactiondt <='" + Convert.ToString( tdEffectivedate.ToString("dd-MMM-yyyy HH:mm:ss")) + "' " +
 									" and a.setttype like 'L%' and a.companyid=" + lnCompanyid + " " + lcBranchfilter + " " +
 									" and a.iscorrection=b.iscorrection and a.lbillno=b.lbillno and a.firmnumber = d.firmnumber and a.boid = d.boid" +
 									" and a.lbillno=c.lbillno " + 
@@ -368,7 +369,7 @@ namespace directpayout
 							}
 							else
 							{
-								loDatatable.PrimaryKey = new DataColumn[] { loDatatable.Columns["scripname"] };
+								loDatatable.PrimaryKey = new DataColumn[] { loDatatable.Columns["companycode"], loDatatable.Columns["division"], loDatatable.Columns["booktype"], loDatatable.Columns["scripname"] };
 								
 								string lcPrevscripname = string.Empty;
 								double lnClientsttmtqty = 0;
@@ -387,10 +388,12 @@ namespace directpayout
 													if(lcPrevscripname !=  Convert.ToString(loClearedstock.Rows[lnLoopcounter]["scripname"]))
                                                         {
 														lcPrevscripname = Convert.ToString(loClearedstock.Rows[lnLoopcounter]["scripname"]);
-														loDtfind = loDatatable.Rows.Find(new Object[] { lcPrevscripname });
+														DataRow[] laDtfound = loDatatable.Select("scripname = '" + lcPrevscripname.Replace("'", "''") + "'");
+														loDtfind = laDtfound.Length > 0 ? laDtfound[0] : null;
 														if (loDtfind != null)
                                                         {
-															lnClientsttmtqty = Convert.ToDouble(loDtfind["pendingstockvariation"]);
+															lnClientsttmtqty = 0;
+															foreach (DataRow loDtrow in laDtfound) lnClientsttmtqty += Convert.ToDouble(loDtrow["pendingstockvariation"]);
 														}
 														else
                                                         {
@@ -408,19 +411,20 @@ namespace directpayout
 																double lnTempqty = Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["scripqty"]);
 																if (!(lnBoidtrftotalqty < lnClientsttmtqty && (lnClientsttmtqty > tnIgnoreamount && tnIgnoreamount != 0 && tnIgnorePoaamount == 0 || tnIgnoreamount == 0 && tnIgnorePoaamount == 0 || lnClientsttmtqty > tnIgnorePoaamount && tnIgnorePoaamount != 0 && loDtfind != null && Convert.ToString(loDtfind["divopt"]) == "BSDA" || lnClientsttmtqty > tnIgnoreamount && tnIgnoreamount != 0 && loDtfind != null && Convert.ToString(loDtfind["divopt"]) == "BSDA")))
 																	continue;
-																double lnClientsttrfqty = Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["scripqty"]) * lnTempqty;
+																double lnClientsttrfqty = lnTempqty;
 
 																if (Math.Round(lnBoidtrftotalqty + lnClientsttrfqty, 2) <= Math.Round(lnClientsttmtqty, 2))
 																{
-																	lnBoidtrftotalqty += (Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["scripqty"])) * lnTempqty;
+																	lnBoidtrftotalqty += lnTempqty;
 																loClearedstock.Rows[lnLoopcounter]["cleartransactedqty"] = Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["scripqty"]);
 																}
 																else
 																{
-																double lnClientsttransferqty = Math.Ceiling((lnClientsttmtqty - lnBoidtrftotalqty) / lnTempqty);
+																double lnClientsttransferqty = Math.Ceiling(lnClientsttmtqty - lnBoidtrftotalqty);
 																	if (Convert.ToInt32(loClearedstock.Rows[lnLoopcounter]["marketlotqty"]) > 1)
 																	{
 																		double lnTempstockvarmod = lnClientsttransferqty % Convert.ToInt32(loClearedstock.Rows[lnLoopcounter]["marketlotqty"]);
+																		if (lnTempstockvarmod != 0)
 																		lnClientsttransferqty = lnClientsttransferqty + Convert.ToInt32(loClearedstock.Rows[lnLoopcounter]["marketlotqty"]) - lnTempstockvarmod;
 																	}
 																	if (lnClientsttransferqty > 0)
