@@ -46,7 +46,7 @@ public static class Callingscreen
         new object[] { "NSE", "IN300001", "10000001", 2, 50d, 50d, "B01", "R2", "O2", "NSE", "D2", "INE000A01011", "H", "", "", "", "", "", "held", 2 },
         new object[] { "NSE", "IN300002", "10000002", 3, 40d, 100d, tcBranchcode, "R3", "O3", "NSE", "D3", "INE000B01012", "D", "10000003", "IN300003", "R3B", "O3B", "INE000B01020", "with balance", 3 });
 
-    // Autobenformula's cleared stock: more than the AAA need, part of the BBB need.
+    // Autobenformula's cleared stock: more than the AAA and BBB needs.
     public static string Clearedstockxml() => WriteXml("clearedstock", new[] { "scripname", "companycode", "firmnumber", "stockvariation", "cleartransactedqty", "isinno", "cufromqty", "divopt", "iscorrection", "scripqty", "marketlotqty" },
         new object[] { "AAA", 7, 0, 30d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 }, new object[] { "AAA", 7, 0, 20d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },
         new object[] { "AAA", 7, 0, 10d, 0d, "INE0AAA01011", 0d, "", "Y", 20d, 5 }, new object[] { "AAA", 7, 0, 5d, 0d, "INE0AAA01011", 0d, "", "Y", 10d, 5 },

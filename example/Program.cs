@@ -35,7 +35,7 @@ Console.WriteLine("ExportDirectNewpayout: " + (loPositions == null ? "no positio
 PrintFiles(loFiles, "FILEPATH");
 Print(Query("select exportseq, transactiondate, userfilename from bl_exportfilelog order by exportseq"));
 
-// Autobenformula: the cleared stock the screen offers, more than the AAA need, part of the BBB need, as branch B01.
+// Autobenformula: the cleared stock the screen offers, more than the AAA and BBB needs, as branch B01.
 lcXmlfile = Clearedstockxml();
 loSession = Session("H001");
 DataSet loAssigned = loDirectpayout.Autobenformula(1, 1, ldTransactiondate, ldTransactiondate, ldTransactiondate, 0, "", "", 0, 0, 0, "", 0, "", loSession, "", 0, "",
