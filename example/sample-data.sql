@@ -19,16 +19,21 @@ INSERT INTO rpa_benright_dtls (rpa_firm_no, rpa_exdpid, rpa_excltcode, requestse
 INSERT INTO tbl_usedirectbenificiaryright_dtls VALUES
     ('1', 'IN300001', '10000001', 1, 'N'), ('1', 'IN300001', '10000001', 2, 'N'), ('1', 'IN300002', '10000002', 3, 'N'), ('1', 'IN300009', '10000009', 9, 'N');
 
--- ExportDirectpayout: a NEFT payout (S01), one to a BNC client bank (S02) and two from the HCL branch (S03).
+-- ExportDirectpayout: two NEFT payouts of one settlement (S01) with one to a BNC client bank (S02) between them, and from
+-- the HCL branch (S03) one to a BNC client bank and two others.
 INSERT INTO Currencymain VALUES ('INR', 'Indian Rupee');
 INSERT INTO BRANCH VALUES ('S01', 'Andheri'), ('S02', 'Pune'), ('S03', 'HCL');
 INSERT INTO Custmast VALUES ('1', 'C001', 'Ravi Kumar', 'MUMBAI', 'ravi@client.example', '1001'), ('1', 'C002', 'Asha Rao', 'PUNE', 'asha@client.example', '1002'),
-    ('1', 'C003', 'Vijay Shah', 'SURAT', 'vijay@client.example', '1003'), ('1', 'C004', 'Meena Iyer', 'CHENNAI', 'meena@client.example', '1004');
+    ('1', 'C003', 'Vijay Shah', 'SURAT', 'vijay@client.example', '1003'), ('1', 'C004', 'Meena Iyer', 'CHENNAI', 'meena@client.example', '1004'),
+    ('1', 'C005', 'Kiran Das', 'THANE', 'kiran@client.example', '1005'), ('1', 'C006', 'Lata Nair', 'VAPI', 'lata@client.example', '1006');
 INSERT INTO Clientbank VALUES ('C001', 'BANK', 'HDFC', 'HDFC0000060', '50100012345', '50100012345', 'NEF'), ('C002', 'BANK', 'SBIN', 'BNC', '30200045678', '30200045678', 'NEF'),
-    ('C003', 'BANK', 'ICIC', 'ICIC0000104', '00410100789', '00410100789', 'BNC'), ('C004', 'BANK', 'ICIC', 'ICIC0000104', '00410100790', '00410100790', 'NEF');
+    ('C003', 'BANK', 'ICIC', 'ICIC0000104', '00410100789', '00410100789', 'BNC'), ('C004', 'BANK', 'ICIC', 'ICIC0000104', '00410100790', '00410100790', 'NEF'),
+    ('C005', 'BANK', 'HDFC', 'HDFC0000061', '50100012346', '50100012346', 'NEF'), ('C006', 'BANK', 'SBIN', 'BNC', '30200045679', '30200045679', 'NEF');
 INSERT INTO Dirsales VALUES ('1', '2026-2027', 'C001', '', 'INR', 'N', 2026101, '11-Dec-2026', 10, 0, 0, 0, 1, 1, 1, 'BANK', 'S01', '11-Dec-2026 10:00:00', 1500.50),
     ('1', '2026-2027', 'C002', '', 'INR', 'N', 2026102, '11-Dec-2026', 5, 0, 0, 0, 1, 2, 1, 'BANK', 'S02', '11-Dec-2026 10:00:00', 820.00),
+    ('1', '2026-2027', 'C005', '', 'INR', 'N', 2026101, '11-Dec-2026', 4, 0, 0, 0, 1, 5, 1, 'BANK', 'S01', '11-Dec-2026 10:00:00', 700.00),
     ('1', '2026-2027', 'C003', '', 'INR', 'N', 2026103, '11-Dec-2026', 8, 0, 0, 0, 1, 3, 1, 'BANK', 'S03', '11-Dec-2026 10:00:00', 2000.00),
+    ('1', '2026-2027', 'C006', '', 'INR', 'N', 2026103, '11-Dec-2026', 2, 0, 0, 0, 1, 6, 1, 'BANK', 'S03', '11-Dec-2026 10:00:00', 450.00),
     ('1', '2026-2027', 'C004', ' (HUF)', 'INR', 'N', 2026103, '11-Dec-2026', 3, 0, 0, 0, 1, 4, 1, 'BANK', 'S03', '11-Dec-2026 10:00:00', 350.25);
 
 -- ExportDirectNewpayout: on 11-Dec-2026 two client positions in an equity (100), an MTF position in an "XX" scrip (200),

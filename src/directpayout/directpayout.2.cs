@@ -73,7 +73,8 @@ namespace directpayout
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "WHERE A.Actcode = B.Actcode AND A.Actcode = C.CLCODE AND A.BANKCODE = 1 AND A.Finyear = :Finyear AND ";
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "A.Firmnumber = :Firmnumber AND B.Firmnumber = :Firmnumber AND ";
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "A.DPACCTYPE = 'BANK' AND C.ACTYPE = 'BANK' " + tcCashsettlementfilter + ") DT1 " + Environment.NewLine;
-                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "LEFT JOIN BRANCH BR1 ON DT1.SALESBRANCHCODE = BR1.BRANCHCODE";
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "LEFT JOIN BRANCH BR1 ON DT1.SALESBRANCHCODE = BR1.BRANCHCODE" + Environment.NewLine;
+                    lcSelstmtFormaincursor = lcSelstmtFormaincursor + "ORDER BY CASE WHEN TRIM(DT1.BRANCHCODE) = 'BNC' THEN 2 WHEN TRIM(BR1.BRANCHNAME) = 'HCL' THEN 3 ELSE 1 END, DT1.SALESBRANCHCODE, DT1.SETTDATE, DT1.SETTNO";
 
                     OracleCommand loCommand = new OracleCommand(lcSelstmtFormaincursor, loLdcommon.gcConn);
                     loCommand.BindByName = true;
@@ -111,7 +112,7 @@ namespace directpayout
                     {
                         if (Convert.ToString(loCsrformain.Rows[lnInd]["BRANCHCODE"]).Trim().Equals("BNC"))
                         {
-                            if ((lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"])) || (lcControlfilename != Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"])) || (lnSettno != Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"])))
+                            if ((lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"])) || (lcControlfilename != Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"])) || (lnSettno != Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"])) || !lcFilename.StartsWith(lcDefaultFolder + "IMPSSET"))
                             {
                                 #region for branch
                                 if (oFile != null)
@@ -137,13 +138,13 @@ namespace directpayout
                                 loTEMP.Rows.Add(loFileRow);
                             }
                             //transaction
-                            oFile.WriteLine("T|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODE"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACNAME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODECITY"]).Trim() + Convert.ToString(loCsrformain.Rows[lnInd]["ACCNUM"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["NETAMT"]));
+                            oFile.WriteLine("T|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODE"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACNAME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODECITY"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACCNUM"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["NETAMT"]));
                             lnCount++;
                             #endregion
                         }
                         else if (Convert.ToString(loCsrformain.Rows[lnInd]["BRANCHNAME"]).Trim().Equals("HCL"))
                         {
-                            if (lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]))
+                            if (lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]) || oControlfile == null)
                             {
                                 #region control files
                                 if (oFile != null)
@@ -162,6 +163,7 @@ namespace directpayout
                                         string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcControlfilepath).Length), File.GetLastWriteTime(lcControlfilepath), 0, 0);
                                     }
                                 }
+                                lnCount = 0; //since new files are opened
                                 lcNeftfilepath = lcDefaultFolder + @"CONIMPSSET" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim().PadLeft(4, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]).PadLeft(7, '0').Substring(4, 3) + "NEF.txt";
                                 oFile = new StreamWriter(lcNeftfilepath);
                                 DataRow loFileRow = loTEMP.NewRow();
@@ -231,22 +233,10 @@ namespace directpayout
                         {
                             string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcNeftfilepath).Length), File.GetLastWriteTime(lcNeftfilepath), 0, 0);
                         }
-                        if (!string.IsNullOrEmpty(lcControlfilepath) && !string.IsNullOrWhiteSpace(lcControlfilepath))
-                        {
-                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcControlfilepath).Length), File.GetLastWriteTime(lcControlfilepath), 0, 0);
-                        }
                     }
                     if (oControlfile != null)
                     {
                         oControlfile.Close();
-                        if (!string.IsNullOrEmpty(lcFilename) && !string.IsNullOrWhiteSpace(lcFilename))
-                        {
-                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcFilename).Length), File.GetLastWriteTime(lcFilename), 0, 0);
-                        }
-                        if (!string.IsNullOrEmpty(lcNeftfilepath) && !string.IsNullOrWhiteSpace(lcNeftfilepath))
-                        {
-                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcNeftfilepath).Length), File.GetLastWriteTime(lcNeftfilepath), 0, 0);
-                        }
                         if (!string.IsNullOrEmpty(lcControlfilepath) && !string.IsNullOrWhiteSpace(lcControlfilepath))
                         {
                             string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcControlfilepath).Length), File.GetLastWriteTime(lcControlfilepath), 0, 0);
