@@ -36,14 +36,16 @@ INSERT INTO Dirsales VALUES ('1', '2026-2027', 'C001', '', 'INR', 'N', 2026101, 
     ('1', '2026-2027', 'C006', '', 'INR', 'N', 2026103, '11-Dec-2026', 2, 0, 0, 0, 1, 6, 1, 'BANK', 'S03', '11-Dec-2026 10:00:00', 450.00),
     ('1', '2026-2027', 'C004', ' (HUF)', 'INR', 'N', 2026103, '11-Dec-2026', 3, 0, 0, 0, 1, 4, 1, 'BANK', 'S03', '11-Dec-2026 10:00:00', 350.25);
 
--- ExportDirectNewpayout: on 11-Dec-2026 two client positions in an equity (100), an MTF position in an "XX" scrip (200),
--- a CUSPA position in a "CE" scrip (300); the firm's own stock (HO_STK) is left out.
+-- ExportDirectNewpayout: on 11-Dec-2026 two client positions in an equity (100, also in its combo and scope group), an MTF
+-- position in an "XX" scrip (200), a CUSPA position in a "CE" scrip (300); the firm's own stock (HO_STK) is left out.
 INSERT INTO SCRIPMASTER VALUES ('NSE', 'T', '100', 1, 'DEC2026', 0, 'EQ', '31-Dec-2026', 'INE009A01021', 'INFY', 'CM', 'A', '500209', 'EQ'),
     ('NSE', 'T', '200', 2, 'DEC2026', 0, 'XX', '31-Dec-2026', 'INE467B01029', 'TCS', 'CM', 'A', '', 'BND'),
     ('NSE', 'T', '300', 3, 'DEC2026', 500, 'CE', '31-Dec-2026', 'INE075A01022', 'WIPRO', 'FO', 'B', '507685', 'OPT');
 INSERT INTO BL_MASTPOSITION VALUES ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'CLIENT01', 'EQ', 100),
     ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'CLIENT02', 'EQ', 50), ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '200', 'K2', 'MTF_CL01', 'EQ', 70),
     ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '300', 'K3', 'CUSPA01', 'EQ', 30), ('1', '2026-2027', '11-Dec-2026', 'NSE', 'T', '100', 'K1', 'HO_STK', 'EQ', 900);
+INSERT INTO COMBOCODE VALUES ('NSE', 'T', '100', 'K1', 'DEC2026', 'G1');
+INSERT INTO SCOPEGROUPING VALUES ('NSE', 'T', '100', 1, 'G1');
 
 -- Autobenformula: company 7's clearing settlement at branch B01; pending stock variation of AAA 10 in division D1 and 15 in D2
 -- (cleared in the afternoon of the finupto date, 11-Dec-2026), of BBB 18; client BO1 in family F01.

@@ -69,6 +69,7 @@ namespace directpayout
                 lcSql += ControlChars.NewLine + " AND BS01.FIRMNUMBER = :FIRMNUMBER AND BS01.BENEFICIARYCODE <> 'HO_STK' AND BS01.BENEFICIARYCODE NOT IN('COM','HO_COM','FUTDEL','CUR','HO_CUR','BENEFI')  AND BS01.BENEFICIARYCODE NOT LIKE '%CME%' AND  BS01.OPEN_NETH > 0";
                 lcSql += ControlChars.NewLine + " AND BS01.SEGMENTCODE = 'T' AND BS01.SERIESID <> '@Z' ";
                 lcSql += ControlChars.NewLine + " AND DECODE(" + tnUseCommonscripmaster.ToString() + ", 1, DECODE(BS01.EXCHCD, 'NSEF', 1, 0), DECODE(BS01.EXCHCD, 'NSX', 0, 'NSEF', 0, 1)) = 1 ";
+                lcSql += ControlChars.NewLine + (tnOnlyMtfposition == 1 ? " AND BS01.BENEFICIARYCODE LIKE '%MTF_%' " : "") + (tnOnlyCuspaPosition == 1 ? " AND BS01.BENEFICIARYCODE LIKE '%CUSPA%' " : "");
 
                 lcSql += ControlChars.NewLine + " UNION ALL ";
                 lcSql += ControlChars.NewLine + " SELECT T010.SCRIPKEY,T010.XPIE, ";
@@ -338,6 +339,7 @@ namespace directpayout
             }
             finally
             {
+                cmd?.Dispose();
                 loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn?.Dispose();

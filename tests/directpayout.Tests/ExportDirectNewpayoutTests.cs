@@ -23,9 +23,9 @@ namespace directpayout.Tests
         public void WritesAFilePerScripNumberingXxAndCeFromTheExportLog()
         {
             string[] laFiles = mpFiles(0, out DataTable loPositions);
-            Assert.Equal(4, loPositions.Rows.Count);
+            Assert.Equal(6, loPositions.Rows.Count);
             Assert.Equal(new[] { gcFolder + "\\INE009A010211INFYADMIN_" + DateTime.Now.ToString("ddMMyyyy") + "_INTRADAYNEXTITM", gcFolder + "\\TCS_2_01", gcFolder + "\\0300_3_002" }, laFiles);
-            Assert.Equal(new[] { "1~NSE~INE009A01021~500209~31-DEC-2026", "1~NSE~INE009A01021~500209~31-DEC-2026" }, File.ReadAllLines(laFiles[0]).Skip(1));
+            Assert.Equal(Enumerable.Repeat("1~NSE~INE009A01021~500209~31-DEC-2026", 4), File.ReadAllLines(laFiles[0]).Skip(1));
             Assert.Equal(new[] { "NSE~T~INE467B01029~TCS~31-DEC-2026~BND~" }, File.ReadAllLines(laFiles[1]));
             Assert.Equal(new[] { "1~3^0300~0300~FO~B~WIPRO~WIPRO~" }, File.ReadAllLines(laFiles[2]));
             Assert.Equal("1,2", string.Join(",", Query("select exportseq from bl_exportfilelog where transactiondate = to_date('11-12-2026','dd-mm-yyyy') order by 1").Rows.Cast<DataRow>().Select(loRow => loRow[0])));
