@@ -86,3 +86,7 @@ INSERT INTO family_map VALUES ('DL01', 'NSDL', 'NSE', 'CM');
 INSERT INTO Groupmembers VALUES ('G01', 'Acme Broking', 'B', 'Branch head', '022-1111', '9800000001', '', '', 'IN', 'Main Road', '', '', '400001', 'Mumbai', 'A1',
     '022-2222-3333', 'help@broker.example', 'broker.example', '', '1800-000');
 INSERT INTO mfaapp.inwardtype VALUES ('TX1', NULL, 'Payout alert', '', 'R', 'P', '', '', '', '');
+
+-- Fresh statistics after each load, so that the planner, and with it the order of rows that tie in an ORDER BY,
+-- is the same on every run.
+ANALYZE;
