@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 using static Callingscreen;
@@ -27,7 +28,7 @@ namespace directpayout.Tests
             string[] laMessages = mpMessages("", " and Giving_branch = 'G01'", out string lcErrormessage);
             Assert.Equal("5", lcErrormessage);
             Assert.Equal(new[] {
-                "Dear 00001001, payout to HDFC Bank on 11-Dec-2026, DP IN300001 reason 12 (12). Help: 02222223333\n\nNotes CU01,S-AAA to HDFC Bank.\nNotes CU05,S-CCC to HDFC Bank.\nSettlement NSE01",
+                "Dear 00001001, payout to HDFC Bank on 11-Dec-2026, DP IN300001 reason 12 (12). Help: 02222223333\n\nNotes CU05,S-CCC to HDFC Bank.\nNotes CU01,S-AAA to HDFC Bank.\nSettlement NSE01",
                 "Dear 00001002, payout to SBI on 11-Dec-2026, DP IN300001 reason 12 (12). Help: 02222223333\n\nNotes CU03,S-AAA to SBI.\nDP ID : IN300001 11 11\nNotes CU02,S-BBB to SBI.\nSettlement NSE01",
                 "Payout alert" }, laMessages);
         }
@@ -36,8 +37,8 @@ namespace directpayout.Tests
         public void UsesTheBuiltInTextWhereTheTemplateHasNoTransactionText()
         {
             string[] laMessages = mpMessages("UPDATE mfaapp.Smstemplates SET TransactionSMSText = NULL;", " and Giving_branch = 'G01'", out string lcErrormessage);
-            Assert.Equal("Dear 00001001\nYour payout details\nDP ID : IN300001 12 12\n Notes : CU01,S-AAA Bank : HDFC Bank Depository : NSDLRI\n"
-                + " Notes : CU05,S-CCC Bank : HDFC Bank Depository : NSDLRI\nSettlement NSE01", laMessages[0]);
+            Assert.Equal("Dear 00001001\nYour payout details\nDP ID : IN300001 12 12\n Notes : CU05,S-CCC Bank : HDFC Bank Depository : NSDLRI\n"
+                + " Notes : CU01,S-AAA Bank : HDFC Bank Depository : NSDLRI\nSettlement NSE01", laMessages[0]);
         }
 
         [Fact]
@@ -71,6 +72,28 @@ namespace directpayout.Tests
             Assert.Equal("Please Select a Filter..", lcErrormessage);
             Assert.Null(mpMessages("DELETE FROM mfaapp.Firms;", " and Giving_branch = 'G01'", out lcErrormessage));
             Assert.Equal("Please define the setup first", lcErrormessage);
+            // A later call on the same session, with a new connection.
+            Ldcommon.ldclasslibrary loSession = Session("H000");
+            Assert.Null(new directpayout().CuspaSmsemail(1, "", loSession, mdTransactiondate));
+            loSession.gcConn = Session("H000").gcConn;
+            Assert.Null(new directpayout().CuspaSmsemail(1, "", loSession, mdTransactiondate));
+            Assert.Equal("Please Select a Filter..", loSession.gcErrormessage);
+        }
+
+        [Fact]
+        public void BuildsTheMessagesUnderANonEnglishCulture()
+        {
+            CultureInfo loCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                Assert.StartsWith("Dear 00001001, payout to HDFC Bank on ", mpMessages("", " and Giving_branch = 'G01'", out string lcErrormessage)[0]);
+                Assert.Equal("5", lcErrormessage);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = loCulture;
+            }
         }
     }
 }

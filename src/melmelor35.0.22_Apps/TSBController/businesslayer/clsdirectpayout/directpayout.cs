@@ -75,11 +75,11 @@ namespace directpayout
                                         }
                                         else
                                         {
-                                            lcBranchmultifilter = lcBranchmultifilter + ")";
                                             break;
                                         }
                                     }
                                 }
+                                lcBranchmultifilter = lcBranchmultifilter + ")";
                                 if (loLdcommon.gnFamilyfilter == 1 || loLdcommon.gnSubFamilyfilter == 1 || loLdcommon.gnDealerfilter == 1 || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1 || loLdcommon.gnCrossdealerfilter == 1)
                                 {
                                     tnLoop = 0;
@@ -129,11 +129,11 @@ namespace directpayout
                                             }
                                             else
                                             {
-                                                lcSubbranchmultifilter = lcSubbranchmultifilter + ")";
                                                 break;
                                             }
                                         }
                                     }
+                                    lcSubbranchmultifilter = lcSubbranchmultifilter + ")";
                                 }
 
                             }
@@ -175,7 +175,7 @@ namespace directpayout
                 }
 
                 lcSqlStatement = string.Empty;
-                lcSqlStatement = lcSqlStatement + " Select X.*, To_date('" + tdTransactiondate.ToString("dd-MMM-yyyy") + "') Transdate From ( ";
+                lcSqlStatement = lcSqlStatement + " Select X.*, To_date('" + tdTransactiondate.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture) + "') Transdate From ( ";
                 lcSqlStatement += " with sms as ( SELECT Dptransactions.Firm_number, Dptransactions.Trading_branch, Dptransactions.Dpid, Dptransactions.Beneficiary, Dptransactions.Netpayout, Dptransactions.Slnof_cusa, ";
                 lcSqlStatement += " Dptransactions.Cusa, Dptransactions.Netamount, Dptransactions.Txncode, Dptransactions.Dptransdate, Dptransactions.Dptransno, Dptransactions.Dptransline, ";
                 lcSqlStatement += " Dptransactions.Scripcode, Dptransactions.Referencenumber, Dptransactions.Pinverified,Dptransactions.Verificationstatus,Members.Clrmemcode,Members.Dealer_code ,case when group_code in ('D0000000819','D0000000820')  then 'RMS' else Dptransactions.Giving_branch end Giving_branch,Dptransactions.bankaccountno,Dptransactions.ifsc,";
@@ -374,7 +374,7 @@ namespace directpayout
                                         loDt.Rows[lnRow + 1]["TransactionSMSText"] = lcMessage.Replace('~', '&');
                                     }
                                     DateTime ldTransdate = Convert.ToDateTime(loRow["Transdate"]);
-                                    DateTime ldMessagedate = DateTime.ParseExact(ldTransdate.ToString("dd-MMM-yyyy"), "dd-MMM-yyyy", new CultureInfo("en-GB"));
+                                    DateTime ldMessagedate = DateTime.ParseExact(ldTransdate.ToString("dd-MMM-yyyy", new CultureInfo("en-GB")), "dd-MMM-yyyy", new CultureInfo("en-GB"));
                                     if (loDteditedmsg.Rows[0]["Headertext"].ToString().IndexOf("#COMPANY#") >= 0)
                                     {
                                         lcMessage = Convert.ToString(loDteditedmsg.Rows[0]["Headertext"]).Replace("#COMPANY#", Convert.ToString(loRow["Group_Company_Name"]).Trim());
@@ -398,7 +398,7 @@ namespace directpayout
                                     {
                                         if (lcMessage.IndexOf("#REASON") >= 0)
                                         {
-                                            if (lcMessage.IndexOf("#NOREASON#") != 0)
+                                            if (lcMessage.IndexOf("#NOREASON#") == -1)
                                             {
                                                 llShowreason = true;
                                             }
@@ -410,7 +410,7 @@ namespace directpayout
                                         lcMessage = mpReplacechars(lcMessage.Replace("#DPID#", Convert.ToString(loRow["Dpid"]).Trim()));
                                         if (lcMessage.IndexOf("#REASON#") >= 0)
                                         {
-                                            if (lcMessage.IndexOf("#NOREASON#") != 0)
+                                            if (lcMessage.IndexOf("#NOREASON#") == -1)
                                             {
                                                 lcMessage = mpReplacechars(lcMessage.Replace("#REASON#", Convert.ToString(loRow["deliveryreason"]).Trim()));
                                             }
@@ -495,7 +495,7 @@ namespace directpayout
             }
             finally
             {
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;
