@@ -604,6 +604,8 @@ namespace directpayout
 			}
 			finally
 			{
+				gcTrans?.Dispose();
+				olecmd?.Dispose();
 				loLdcommon.moDataadapter?.Dispose();
 				loLdcommon.moDataadapter = null;
 				loLdcommon.gcConn.Dispose();
