@@ -140,9 +140,10 @@ namespace Ldcommon
             }
             try
             {
-                OracleCommand loCommand = new OracleCommand(tcSql, gcConn);
+                using OracleCommand loCommand = new OracleCommand(tcSql, gcConn);
                 loCommand.BindByName = true;
                 loCommand.Parameters.AddRange(taParameters);
+                moDataadapter?.Dispose();
                 moDataadapter = new OracleDataAdapter(loCommand);
                 DataTable loTable = new DataTable();
                 moDataadapter.Fill(loTable);
