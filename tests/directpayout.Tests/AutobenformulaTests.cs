@@ -10,8 +10,8 @@ namespace directpayout.Tests
     {
         private static readonly DateTime mdTransactiondate = new DateTime(2026, 12, 11);
 
-        private static DataSet mpRun(Ldcommon.ldclasslibrary loSession, DateTime tdEffectivedate, int tnIgnoreamount, string tcBranchFilter, string tcXmlfile) =>
-            new directpayout().Autobenformula(1, 1, mdTransactiondate, tdEffectivedate, mdTransactiondate, tnIgnoreamount, "", "", 0, 0, 0, "", 0, tcBranchFilter, loSession, "", 0, "",
+        private static DataSet mpRun(Ldcommon.ldclasslibrary loSession, DateTime tdEffectivedate, int tnIgnoreamount, string tcBranchFilter, string tcXmlfile, string tcDematsettlementfilter = "") =>
+            new directpayout().Autobenformula(1, 1, mdTransactiondate, tdEffectivedate, mdTransactiondate, tnIgnoreamount, tcDematsettlementfilter, "", 0, 0, 0, "", 0, tcBranchFilter, loSession, "", 0, "",
                 new LdAddon.ldclasslibrary(), 0, 0, tcXmlfile, 0, 0, mdTransactiondate, 0, mdTransactiondate, 0, 0, 0, 0, mdTransactiondate, 0, 0, 0, 0, 0, 0, 0, 0);
 
         // The assigned quantity of each XML row, by scrip and stock variation.
@@ -32,6 +32,15 @@ namespace directpayout.Tests
                 .Select(loRow => loRow["scripname"] + " " + loRow["division"] + " " + loRow["pendingstockvariation"])));
             // AAA needs 25 shares: 10 and 10 fit whole, the third gets the 5 left, a whole lot of 5, the fourth gets none; BBB needs 18.
             Assert.Equal("AAA 10,AAA 10,AAA 5,AAA 0,BBB 10,BBB 8", mpAssigned(loResult));
+        }
+
+        // With a settlement filter, a demat settlement flagged N adds nothing to the need.
+        [Fact]
+        public void LeavesOutTheDematSettlementsFlaggedNo()
+        {
+            Loadsampledata("INSERT INTO dmatsett VALUES (7, '2026002', '0008', '0000', 'N', 'B01');");
+            DataSet loResult = mpRun(Session("H001"), mdTransactiondate, 0, "", Clearedstockxml(), "m.settno in ('2026001', '2026002')");
+            Assert.Equal("10,15,18", string.Join(",", loResult.Tables[1].Rows.Cast<DataRow>().OrderBy(loRow => loRow["scripname"] + " " + loRow["division"]).Select(loRow => loRow["pendingstockvariation"])));
         }
 
         // A sub-HO login sees the settlements of its sub-branches, and with a family filter the clients of its families, only.
