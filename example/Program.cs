@@ -45,7 +45,7 @@ Print(loAssigned?.Tables[0]);
 Print(loAssigned?.Tables[1]);
 
 // Autobenmarginformula: the margin-benefit stock the screen offers, assigned against the membership margin shortfall
-// (tnIgnoremaxlogic 1, tnMembernetMargin 1), then against the shares required (0).
+// (tnIgnoremaxlogic 1, tnMembernetMargin 1), then against the value of stock required (0).
 lcXmlfile = Marginbenefitxml();
 foreach (int tnIgnoremaxlogic in new[] { 1, 0 })
 {
