@@ -57,10 +57,10 @@ namespace directpayout
                     }
                     string lcBank = string.Empty;
                     string lcControlfilepath = string.Empty;
-                    string lcControlfilename = string.Empty;
+                    string lcSettdate = string.Empty;
                     int lnSettno = 0;
                     string lcSelstmtFormaincursor = string.Empty;
-                    DataTable loTEMP = null;
+                    DataTable loFiletable = null;
 
                     lcSelstmtFormaincursor = "SELECT dt1.*,br1.Branchname FROM (";
                     lcSelstmtFormaincursor = lcSelstmtFormaincursor + "SELECT  A.Actcode,Lname||Cast(A.Cldomen as varchar2(100)) as Acname,Actcodecity,Email,";
@@ -99,11 +99,11 @@ namespace directpayout
                         return null;
                     }
                     lcSelstmtFormaincursor = string.Empty;
-                    loTEMP = new DataTable();
+                    loFiletable = new DataTable();
                     lcSelstmtFormaincursor = "SELECT SYSDATE FROM SYS.DUAL ";
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSelstmtFormaincursor, loLdcommon.gcConn);
-                    int lnretval = loLdcommon.moDataadapter.Fill(loTEMP);
-                    loTEMP.Columns.Add("FILENAME");
+                    loLdcommon.moDataadapter.Fill(loFiletable);
+                    loFiletable.Columns.Add("FILENAME");
 
                     int lnRanges = loCsrformain.Rows.Count;
                     int lnCount = 0;
@@ -112,7 +112,7 @@ namespace directpayout
                     {
                         if (Convert.ToString(loCsrformain.Rows[lnInd]["BRANCHCODE"]).Trim().Equals("BNC"))
                         {
-                            if ((lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"])) || (lcControlfilename != Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"])) || (lnSettno != Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"])) || !lcFilename.StartsWith(lcDefaultFolder + "IMPSSET"))
+                            if ((lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"])) || (lcSettdate != Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"])) || (lnSettno != Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"])) || !lcFilename.StartsWith(lcDefaultFolder + "IMPSSET"))
                             {
                                 #region for branch
                                 if (oFile != null)
@@ -120,22 +120,22 @@ namespace directpayout
                                     oFile.Close();
                                     if (!string.IsNullOrEmpty(lcFilename) && !string.IsNullOrWhiteSpace(lcFilename))
                                     {
-                                        string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcFilename).Length), File.GetLastWriteTime(lcFilename), 0, 0);
+                                        loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcSettdate, lnSettno, lnRanges, lnCount, new FileInfo(lcFilename).Length, File.GetLastWriteTime(lcFilename), 0, 0);
                                     }
                                     lnCount = 0; //since new file is opened
                                 }
                                 //new file - difference is bank 
-                                // or control file name or settno
+                                // or settlement date or settno
                                 lcBank = Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]);
-                                lcControlfilename = Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"]);
+                                lcSettdate = Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"]);
                                 lnSettno = Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"]);
                                 lcFilename = lcDefaultFolder + @"IMPSSET" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTTYPE"]) + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]) + ".txt";
                                 oFile = new StreamWriter(lcFilename);
                                 //HEADER
                                 oFile.WriteLine("D|NEFT|" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTTYPE"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["RELEASEDATETIME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["CURNAME"]));
-                                DataRow loFileRow = loTEMP.NewRow();
+                                DataRow loFileRow = loFiletable.NewRow();
                                 loFileRow["FILENAME"] = lcFilename;
-                                loTEMP.Rows.Add(loFileRow);
+                                loFiletable.Rows.Add(loFileRow);
                             }
                             //transaction
                             oFile.WriteLine("T|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODE"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACNAME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODECITY"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACCNUM"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["NETAMT"]));
@@ -152,7 +152,7 @@ namespace directpayout
                                     oFile.Close();
                                     if (!string.IsNullOrEmpty(lcNeftfilepath) && !string.IsNullOrWhiteSpace(lcNeftfilepath))
                                     {
-                                        string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcNeftfilepath).Length), File.GetLastWriteTime(lcNeftfilepath), 0, 0);
+                                        loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcSettdate, lnSettno, lnRanges, lnCount, new FileInfo(lcNeftfilepath).Length, File.GetLastWriteTime(lcNeftfilepath), 0, 0);
                                     }
                                 }
                                 if (oControlfile != null)
@@ -160,21 +160,21 @@ namespace directpayout
                                     oControlfile.Close();
                                     if (!string.IsNullOrEmpty(lcControlfilepath) && !string.IsNullOrWhiteSpace(lcControlfilepath))
                                     {
-                                        string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcControlfilepath).Length), File.GetLastWriteTime(lcControlfilepath), 0, 0);
+                                        loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcSettdate, lnSettno, lnRanges, lnCount, new FileInfo(lcControlfilepath).Length, File.GetLastWriteTime(lcControlfilepath), 0, 0);
                                     }
                                 }
                                 lnCount = 0; //since new files are opened
                                 lcNeftfilepath = lcDefaultFolder + @"CONIMPSSET" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim().PadLeft(4, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]).PadLeft(7, '0').Substring(4, 3) + "NEF.txt";
                                 oFile = new StreamWriter(lcNeftfilepath);
-                                DataRow loFileRow = loTEMP.NewRow();
+                                DataRow loFileRow = loFiletable.NewRow();
                                 loFileRow["FILENAME"] = lcNeftfilepath;
-                                loTEMP.Rows.Add(loFileRow);
+                                loFiletable.Rows.Add(loFileRow);
 
                                 lcControlfilepath = lcDefaultFolder + @"CONIMPSSET" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim().PadLeft(4, '0') + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]).PadLeft(7, '0').Substring(4, 3) + ".txt";
                                 oControlfile = new StreamWriter(lcControlfilepath);
-                                loFileRow = loTEMP.NewRow();
+                                loFileRow = loFiletable.NewRow();
                                 loFileRow["FILENAME"] = lcControlfilepath;
-                                loTEMP.Rows.Add(loFileRow);
+                                loFiletable.Rows.Add(loFileRow);
 
                                 lcBank = Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]);
                                 #endregion
@@ -191,7 +191,7 @@ namespace directpayout
                         }
                         else
                         {
-                            if ((lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"])) || (lcControlfilename != Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"])) || (lnSettno != Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"])))
+                            if ((lcBank != Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"])) || (lcSettdate != Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"])) || (lnSettno != Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"])))
                             {
                                 #region Neft
                                 if (oFile != null)
@@ -199,22 +199,22 @@ namespace directpayout
                                     oFile.Close();
                                     if (!string.IsNullOrEmpty(lcFilename) && !string.IsNullOrWhiteSpace(lcFilename))
                                     {
-                                        string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcFilename).Length), File.GetLastWriteTime(lcFilename), 0, 0);
+                                        loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcSettdate, lnSettno, lnRanges, lnCount, new FileInfo(lcFilename).Length, File.GetLastWriteTime(lcFilename), 0, 0);
                                     }
                                     lnCount = 0; //since new file is opened
                                 }
                                 //new file - difference is bank 
-                                // or control file name or settno
+                                // or settlement date or settno
                                 lcBank = Convert.ToString(loCsrformain.Rows[lnInd]["SALESBRANCHCODE"]);
-                                lcControlfilename = Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"]);
+                                lcSettdate = Convert.ToString(loCsrformain.Rows[lnInd]["SETTDATE"]);
                                 lnSettno = Convert.ToInt32(loCsrformain.Rows[lnInd]["SETTNO"]);
                                 lcFilename = lcDefaultFolder + @"NEF" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTTYPE"]) + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]) + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]) + loLdcommon.gcUserid.Trim() + "_" + System.DateTime.Now.ToString("ddMMyyyyHHmmss") + ".txt";
                                 oFile = new StreamWriter(lcFilename);
                                 //HEADER
                                 oFile.WriteLine("H|" + Convert.ToString(loCsrformain.Rows[lnInd]["BANKNAME"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTTYPE"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["SETTNO"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["RELEASEDATETIME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["CURNAME"]));
-                                DataRow loFileRow = loTEMP.NewRow();
+                                DataRow loFileRow = loFiletable.NewRow();
                                 loFileRow["FILENAME"] = lcFilename;
-                                loTEMP.Rows.Add(loFileRow);
+                                loFiletable.Rows.Add(loFileRow);
                             }
                             //transaction
                             oFile.WriteLine("T|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODE"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACNAME"]) + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACTCODECITY"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["ACCNUM"]).Trim() + "|" + Convert.ToString(loCsrformain.Rows[lnInd]["NETAMT"]));
@@ -227,11 +227,11 @@ namespace directpayout
                         oFile.Close();
                         if (!string.IsNullOrEmpty(lcFilename) && !string.IsNullOrWhiteSpace(lcFilename))
                         {
-                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcFilename).Length), File.GetLastWriteTime(lcFilename), 0, 0);
+                            loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcFilename, lcBank, lcSettdate, lnSettno, lnRanges, lnCount, new FileInfo(lcFilename).Length, File.GetLastWriteTime(lcFilename), 0, 0);
                         }
                         if (!string.IsNullOrEmpty(lcNeftfilepath) && !string.IsNullOrWhiteSpace(lcNeftfilepath))
                         {
-                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcNeftfilepath).Length), File.GetLastWriteTime(lcNeftfilepath), 0, 0);
+                            loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcNeftfilepath, lcBank, lcSettdate, lnSettno, lnRanges, lnCount, new FileInfo(lcNeftfilepath).Length, File.GetLastWriteTime(lcNeftfilepath), 0, 0);
                         }
                     }
                     if (oControlfile != null)
@@ -239,7 +239,7 @@ namespace directpayout
                         oControlfile.Close();
                         if (!string.IsNullOrEmpty(lcControlfilepath) && !string.IsNullOrWhiteSpace(lcControlfilepath))
                         {
-                            string lcResult = loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcControlfilename, lnSettno, lnRanges, lnCount, (long)(new FileInfo(lcControlfilepath).Length), File.GetLastWriteTime(lcControlfilepath), 0, 0);
+                            loLdcommon.setUserImportFilesstat(System.DateTime.Now, "Export", lcControlfilepath, lcBank, lcSettdate, lnSettno, lnRanges, lnCount, new FileInfo(lcControlfilepath).Length, File.GetLastWriteTime(lcControlfilepath), 0, 0);
                         }
                     }
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -263,20 +263,20 @@ namespace directpayout
                         oControlfile = null;
                     }
                     lcSelstmtFormaincursor = null;
-                    return loTEMP;
+                    return loFiletable;
                 }
 
                 catch (Exception loError)
                 {
-                    int lcLineno = 0;
+                    int lnLineno = 0;
                     if (System.Text.RegularExpressions.Regex.IsMatch(loError.StackTrace, "line\\ (\\d+)"))
                     {
                         if (System.Text.RegularExpressions.Regex.Match(loError.StackTrace, @"line\ (\d+)").Index > 0)
                         {
-                            lcLineno = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(loError.StackTrace, @"line\ (\d+)").Groups[1].Value);
+                            lnLineno = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(loError.StackTrace, @"line\ (\d+)").Groups[1].Value);
                         }
                     }
-                    loLdcommon.gcErrormessage = "Oops, Something went wrong..." + loError.Message + System.Environment.NewLine + "EROTP: " + System.Reflection.MethodBase.GetCurrentMethod().Name + " (Line no:" + lcLineno.ToString();
+                    loLdcommon.gcErrormessage = "Oops, Something went wrong..." + loError.Message + System.Environment.NewLine + "EROTP: " + System.Reflection.MethodBase.GetCurrentMethod().Name + " (Line no:" + lnLineno.ToString();
                     if (oFile != null)
                     {
                         oFile.Close();
