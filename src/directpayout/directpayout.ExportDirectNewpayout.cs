@@ -49,8 +49,8 @@ namespace directpayout
                     }
                 }
 
-                string toFilepath00 = string.Empty;
-                string lcFlname = string.Empty, lcLastscripname = string.Empty;
+                string lcFilepath = string.Empty;
+                string lcLastsymbol = string.Empty, lcLastscripname = string.Empty;
                 int lnLastoption = 0;
                 lcSql = string.Empty;
                 lcSql += ControlChars.NewLine + " SELECT T030.SCRIPKEY,T030.XPIE, ";
@@ -120,38 +120,37 @@ namespace directpayout
 
                 lcSql = string.Empty;
 
-                DataTable loFiletable00 = new DataTable();
+                DataTable loFiletable = new DataTable();
 
-                loFiletable00.Columns.Add("FILEPATH");
+                loFiletable.Columns.Add("FILEPATH");
                 int lnTotrows = loTable.Rows.Count;
                 int lnInrows = 0;
-                string lcHoldbeneficiary = string.Empty;
-                double ln0nestingsum = 0;
+                string lcCefilepath = string.Empty;
+                double lnOpenneth = 0;
 
 
                 for (int row = 0; row <= loTable.Rows.Count - 1; row++)
                 {
                     if (Convert.ToString(loTable.Rows[row]["OPTIONTYPE"]).Trim().Equals("XX"))
                     {
-                        if (lcLastscripname != Convert.ToString(loTable.Rows[row]["SCRIPKEY"]) || (lcFlname != Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]) || lnLastoption != Convert.ToInt32(loTable.Rows[row]["XPIE"])))
+                        if (lcLastscripname != Convert.ToString(loTable.Rows[row]["SCRIPKEY"]) || (lcLastsymbol != Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]) || lnLastoption != Convert.ToInt32(loTable.Rows[row]["XPIE"])))
                         {
                             if (loSw != null)
                             {
                                 loSw.Close();
-                                if (!string.IsNullOrEmpty(toFilepath00))
+                                if (!string.IsNullOrEmpty(lcFilepath))
                                 {
-                                    var lcRes = loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", toFilepath00, lcLastscripname, lcFlname, lnLastoption, lnTotrows, lnInrows, new FileInfo(toFilepath00).Length, File.GetLastWriteTime(toFilepath00), 0, ln0nestingsum);
+                                    loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", lcFilepath, lcLastscripname, lcLastsymbol, lnLastoption, lnTotrows, lnInrows, new FileInfo(lcFilepath).Length, File.GetLastWriteTime(lcFilepath), 0, lnOpenneth);
                                 }
                                 lnInrows = 0;
                             }
 
                             lcLastscripname = Convert.ToString(loTable.Rows[row]["SCRIPKEY"]);
-                            lcFlname = Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]);
+                            lcLastsymbol = Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]);
                             lnLastoption = Convert.ToInt32(loTable.Rows[row]["XPIE"]);
-                            ln0nestingsum = Convert.ToDouble(loTable.Rows[row]["OPEN_NETH"]);
+                            lnOpenneth = Convert.ToDouble(loTable.Rows[row]["OPEN_NETH"]);
                             var loTransaction = loLdcommon.gcConn.BeginTransaction();
                             cmd.Transaction = loTransaction;
-                            OracleParameter loParam = new OracleParameter("", OracleDbType.Char);
 
                             lcSql = "INSERT INTO BL_EXPORTFILELOG ";
                             lcSql += ControlChars.NewLine + "(EXPORTSEQ, FIRMNUMBER, CREATEDATETIME, CREATEBY, TRANSACTIONDATE, TYPE, SCRIPKEY, FILENAME, ";
@@ -180,17 +179,16 @@ namespace directpayout
                             loLdcommon.moDataadapter.SelectCommand.Parameters.Add("FIRMNUMBER", OracleDbType.Varchar2).Value = loLdcommon.gcFirmnumber;
                             loLdcommon.moDataadapter.Fill(loPrevtable);
 
-                            string lcExpsq = string.Empty;
-                            lcExpsq = Convert.ToString(loPrevtable.Rows[0]["EXPORTSEQ"]).PadLeft(2, '0');
+                            string lcExportseq = Convert.ToString(loPrevtable.Rows[0]["EXPORTSEQ"]).PadLeft(2, '0');
 
-                            toFilepath00 = lcPath + "\\" + Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]) + "_" + Convert.ToString(loTable.Rows[row]["XPIE"]) + "_" + lcExpsq;
-                            loSw = new StreamWriter(toFilepath00);
+                            lcFilepath = lcPath + "\\" + Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]) + "_" + Convert.ToString(loTable.Rows[row]["XPIE"]) + "_" + lcExportseq;
+                            loSw = new StreamWriter(lcFilepath);
                             loPrevtable?.Dispose();
                             loPrevtable = null;
 
-                            DataRow loDatarow00 = loFiletable00.NewRow();
-                            loDatarow00["FILEPATH"] = toFilepath00;
-                            loFiletable00.Rows.Add(loDatarow00);
+                            DataRow loFileRow = loFiletable.NewRow();
+                            loFileRow["FILEPATH"] = lcFilepath;
+                            loFiletable.Rows.Add(loFileRow);
                         }
 
                         if (!(string.IsNullOrEmpty(Convert.ToString(loTable.Rows[row]["DPINSTRTYPE"]).Trim())))
@@ -206,17 +204,16 @@ namespace directpayout
                             if (loSw != null)
                             {
                                 loSw.Close();
-                                if (!string.IsNullOrEmpty(lcHoldbeneficiary))
+                                if (!string.IsNullOrEmpty(lcCefilepath))
                                 {
-                                    var lcRes = loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", lcHoldbeneficiary, lcLastscripname, lcFlname, lnLastoption, lnTotrows, lnInrows, new FileInfo(lcHoldbeneficiary).Length, File.GetLastWriteTime(lcHoldbeneficiary), 0, ln0nestingsum);
+                                    loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", lcCefilepath, lcLastscripname, lcLastsymbol, lnLastoption, lnTotrows, lnInrows, new FileInfo(lcCefilepath).Length, File.GetLastWriteTime(lcCefilepath), 0, lnOpenneth);
                                 }
                                 lnInrows = 0;
                             }
                             lcLastscripname = Convert.ToString(loTable.Rows[row]["SCRIPKEY"]);
-                            ln0nestingsum = Convert.ToDouble(loTable.Rows[row]["OPEN_NETH"]);
+                            lnOpenneth = Convert.ToDouble(loTable.Rows[row]["OPEN_NETH"]);
                             var loTransaction = loLdcommon.gcConn.BeginTransaction();
                             cmd.Transaction = loTransaction;
-                            OracleParameter loParam = new OracleParameter("", OracleDbType.Char);
 
                             lcSql = "INSERT INTO BL_EXPORTFILELOG ";
                             lcSql += ControlChars.NewLine + "(EXPORTSEQ, FIRMNUMBER, CREATEDATETIME, CREATEBY, TRANSACTIONDATE, TYPE, SCRIPKEY, FILENAME, ";
@@ -246,15 +243,14 @@ namespace directpayout
                             loLdcommon.moDataadapter.SelectCommand.Parameters.Add("FIRMNUMBER", OracleDbType.Varchar2).Value = loLdcommon.gcFirmnumber;
                             loLdcommon.moDataadapter.Fill(loPrevtable);
 
-                            string lcExpsq = string.Empty;
-                            lcExpsq = Convert.ToString(loPrevtable.Rows[0]["EXPORTSEQ"]).PadLeft(3, '0');
+                            string lcExportseq = Convert.ToString(loPrevtable.Rows[0]["EXPORTSEQ"]).PadLeft(3, '0');
 
-                            lcHoldbeneficiary = lcPath + "\\" + Convert.ToString(loTable.Rows[row]["SCRIPKEY"]).Trim().PadLeft(4, '0') + "_" + Convert.ToString(loTable.Rows[row]["XPIE"]) + "_" + lcExpsq;
-                            loSw = new StreamWriter(lcHoldbeneficiary);
+                            lcCefilepath = lcPath + "\\" + Convert.ToString(loTable.Rows[row]["SCRIPKEY"]).Trim().PadLeft(4, '0') + "_" + Convert.ToString(loTable.Rows[row]["XPIE"]) + "_" + lcExportseq;
+                            loSw = new StreamWriter(lcCefilepath);
 
-                            DataRow loDatarow00 = loFiletable00.NewRow();
-                            loDatarow00["FILEPATH"] = lcHoldbeneficiary;
-                            loFiletable00.Rows.Add(loDatarow00);
+                            DataRow loFileRow = loFiletable.NewRow();
+                            loFileRow["FILEPATH"] = lcCefilepath;
+                            loFiletable.Rows.Add(loFileRow);
                         }
 
                         if (!(string.IsNullOrEmpty(Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]).Trim())))
@@ -265,26 +261,26 @@ namespace directpayout
                     }
                     else
                     {
-                        if (lcLastscripname != Convert.ToString(loTable.Rows[row]["SCRIPKEY"]) || (lcFlname != Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]) || lnLastoption != Convert.ToInt32(loTable.Rows[row]["XPIE"])))
+                        if (lcLastscripname != Convert.ToString(loTable.Rows[row]["SCRIPKEY"]) || (lcLastsymbol != Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]) || lnLastoption != Convert.ToInt32(loTable.Rows[row]["XPIE"])))
                         {
                             if (loSw != null)
                             {
                                 loSw.Close();
-                                if (!string.IsNullOrEmpty(toFilepath00))
+                                if (!string.IsNullOrEmpty(lcFilepath))
                                 {
-                                    var lcRes = loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", toFilepath00, lcLastscripname, lcFlname, lnLastoption, lnTotrows, lnInrows, new FileInfo(toFilepath00).Length, File.GetLastWriteTime(toFilepath00), 0, 0);
+                                    loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", lcFilepath, lcLastscripname, lcLastsymbol, lnLastoption, lnTotrows, lnInrows, new FileInfo(lcFilepath).Length, File.GetLastWriteTime(lcFilepath), 0, 0);
                                 }
                                 lnInrows = 0;
                             }
                             lcLastscripname = Convert.ToString(loTable.Rows[row]["SCRIPKEY"]);
-                            lcFlname = Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]);
+                            lcLastsymbol = Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]);
                             lnLastoption = Convert.ToInt32(loTable.Rows[row]["XPIE"]);
-                            toFilepath00 = lcPath + "\\" + Convert.ToString(loTable.Rows[row]["ISIN"]) + Convert.ToString(loTable.Rows[row]["XPIE"]) + Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]) + loLdcommon.gcUserid.Trim() + "_" + DateTime.Now.ToString("ddMMyyyy") + "_INTRADAYNEXTITM";
-                            loSw = new StreamWriter(toFilepath00);
+                            lcFilepath = lcPath + "\\" + Convert.ToString(loTable.Rows[row]["ISIN"]) + Convert.ToString(loTable.Rows[row]["XPIE"]) + Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]) + loLdcommon.gcUserid.Trim() + "_" + DateTime.Now.ToString("ddMMyyyy") + "_INTRADAYNEXTITM";
+                            loSw = new StreamWriter(lcFilepath);
                             loSw.WriteLine("~ExchangeCode~Security/ContractId(ISIN)/UPSI/CharityName/ESIC/PPF/ScripName~TransactionName~NebalAccountNo(If Applicable)~" + Convert.ToString(loTable.Rows[row]["SECURITYSYMBOL"]).Trim() + "~" + Convert.ToString(loTable.Rows[row]["ISIN"]).Trim() + "~" + Convert.ToString(loTable.Rows[row]["XPIE"]) + "~" + Convert.ToString(loTable.Rows[row]["COMBOMONTH"]) + "~" + Convert.ToString(loTable.Rows[row]["D4STRIKEPRICE"]));
-                            DataRow loDatarow00 = loFiletable00.NewRow();
-                            loDatarow00["FILEPATH"] = toFilepath00;
-                            loFiletable00.Rows.Add(loDatarow00);
+                            DataRow loFileRow = loFiletable.NewRow();
+                            loFileRow["FILEPATH"] = lcFilepath;
+                            loFiletable.Rows.Add(loFileRow);
                         }
                         loSw.WriteLine(Convert.ToString(loTable.Rows[row]["XPIE"]) + "~" + Convert.ToString(loTable.Rows[row]["EXCHCD"]) + "~" + Convert.ToString(loTable.Rows[row]["ISIN"]).Trim() + "~" + Convert.ToString(loTable.Rows[row]["SECCODE"]).Trim() + "~" + Convert.ToString(loTable.Rows[row]["EXPIRYDATE10"]));
                         lnInrows++;
@@ -293,13 +289,13 @@ namespace directpayout
                 if (loSw != null)
                 {
                     loSw.Close();
-                    if (!string.IsNullOrEmpty(toFilepath00))
+                    if (!string.IsNullOrEmpty(lcFilepath))
                     {
-                        var lcRes = loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", toFilepath00, lcLastscripname, lcFlname, lnLastoption, lnTotrows, lnInrows, new FileInfo(toFilepath00).Length, File.GetLastWriteTime(toFilepath00), 0, ln0nestingsum);
+                        loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", lcFilepath, lcLastscripname, lcLastsymbol, lnLastoption, lnTotrows, lnInrows, new FileInfo(lcFilepath).Length, File.GetLastWriteTime(lcFilepath), 0, lnOpenneth);
                     }
-                    if (!string.IsNullOrEmpty(lcHoldbeneficiary))
+                    if (!string.IsNullOrEmpty(lcCefilepath))
                     {
-                        var lcRes = loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", lcHoldbeneficiary, lcLastscripname, lcFlname, lnLastoption, lnTotrows, lnInrows, new FileInfo(lcHoldbeneficiary).Length, File.GetLastWriteTime(lcHoldbeneficiary), 0, ln0nestingsum);
+                        loLdcommon.setUserImportFilesstat(DateTime.Now, "Export", lcCefilepath, lcLastscripname, lcLastsymbol, lnLastoption, lnTotrows, lnInrows, new FileInfo(lcCefilepath).Length, File.GetLastWriteTime(lcCefilepath), 0, lnOpenneth);
                     }
                 }
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -314,7 +310,7 @@ namespace directpayout
                 lcSql = null;
                 cmd?.Dispose();
                 cmd = null;
-                return loFiletable00;
+                return loFiletable;
             }
             catch (Exception ex)
             {
