@@ -23,7 +23,7 @@ namespace directpayout
 					{
 						if (!Environment.Is64BitProcess)
 						{
-							loLdcommon.gcErrormessage = Convert.ToString(ldmessage.InvalidOperatingsystemorProgramsetting);
+							loLdcommon.gcErrormessage = ldmessage.InvalidOperatingsystemorProgramsetting;
 							if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
 							{
 								loLdcommon.gcConn.Close();
@@ -33,7 +33,7 @@ namespace directpayout
 					}
 				if (loLdcommon.gcConn.State != ConnectionState.Open)
 				{
-					loLdcommon.gcErrormessage = Convert.ToString(ldmessage.OpenConnectionfailed);
+					loLdcommon.gcErrormessage = ldmessage.OpenConnectionfailed;
 					return null;
 				}
 				DataTable loDatatable = new DataTable(); 
@@ -56,7 +56,7 @@ namespace directpayout
 						}
 					if (loDtmaster.Rows.Count == 0)
 					{
-						loLdcommon.gcErrormessage = Convert.ToString(ldmessage.NoSettlementMasterFoundforthegivenFilters);
+						loLdcommon.gcErrormessage = ldmessage.NoSettlementMasterFoundforthegivenFilters;
 						if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
 						{
 							loLdcommon.gcConn.Close();
@@ -65,7 +65,7 @@ namespace directpayout
 					}
 					if(tdEffectivedate>tdFinupto)
 					{
-						loLdcommon.gcErrormessage = Convert.ToString(ldmessage.EffectivedateshouldbelessthanorequaltoFinupto);
+						loLdcommon.gcErrormessage = ldmessage.EffectivedateshouldbelessthanorequaltoFinupto;
 						if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
 						{
 							loLdcommon.gcConn.Close();
@@ -84,7 +84,7 @@ namespace directpayout
 					}
 					if(tdFinupto.Date < Convert.ToDateTime(loSetup.Rows[0]["startdt"]) || tdFinupto.Date > Convert.ToDateTime(loSetup.Rows[0]["enddt"]))
 					{
-						loLdcommon.gcErrormessage = Convert.ToString(ldmessage.FinuptoDateispreviousfinancialyear);
+						loLdcommon.gcErrormessage = ldmessage.FinuptoDateispreviousfinancialyear;
 						if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
 						{
 							loLdcommon.gcConn.Close();
@@ -93,7 +93,7 @@ namespace directpayout
 					}
 					if (tnIgnoreamount < 0)
 					{
-						loLdcommon.gcErrormessage = Convert.ToString(ldmessage.IgnoreAmountCannotbeNegative);
+						loLdcommon.gcErrormessage = ldmessage.IgnoreAmountCannotbeNegative;
 						if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
 						{
 							loLdcommon.gcConn.Close();
@@ -102,7 +102,7 @@ namespace directpayout
 					}
 					if (tnIgnorePoaamount < 0)
 					{
-						loLdcommon.gcErrormessage = Convert.ToString(ldmessage.IgnorepoaamountnegativenotAllowed);
+						loLdcommon.gcErrormessage = ldmessage.IgnorepoaamountnegativenotAllowed;
 						if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
 						{
 							loLdcommon.gcConn.Close();
@@ -127,7 +127,7 @@ namespace directpayout
 						loDatatable?.Dispose(); loDatatable = null; loDtmaster?.Dispose(); loDtmaster = null; loSetup?.Dispose(); loSetup = null; return null; 
 					}
 					DataTable loClearedstock = new DataTable();
-					XmlReadMode lnMode =loClearedstock.ReadXml(tcXmlFile);
+					loClearedstock.ReadXml(tcXmlFile);
 
 					for (int lnLoopcounter = 0; lnLoopcounter <= loClearedstock.Rows.Count - 1; lnLoopcounter++)
 					{
@@ -151,7 +151,7 @@ namespace directpayout
 					DataTable lodt=new DataTable();
 					lcSqlcommand = "select completeenddt from settlemast where companyid=" + Convert.ToString(lnCompanyid) + " and  setttypegroup like 'L%'";
 					loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlcommand, loLdcommon.gcConn);
-					int lnResult = loLdcommon.moDataadapter.Fill(lodt);
+					loLdcommon.moDataadapter.Fill(lodt);
 					
 					if (!string.IsNullOrEmpty(Convert.ToString(loSetup.Rows[0]["settfinupto"]).Trim()))
 					{
@@ -184,7 +184,7 @@ namespace directpayout
 						{
                         if (loLdcommon.gnSubho == 1)
 						{
-							int lnLoop=1;
+							int lnLoop=0;
 							lcGensetfilter = "1=2";
 							lcGencompledgfilter = "1=2";
 							lcGenpending = "1=2";
@@ -192,7 +192,6 @@ namespace directpayout
 							lcLocked = "1=2";
 							lcCompletelock = "1=2";
 							lcPendinglock = "1=2";
-							lnLoop = 0;
 							for (; lnLoop <= loLdcommon.gaSubbranchho.Length - 1; lnLoop++)
 							{
 								lcGensetfilter = lcGensetfilter + " or k.branchcode='" + loLdcommon.gaSubbranchho[lnLoop] + "'";
@@ -204,25 +203,8 @@ namespace directpayout
 								lcPendinglock = lcPendinglock + " or  t.branchcode='" + loLdcommon.gaSubbranchho[lnLoop] + "'";
 								if (lnLoop + 1 <= loLdcommon.gaSubbranchho.Length - 1)
 								{
-									if (loLdcommon.gaSubbranchho[lnLoop + 1].Trim() != string.Empty)
+									if (loLdcommon.gaSubbranchho[lnLoop + 1].Trim() == string.Empty)
 									{
-										lcGensetfilter = lcGensetfilter + "";
-										lcGencompledgfilter = lcGencompledgfilter + "";
-										lcGenpending = lcGenpending + "";
-										lcPending = lcPending + "";
-										lcLocked = lcLocked + "";
-										lcCompletelock = lcCompletelock + "";
-										lcPendinglock = lcPendinglock + "";
-									}
-									else
-									{
-										lcGensetfilter = lcGensetfilter + "";
-										lcGencompledgfilter = lcGencompledgfilter + "";
-										lcGenpending = lcGenpending + "";
-										lcPending = lcPending + "";
-										lcLocked = lcLocked + "";
-										lcCompletelock = lcCompletelock + "";
-										lcPendinglock = lcPendinglock + "";
 										break;
 									}
 								}
@@ -231,7 +213,6 @@ namespace directpayout
 							{
 								lnLoop = 0;
 								lcWherecondition = lcWherecondition + " and (1=2";
-								lnLoop = 0;
 								for (; lnLoop <= loLdcommon.gaSubbranchcode.Length - 1; lnLoop++)
 								{
 									if (loLdcommon.gnFamilyfilter == 1)
@@ -271,13 +252,8 @@ namespace directpayout
 									}
 									if (lnLoop + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
 									{
-										if (loLdcommon.gaSubbranchcode[lnLoop + 1].Trim() != string.Empty)
+										if (loLdcommon.gaSubbranchcode[lnLoop + 1].Trim() == string.Empty)
 										{
-											lcWherecondition = lcWherecondition + "";
-										}
-										else
-										{
-											lcWherecondition = lcWherecondition + "";
 											break;
 										}
 									}
@@ -316,7 +292,7 @@ namespace directpayout
 									" and a.lbillno = l.lbillno  " + 
 									" and a.boid = l.boid and a.scripcode = l.scripcode " +									
 									" and l.TradeTransfertype is null and l.cufromqty <= l.balquantity " +
-									" and c.lbillstatus='C' and a.transactiondt<= '" + Convert.ToString( tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss")) + "' and a.filler8='Y' " +
+									" and c.lbillstatus='C' and a.transactiondt<= '" + tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss") + "' and a.filler8='Y' " +
 									(tcDematdetails=="" ?" and a.iscorrection='N' " :"") +
 									 " and a.tnoofdays >0 and (case when d.firmtype = 'I'   then   '1'    when  d.firmtype = 'W' then '1'  when  d.firmtype = 'F'  then   '2'  when  d.firmtype = 'H'   then    '4'  when  d.firmtype = 'J'   then   '4'  when  d.firmtype in ('A','B','C','D','P','Q','N') then '3'  else '' end)=" + "" +tnAngleselection + " and a.firmnumber > 0" +
 									" and ( a.lbillno not in (select lbillno from clrdepmap p where  a.firmnumber =  p.firmnumber and p.applfor = 'L' and p.filler4='O') " +
@@ -328,8 +304,8 @@ namespace directpayout
 									" select distinct a.companyid companycode,a.division,a.booktype,a.scripcode,max(a.scripname) scripname," + 
 									" max(a.isinno) isinno,1 clienttype,sum(stockvariation) pendingstockvariation,round(sum(pendingtotaltrdqty+stockvariation),0) pendingtotaltrdqty ,0 fotoclosingqty,0 fotochgclosingqty" +
 									" from dmatsett m,ncnstclr a,clientmaster d " + 
-									" where a.settlementno=m.settno and a.settlementtype = m.setttype and a.companyid = m.companyid and stockvariation > 0 and m.filler1 = 'Y' and  a.transactiondt > '" + Convert.ToString( tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss")) + "' and " +
-									" a.transactiondt <='" + Convert.ToString(tdEffectivedate.ToString("dd-MMM-yyyy HH:mm:ss")) + "' " + lcBranchfilter + "  and a.setttype like 'L%' " +
+									" where a.settlementno=m.settno and a.settlementtype = m.setttype and a.companyid = m.companyid and stockvariation > 0 and m.filler1 = 'Y' and  a.transactiondt > '" + tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss") + "' and " +
+									" a.transactiondt <='" + tdEffectivedate.ToString("dd-MMM-yyyy HH:mm:ss") + "' " + lcBranchfilter + "  and a.setttype like 'L%' " +
 									" and a.firmnumber = d.firmnumber and a.boid = d.boid " +
 									(tcDematsettlementfilter.Replace("companycode","a.companyid") ==""?" and 1=2 " :
 									" and "+tcDematsettlementfilter.Replace("companycode","a.companyid")+"" ) +" and a.iscorrection='N' and a.companyid= " + lnCompanyid + "  " +
@@ -340,14 +316,14 @@ namespace directpayout
 									" sum(stockvariation) pendingstockvariation,round(sum(pendingtotaltrdqty+stockvariation),0) pendingtotaltrdqty ,0 fotoclosingqty,0 fotochgclosingqty" +
 									" from settlemast k,dmatsett m,ncnstclr a,(select iscorrection,lbillno," +
 									" (select max(p.filler3) from tax p where p.companyid=" + lnCompanyid +" and p.lbillno =l.lbillno and  p.taxname  = 'SEBI') filler3" +
-									" from ledgerbilldetail l where  l.instype<>'EIN' and l.cufromqty <= l.cutoqty and cuorgqty<cutoqty and nvl(l.correctiontype,'D') <>'NI' and transactiondt<='" + Convert.ToString(tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss")) + "' " +
+									" from ledgerbilldetail l where  l.instype<>'EIN' and l.cufromqty <= l.cutoqty and cuorgqty<cutoqty and nvl(l.correctiontype,'D') <>'NI' and transactiondt<='" + tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss") + "' " +
 									" and (" + lcGencompledgfilter.Replace("m.", "l.") + ") group by iscorrection,lbillno) b, ledgerbillgen c,clientmaster d " +
 									" where k.setttypegroup like 'L%' and a.settlementno = m.settno and a.settlementtype = m.setttype and a.companyid = m.companyid " + 
 									" and ((stockvariation > 0 and m.filler1 = 'Y'))" +
 									" and ( " + lcGensetfilter + " )" +
 									(tcDematsettlementfilter.Replace("companycode","a.companyid") ==""?" and 1=2 " :
 									" and "+tcDematsettlementfilter.Replace("companycode","a.companyid")+"" ) +
-									" and a.transactiondt>='" + Convert.ToString(tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss")) + "' and  a.transactiondt <='" + Convert.ToString( tdEffectivedate.ToString("dd-MMM-yyyy HH:mm:ss")) + "' " +
+									" and a.transactiondt>='" + tdFinupto.Date.AddDays(1).AddSeconds(-1).ToString("dd-MMM-yyyy HH:mm:ss") + "' and  a.transactiondt <='" + tdEffectivedate.ToString("dd-MMM-yyyy HH:mm:ss") + "' " +
 									" and a.setttype like 'L%' and a.companyid=" + lnCompanyid + " " + lcBranchfilter + " " +
 									" and a.iscorrection=b.iscorrection and a.lbillno=b.lbillno and a.firmnumber = d.firmnumber and a.boid = d.boid" +
 									" and a.lbillno=c.lbillno " + 
@@ -357,14 +333,14 @@ namespace directpayout
 									" group by a.companyid,a.division,a.booktype,a.scripcode) b" +
 									" group by b.companycode,b.division,b.booktype,b.scripcode,b.fotoclosingqty,b.fotochgclosingqty";
 					loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlcommand, loLdcommon.gcConn);
-					int lnDtd = loLdcommon.moDataadapter.Fill(loDatatable);
+					loLdcommon.moDataadapter.Fill(loDatatable);
 							if (loDatatable.Rows.Count == 0)
 							{
 								if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
 								{
 									loLdcommon.gcConn.Close();
 								}
-								loLdcommon.gcErrormessage = Convert.ToString(ldmessage.NoStockbutClearingBalancesareavallableforExecution);
+								loLdcommon.gcErrormessage = ldmessage.NoStockbutClearingBalancesareavallableforExecution;
 								loDatatable?.Dispose(); loDatatable = null; loDtmaster?.Dispose(); loDtmaster = null; loSetup?.Dispose(); loSetup = null; lodt?.Dispose(); lodt = null; loClearedstock?.Dispose(); loClearedstock = null; return null; 
 							}
 							else
@@ -411,9 +387,8 @@ namespace directpayout
 																double lnTempqty = Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["scripqty"]);
 																if (!(lnBoidtrftotalqty < lnClientsttmtqty && (lnClientsttmtqty > tnIgnoreamount && tnIgnoreamount != 0 && tnIgnorePoaamount == 0 || tnIgnoreamount == 0 && tnIgnorePoaamount == 0 || lnClientsttmtqty > tnIgnorePoaamount && tnIgnorePoaamount != 0 && loDtfind != null && Convert.ToString(loDtfind["divopt"]) == "BSDA" || lnClientsttmtqty > tnIgnoreamount && tnIgnoreamount != 0 && loDtfind != null && Convert.ToString(loDtfind["divopt"]) == "BSDA")))
 																	continue;
-																double lnClientsttrfqty = lnTempqty;
 
-																if (Math.Round(lnBoidtrftotalqty + lnClientsttrfqty, 2) <= Math.Round(lnClientsttmtqty, 2))
+																if (Math.Round(lnBoidtrftotalqty + lnTempqty, 2) <= Math.Round(lnClientsttmtqty, 2))
 																{
 																	lnBoidtrftotalqty += lnTempqty;
 																loClearedstock.Rows[lnLoopcounter]["cleartransactedqty"] = Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["scripqty"]);
@@ -441,7 +416,7 @@ namespace directpayout
 																	}
 																	if(Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["stockvariation"]) - Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["cufromqty"]) != Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["cleartransactedqty"]))
                                                                         {
-																	loClearedstock.Rows[lnLoopcounter]["cleartransactedqty"] = Math.Abs(Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["cleartransactedqty"])+(lnClientsttransferqty>0? 0:0));
+																	loClearedstock.Rows[lnLoopcounter]["cleartransactedqty"] = Math.Abs(Convert.ToDouble(loClearedstock.Rows[lnLoopcounter]["cleartransactedqty"]));
 																	}
 																}
 																continue;
@@ -467,7 +442,7 @@ namespace directpayout
 								DataSet loDsoutput = new DataSet();
 								loDsoutput.Tables.Add(loClearedstock);
 								loDsoutput.Tables.Add(loDatatable);
-								loLdcommon.gcErrormessage = Convert.ToString(ldmessage.SuccessCode) + "||Success.||" + loDatatable.Rows.Count;
+								loLdcommon.gcErrormessage = ldmessage.SuccessCode + "||Success.||" + loDatatable.Rows.Count;
 								if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
 								{
 									loLdcommon.gcConn.Close();
@@ -483,15 +458,15 @@ namespace directpayout
 				}
 				catch (Exception loException)
 				{
-					int lnRow = 0;
+					int lnLineno = 0;
 					if (Regex.IsMatch(loException.StackTrace, @"line \b\d+\b"))
 					{
 						if(Regex.Match(loException.StackTrace, @"line \b\d+\b").Index > 0)
 						{
-							lnRow = Convert.ToInt32(Regex.Match(loException.StackTrace, @"line \b\d+\b").Value.Substring(5));
+							lnLineno = Convert.ToInt32(Regex.Match(loException.StackTrace, @"line \b\d+\b").Value.Substring(5));
 						}
 					}
-					loLdcommon.gcErrormessage = ldmessage.UNKNOWN_ERROR_RAISED + loException.Message + Environment.NewLine + ldmessage.ERROR_NAME + MethodBase.GetCurrentMethod().Name + ldmessage.LINE_ROW_NO + lnRow.ToString();
+					loLdcommon.gcErrormessage = ldmessage.UNKNOWN_ERROR_RAISED + loException.Message + Environment.NewLine + ldmessage.ERROR_NAME + MethodBase.GetCurrentMethod().Name + ldmessage.LINE_ROW_NO + lnLineno.ToString();
 
 					loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, loException.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSqlcommand);
 					if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
