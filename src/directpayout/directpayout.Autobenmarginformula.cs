@@ -105,19 +105,19 @@ namespace directpayout
                     return null;
                 }
                 DataTable ldtLoadexcel = new DataTable();
-                XmlReadMode ldtReadmode = ldtLoadexcel.ReadXml(tcXmlFile);
-                List<string> lcBenClient = new List<string>();
+                ldtLoadexcel.ReadXml(tcXmlFile);
+                List<string> loBenClient = new List<string>();
                 for (var lnI = 0; lnI <= ldtLoadexcel.Rows.Count - 1; lnI++)
                 {
                     ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty] = 0;
-                    if (lcBenClient.IndexOf(Convert.ToString(ldtLoadexcel.Rows[lnI][MgrnUtil.Clientcode])) < 0)
+                    if (loBenClient.IndexOf(Convert.ToString(ldtLoadexcel.Rows[lnI][MgrnUtil.Clientcode])) < 0)
                     {
-                        lcBenClient.Add(Convert.ToString(ldtLoadexcel.Rows[lnI][MgrnUtil.Clientcode]));
+                        loBenClient.Add(Convert.ToString(ldtLoadexcel.Rows[lnI][MgrnUtil.Clientcode]));
                     }
                 }
                 ldtLoadexcel.DefaultView.Sort = MgrnUtil.Clientcode + ",Date";
                 ldtLoadexcel = ldtLoadexcel.DefaultView.ToTable();
-                if (lcBenClient.Count() == 0)
+                if (loBenClient.Count() == 0)
                 {
                     loLdcommon.gcErrormessage = Messages.ClientcodenotfoundintheXMLFile;
                     loLdcommon.gcConn?.Close();
@@ -131,23 +131,23 @@ namespace directpayout
                     ldtLoadexcel = null;
                     return null;
                 }
-                var lbBenClientcode = lcBenClient.Count <= 1;
+                var llBenClientcode = loBenClient.Count <= 1;
 
                 OracleParameter loBenParameter;
-                if (lcBenClient.Count > 0) 
+                if (loBenClient.Count > 0) 
                 {
                     loBenParameter = new OracleParameter("pc_paytoclient", OracleDbType.Char, 10, ParameterDirection.Input);
                     lcInsertQuery = "INSERT INTO axcibsclient_temp(instid, datasessionid,pc_paytoclient) " + "Values(:in_instid, :in_datasessionid, :pc_paytoclient)";
                     loCmd.CommandText = lcInsertQuery;
                     loCmd.CommandType = CommandType.Text;
                     loCmd.BindByName = true;
-                    loCmd.ArrayBindCount = Convert.ToInt32(lcBenClient.Count());
-                    loBenParameter.Value = lcBenClient.ToArray();
+                    loCmd.ArrayBindCount = loBenClient.Count();
+                    loBenParameter.Value = loBenClient.ToArray();
                     loCmd.Parameters.Clear();
-                    OracleParameter loOraviewcli = loCmd.Parameters.Add(loBenParameter);
-                    loCmd.Parameters.Add("in_instid", Enumerable.Repeat(loLdcommon.gcUserid, lcBenClient.Count).ToArray());
-                    loCmd.Parameters.Add("in_datasessionid", Enumerable.Repeat(tnDatasessionid, lcBenClient.Count).ToArray());
-                    int loClido = loCmd.ExecuteNonQuery();
+                    loCmd.Parameters.Add(loBenParameter);
+                    loCmd.Parameters.Add("in_instid", Enumerable.Repeat(loLdcommon.gcUserid, loBenClient.Count).ToArray());
+                    loCmd.Parameters.Add("in_datasessionid", Enumerable.Repeat(tnDatasessionid, loBenClient.Count).ToArray());
+                    loCmd.ExecuteNonQuery();
 
                     loCmd.CommandText = "Delete from axcibsclient_temp where  instid=(:in_instid) and datasessionid=(:in_datasessionid)";
                     loCmd.Parameters.Clear();
@@ -155,7 +155,7 @@ namespace directpayout
                     loCmd.Parameters.Add("in_datasessionid", tnDatasessionid);
                     loCmd.ArrayBindCount = 0;
                     loCmd.CommandType = CommandType.Text;
-                    int loClidele = loCmd.ExecuteNonQuery();
+                    loCmd.ExecuteNonQuery();
                     loBenParameter?.Dispose();
                     loBenParameter = null;
                 }
@@ -169,7 +169,7 @@ namespace directpayout
                     tnProductgroup, loLdcommon, tnLoginfirm, 0, tnFuturereceipt, tnExcludeSuspendedscrip,
                     tdSpandate, tnIgnorePoabenefitflag, tnChargeInterest, tnCreditInterest, tdIntstartdate, tdIntenddate,
                     tnExcludefo, tnSetoff, tcExchangecode, tnChargeabove, tnIncludemargin, tnTransfermodeclearance, true, 0, 0, false, "",
-                    tnIgnorecusaaccount, tnAboveage, tnIgnorePoavaluation, tnDeducttodayqty, tdPoadate, tnIgnoreCashVarmargin, tnExcludeSebimtfledgerbalance, tnFastmethod, tnIgnoreFundedstocks, tnIntradaymargin, 1, 1, 1, 1, tnInterestNetMethod, lbBenClientcode, tnInterest5050mtf);
+                    tnIgnorecusaaccount, tnAboveage, tnIgnorePoavaluation, tnDeducttodayqty, tdPoadate, tnIgnoreCashVarmargin, tnExcludeSebimtfledgerbalance, tnFastmethod, tnIgnoreFundedstocks, tnIntradaymargin, 1, 1, 1, 1, tnInterestNetMethod, llBenClientcode, tnInterest5050mtf);
 
                 }
                 else
@@ -285,9 +285,9 @@ namespace directpayout
                                                         {
                                                             ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty] = Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Availableqty]);
                                                         }
-                                                        if (Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty]) - Convert.ToDouble(ldtLoadexcel.Rows[lnI]["Availableqty"]) != Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty]))
+                                                        if (Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty]) - Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Availableqty]) != Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty]))
                                                         {
-                                                            ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty] = Math.Abs(Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty]) + (lnRemainingasset > 0 ? 0 : 0));
+                                                            ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty] = Math.Abs(Convert.ToDouble(ldtLoadexcel.Rows[lnI][MgrnUtil.Assignedqty]));
                                                         }
                                                         continue;
                                                     }
@@ -324,8 +324,8 @@ namespace directpayout
                 loCmd?.Parameters.Clear();
                 loCmd?.Dispose();
                 loCmd = null;
-                lcBenClient?.Clear();
-                lcBenClient = null;
+                loBenClient?.Clear();
+                loBenClient = null;
                 return loBenDataset;
 
             }
@@ -335,7 +335,7 @@ namespace directpayout
                 if (Regex.IsMatch(ex.StackTrace, @":line\s(\d+?)(?=\r)"))
                 {
                     if (Regex.Match(ex.StackTrace, @":line\s(\d+?)(?=\r)").Index > 0)
-                    { lcerrorLn = Convert.ToString(ex.StackTrace.Substring(ex.StackTrace.IndexOf(ComUtil.Line, 0) + 6)); }
+                    { lcerrorLn = ex.StackTrace.Substring(ex.StackTrace.IndexOf(ComUtil.Line, 0) + ComUtil.Line.Length); }
                 }
                 loLdcommon.gcErrormessage = Messages.ExceptionErrorMsg + ex.Message + Environment.NewLine + "Method: " + MethodBase.GetCurrentMethod().Name + " Line No: " + lcerrorLn;
                 loLdcommon.WriteToErrorLog("Process", ex.StackTrace, loLdcommon.gcErrormessage, tcFirmnumber, "", lcInsertQuery);
