@@ -57,18 +57,17 @@ namespace directpayout
                     {
                         if (loLdcommon.gnSubho == 1)
                         {
-                            int tnLoop = 1;
+                            int lnLoop = 0;
                             if (loLdcommon.gaSubbranchho.Length <= 75 || loLdcommon.gnIndividuallogin == 1)
                             {
                                 lcBranchmultifilter = "Select * from ( ";
-                                tnLoop = 0;
-                                for (; tnLoop <= loLdcommon.gaSubbranchho.Length - 1; tnLoop++)
+                                for (; lnLoop <= loLdcommon.gaSubbranchho.Length - 1; lnLoop++)
                                 {
-                                    lcBranchmultifilter = lcBranchmultifilter + " Select :pSubho" + tnLoop + " Giving_branch FROM Dual";
-                                    loBranchparameters.Add(new OracleParameter("pSubho" + tnLoop, loLdcommon.gaSubbranchho[tnLoop]));
-                                    if (tnLoop + 1 <= loLdcommon.gaSubbranchho.Length - 1)
+                                    lcBranchmultifilter = lcBranchmultifilter + " Select :pSubho" + lnLoop + " Giving_branch FROM Dual";
+                                    loBranchparameters.Add(new OracleParameter("pSubho" + lnLoop, loLdcommon.gaSubbranchho[lnLoop]));
+                                    if (lnLoop + 1 <= loLdcommon.gaSubbranchho.Length - 1)
                                     {
-                                        if (loLdcommon.gaSubbranchho[tnLoop + 1].Trim() != string.Empty)
+                                        if (loLdcommon.gaSubbranchho[lnLoop + 1].Trim() != string.Empty)
                                         {
                                             lcBranchmultifilter = lcBranchmultifilter + " UNION ALL ";
 
@@ -82,47 +81,46 @@ namespace directpayout
                                 lcBranchmultifilter = lcBranchmultifilter + ")";
                                 if (loLdcommon.gnFamilyfilter == 1 || loLdcommon.gnSubFamilyfilter == 1 || loLdcommon.gnDealerfilter == 1 || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1 || loLdcommon.gnCrossdealerfilter == 1)
                                 {
-                                    tnLoop = 0;
+                                    lnLoop = 0;
                                     lcSubbranchmultifilter += "Select * from ( ";
-                                    tnLoop = 0;
-                                    for (; tnLoop <= loLdcommon.gaSubbranchcode.Length - 1; tnLoop++)
+                                    for (; lnLoop <= loLdcommon.gaSubbranchcode.Length - 1; lnLoop++)
                                     {
                                         if (loLdcommon.gnFamilyfilter == 1)
                                         {
-                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + tnLoop + " Trading_branch FROM Dual";
+                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + lnLoop + " Trading_branch FROM Dual";
                                         }
                                         else if (loLdcommon.gnSubFamilyfilter == 1)
                                         {
-                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + tnLoop + " Sub_Broker FROM Dual";
+                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + lnLoop + " Sub_Broker FROM Dual";
                                         }
                                         else if (loLdcommon.gnDealerfilter == 1)
                                         {
-                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + tnLoop + " Dealer_code FROM Dual";
+                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + lnLoop + " Dealer_code FROM Dual";
                                         }
                                         else if (loLdcommon.gnCurDealerfilter == 1)
                                         {
-                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + tnLoop + " Current_dealer_code FROM Dual";
+                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + lnLoop + " Current_dealer_code FROM Dual";
                                         }
                                         else if (loLdcommon.gnCrossdealerfilter == 1)
                                         {
-                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + tnLoop + " Dealer_code, :pSubcode" + tnLoop + " Current_dealer_code FROM Dual";
+                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + lnLoop + " Dealer_code, :pSubcode" + lnLoop + " Current_dealer_code FROM Dual";
                                         }
                                         else if (loLdcommon.gnTeamleaderfilter == 1)
                                         {
-                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + tnLoop + " Teamleader_code FROM Dual";
+                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + lnLoop + " Teamleader_code FROM Dual";
                                         }
                                         else if (loLdcommon.gnIntroducerfilter == 1)
                                         {
-                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + tnLoop + " Introducer_code FROM Dual";
+                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + lnLoop + " Introducer_code FROM Dual";
                                         }
                                         else
                                         {
-                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + tnLoop + " Clrmemcode FROM Dual";
+                                            lcSubbranchmultifilter = lcSubbranchmultifilter + " Select :pSubcode" + lnLoop + " Clrmemcode FROM Dual";
                                         }
-                                        loBranchparameters.Add(new OracleParameter("pSubcode" + tnLoop, loLdcommon.gaSubbranchcode[tnLoop]));
-                                        if (tnLoop + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
+                                        loBranchparameters.Add(new OracleParameter("pSubcode" + lnLoop, loLdcommon.gaSubbranchcode[lnLoop]));
+                                        if (lnLoop + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                         {
-                                            if (loLdcommon.gaSubbranchcode[tnLoop + 1].Trim() != string.Empty)
+                                            if (loLdcommon.gaSubbranchcode[lnLoop + 1].Trim() != string.Empty)
                                             {
                                                 lcSubbranchmultifilter = lcSubbranchmultifilter + " UNION ALL ";
 
@@ -162,7 +160,7 @@ namespace directpayout
                 loCommand.BindByName = true;
                 loCommand.Parameters.Add("pFirmnumber", loLdcommon.gcFirmnumber);
                 loLdcommon.moDataadapter = new OracleDataAdapter(loCommand);
-                int lnLastindex = loLdcommon.moDataadapter.Fill(loBoidtable);
+                loLdcommon.moDataadapter.Fill(loBoidtable);
 
                 if (loBoidtable.Rows.Count == 0 || string.IsNullOrEmpty(Convert.ToString(loBoidtable.Rows[0]["a"])))
                 {
@@ -254,7 +252,7 @@ namespace directpayout
                 loCommand.Parameters.Add("pFirmnumber", loLdcommon.gcFirmnumber);
                 loCommand.Parameters.AddRange(loBranchparameters.ToArray());
                 loLdcommon.moDataadapter = new OracleDataAdapter(loCommand);
-                int lnResult2 = loLdcommon.moDataadapter.Fill(loDt);
+                loLdcommon.moDataadapter.Fill(loDt);
 
                 loLdcommon.gcErrormessage = "" + loDt.Rows.Count;
 
