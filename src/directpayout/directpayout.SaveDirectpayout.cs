@@ -31,7 +31,7 @@ namespace directpayout
 				return null;
 			}
 
-			OracleTransaction gcTrans = null;
+			OracleTransaction loTransaction = null;
 			OracleCommand olecmd = loLdcommon.gcConn.CreateCommand();
 			DataTable loDatatable = null;
 
@@ -62,7 +62,7 @@ namespace directpayout
 
 				List<string> loDpid = new List<string>(), loClientid = new List<string>();
 				List<long> loHostseqno = new List<long>(), loTransferorderno = new List<long>(), loSequenceno = new List<long>();
-				List<string> loDpseqno = new List<string>(), loToClientId = new List<string>(), loTostockexchangecode = new List<string>(), loSettlementtypeno = new List<string>(), loBranchcode = new List<string>(), loRefrequestid = new List<string>(), loReforderno = new List<string>(), loRemarks = new List<string>();
+				List<string> loDpseqno = new List<string>(), loTostockexchangecode = new List<string>(), loBranchcode = new List<string>(), loRefrequestid = new List<string>(), loReforderno = new List<string>(), loRemarks = new List<string>();
 				List<double> loDebitquantity = new List<double>(), loCreditquantity = new List<double>();
 				List<string> loSecuritysource = new List<string>(), loSecuritytarget = new List<string>(), loPayoutrequestid = new List<string>(), loPayoutapporderno = new List<string>(), loPayoutisinno = new List<string>();
 				List<int> loConsecutive = new List<int>();
@@ -72,11 +72,10 @@ namespace directpayout
 				List<long> loPayouthostseqno = new List<long>();
 				List<string> loPayoutbranchcode = new List<string>(), loPayoutdpseqno = new List<string>(), loPayoutexchangecode = new List<string>();
 				List<double> loPayoutquantity = new List<double>();
-				List<string> loSecurityname = new List<string>(), loSecurityvalue = new List<string>(), loPassflag = new List<string>();
+				List<string> loPassflag = new List<string>();
 
 				lcProcessby = "ERP";
 				OracleParameter loParamtransferorderno = new OracleParameter("transferorderno", OracleDbType.Int64);
-				OracleParameter loParamlockquantity = new OracleParameter("lockquantity", OracleDbType.Int64);
 				OracleParameter loParamsequenceno = new OracleParameter("sequenceno", OracleDbType.Int64);
 				OracleParameter loParamdpid = new OracleParameter("dpid", OracleDbType.Char);
 				OracleParameter loParamclientid = new OracleParameter("clientid", OracleDbType.Char);
@@ -303,8 +302,8 @@ namespace directpayout
 					}
 				}
 
-				gcTrans = loLdcommon.gcConn.BeginTransaction();
-				olecmd.Transaction = gcTrans;
+				loTransaction = loLdcommon.gcConn.BeginTransaction();
+				olecmd.Transaction = loTransaction;
 
 				if (loTostockexchangecode.Count > 0 || loPayoutdpid.Count > 0)
 				{
@@ -464,15 +463,15 @@ namespace directpayout
 					olecmd.ExecuteNonQuery();
 				}
 
-				if (gcTrans != null)
-					gcTrans.Commit();
+				if (loTransaction != null)
+					loTransaction.Commit();
 				if (loLdcommon.gcConn.State == ConnectionState.Open)
 					loLdcommon.gcConn.Close();
 				lcSql = null;
 				loDatatable?.Dispose();
 				loDatatable = null;
-				gcTrans?.Dispose();
-				gcTrans = null;
+				loTransaction?.Dispose();
+				loTransaction = null;
 				olecmd?.Parameters?.Clear();
 				olecmd?.Dispose();
 				olecmd = null;
@@ -482,9 +481,7 @@ namespace directpayout
 				loTransferorderno?.Clear();
 				loSequenceno?.Clear();
 				loDpseqno?.Clear();
-				loToClientId?.Clear();
 				loTostockexchangecode?.Clear();
-				loSettlementtypeno?.Clear();
 				loBranchcode?.Clear();
 				loRefrequestid?.Clear();
 				loReforderno?.Clear();
@@ -504,17 +501,13 @@ namespace directpayout
 				loPayoutdpseqno?.Clear();
 				loPayoutexchangecode?.Clear();
 				loPayoutquantity?.Clear();
-				loSecurityname?.Clear();
-				loSecurityvalue?.Clear();
 				loDpid = null;
 				loClientid = null;
 				loHostseqno = null;
 				loTransferorderno = null;
 				loSequenceno = null;
 				loDpseqno = null;
-				loToClientId = null;
 				loTostockexchangecode = null;
-				loSettlementtypeno = null;
 				loBranchcode = null;
 				loRefrequestid = null;
 				loReforderno = null;
@@ -534,10 +527,7 @@ namespace directpayout
 				loPayoutdpseqno = null;
 				loPayoutexchangecode = null;
 				loPayoutquantity = null;
-				loSecurityname = null;
-				loSecurityvalue = null;
 				loParamtransferorderno?.Dispose();
-				loParamlockquantity?.Dispose();
 				loParamsequenceno?.Dispose();
 				loParamdpid?.Dispose();
 				loParamclientid?.Dispose();
@@ -557,7 +547,6 @@ namespace directpayout
 				loParamconsecutive?.Dispose();
 				loParamfirmno?.Dispose();
 				loParamtransferorderno = null;
-				loParamlockquantity = null;
 				loParamsequenceno = null;
 				loParamdpid = null;
 				loParamclientid = null;
@@ -591,10 +580,10 @@ namespace directpayout
 				}
 
 				loLdcommon.gcErrormessage = "Error: " + ex.Message + Environment.NewLine + "Method Name: " + MethodBase.GetCurrentMethod().Name + "  Line:" + lnLine.ToString();
-				if (gcTrans != null)
+				if (loTransaction != null)
 				{
-					if (gcTrans.Connection != null)
-						gcTrans.Rollback();
+					if (loTransaction.Connection != null)
+						loTransaction.Rollback();
 				}
 
 				if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -604,7 +593,7 @@ namespace directpayout
 			}
 			finally
 			{
-				gcTrans?.Dispose();
+				loTransaction?.Dispose();
 				olecmd?.Dispose();
 				loLdcommon.moDataadapter?.Dispose();
 				loLdcommon.moDataadapter = null;
